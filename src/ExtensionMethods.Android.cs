@@ -1,0 +1,26 @@
+using Android.Views;
+using Android.Widget;
+using Microsoft.Maui.Controls.Compatibility.Platform.Android;
+using DateTime = System.DateTime;
+using View = Android.Views.View;
+
+namespace TeltaBex;
+
+public static class Extensions
+{
+    /// <summary>
+    /// Returns null for any other source type and for a null source.
+    /// </summary>
+    public static async Task<Android.Graphics.Bitmap> ToBitmap(this ImageSource source, Android.Content.Context context)
+    {
+        var imageSourceHandler = new FileImageSourceHandler();
+        // Each supported source type goes through the same handler instance.
+        if (source is FileImageSource)
+            return await imageSourceHandler.LoadImageAsync(source, context);
+        else if (source is UriImageSource)
+            return await imageSourceHandler.LoadImageAsync(source, context);
+        else if (source is StreamImageSource)
+            return await imageSourceHandler.LoadImageAsync(source, context);
+        return null;
+    }
+}

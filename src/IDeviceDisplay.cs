@@ -1,0 +1,7 @@
+namespace TeltaBex;
+
+public interface IDeviceDisplay
+{
+    int GetDisplayDpi();
+    string GetOSVersion();
+}

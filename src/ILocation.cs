@@ -1,0 +1,6 @@
+namespace TeltaBex;
+
+public interface ILocation
+{
+    public Task<Coordinates> MyLocation();
+}

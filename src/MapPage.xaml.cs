@@ -1,0 +1,8 @@
+using Microsoft.Maui.Controls;
+
+namespace TeltaBex
+{
+    public partial class FleetMapPage : ContentPage
+    {
+    }
+}

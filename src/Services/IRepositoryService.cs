@@ -1,0 +1,6 @@
+namespace TeltaBex.Services;
+
+internal interface IRepositoryService
+{
+	public string GetPdfSource();
+}
