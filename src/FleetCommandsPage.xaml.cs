@@ -3,7 +3,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using System;
 using System.Collections.Generic;
-using CommunityToolkit.Maui.Extensions;
 using System.Linq;
 
 namespace TeltaBex

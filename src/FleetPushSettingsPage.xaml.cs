@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using TeltaBex;
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.Controls;

@@ -1,7 +1,6 @@
 namespace TeltaBex;
 
 using System.Runtime.CompilerServices;
-using CommunityToolkit.Maui.Core.Primitives;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Maps;

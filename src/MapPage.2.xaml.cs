@@ -1,5 +1,3 @@
-using CommunityToolkit.Maui.Core.Primitives;
-using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.Animations;
@@ -21,7 +19,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 
 using Microsoft.Maui.Graphics;
-using CommunityToolkit.Maui.Extensions;
 
 namespace TeltaBex
 {

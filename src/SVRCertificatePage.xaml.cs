@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using Maui.PDFView;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;

@@ -1,5 +1,4 @@
 using TeltaBex.Services;
-using CommunityToolkit.Maui.Core.Extensions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 

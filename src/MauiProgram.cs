@@ -1,0 +1,21 @@
+using CommunityToolkit.Maui;
+using Maui.PDFView;
+
+namespace TeltaBex
+{
+    public static class MauiProgram
+    {
+        public static MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder
+                .UseMauiApp<App>()
+                .UseMauiCommunityToolkit()
+                .UseMauiMaps()
+                .UseMauiPdfView()
+                .ConfigureMauiHandlers(handlers => handlers.AddHandler<CMMap, CMMapHandler>());
+
+            return builder.Build();
+        }
+    }
+}

@@ -1,0 +1,26 @@
+namespace TeltaBex
+{
+    /// <summary>
+    /// Another app user near this phone, as the server lists them.
+    /// </summary>
+    public class AppUSerLocations
+    {
+    }
+
+    /// <summary>
+    /// The extras images of the session.
+    /// </summary>
+    public class ImageListModel
+    {
+    }
+
+    public class IconCache
+    {
+    }
+
+    public delegate void DebugMessageHandler(string Message);
+
+    public class EntryPopup
+    {
+    }
+}

@@ -1,0 +1,277 @@
+// Stand-in for the phone: the Android side of MAUI that runs the app on this machine. It builds
+// MauiProgram.CreateMauiApp(), creates the App's window, prints each page as it is shown and each
+// toast and alert, answers alerts from a queue (accept when empty), and offers the input a user
+// gives: tap, click, type, pick, toggle, pick a date.
+using System.Collections.Concurrent;
+using System.Reflection;
+using CommunityToolkit.Maui.Alerts;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
+using Microsoft.Maui.Platform;
+using Newtonsoft.Json.Linq;
+using TeltaBex.Controls;
+using MapsMap = Microsoft.Maui.Controls.Maps.Map;
+
+namespace TeltaBex.Host;
+
+public sealed class Phone
+{
+    private const BindingFlags Internal = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    private static readonly UiThread sUi = new();
+    private static bool sInstalled;
+    private static Phone sCurrent;
+
+    private readonly ConcurrentQueue<object> mAnswers = new();
+    private IMauiContext mContext;
+
+    /// <summary>The phone the app runs on now.</summary>
+    public static Phone Current => sCurrent;
+
+    public UiThread Ui => sUi;
+    public string DataDirectory { get; }
+    public Window Window { get; private set; }
+
+    public List<string> Pages { get; } = new();
+    public List<string> Toasts { get; } = new();
+    public List<string> Alerts { get; } = new();
+    public List<string> Launched { get; } = new();
+    public List<string> Shared { get; } = new();
+
+    private Phone(string dataDirectory)
+    {
+        DataDirectory = dataDirectory;
+    }
+
+    /// <summary>
+    /// Starts the app on this phone, with its data in the folder given and the server address
+    /// setting pointed at apiUrl. A phone already running is switched off first.
+    /// </summary>
+    public static Phone Start(string dataDirectory, string apiUrl)
+    {
+        sCurrent?.Stop();
+        var lPhone = sCurrent = new Phone(dataDirectory);
+        lPhone.SetServerAddress(apiUrl);
+        sUi.Invoke(lPhone.Boot);
+        return lPhone;
+    }
+
+    /// <summary>The app's own settings file, as StorageModel keeps it, with the server address set.</summary>
+    private void SetServerAddress(string apiUrl)
+    {
+        var lFile = Path.Combine(DataDirectory, "cache", "CMStorage", "CMStorage.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(lFile));
+        var lSettings = File.Exists(lFile) ? JObject.Parse(File.ReadAllText(lFile)) : new JObject();
+        lSettings["ApiUrl"] = apiUrl;
+        File.WriteAllText(lFile, lSettings.ToString());
+    }
+
+    private void Boot()
+    {
+        if (!sInstalled)
+        {
+            DispatcherProvider.SetCurrent(sUi);
+            Essentials.Install(sUi);
+            Toast.Shown += (s, t) => Current.Record(Current.Toasts, "toast", t.Text);
+            OneSignalSDK.DotNet.OneSignal.User.SetSubscription("host-player-id", "host-push-token");
+            sInstalled = true;
+        }
+
+        var lMauiApp = MauiProgram.CreateMauiApp();
+        mContext = new MauiContext(new PhoneServices(lMauiApp.Services, this));
+        var lApp = (IApplication)lMauiApp.Services.GetRequiredService<IApplication>();
+        Window = (Window)lApp.CreateWindow(new ActivationState(mContext));
+
+        var lHandler = new PhoneWindowHandler();
+        lHandler.SetMauiContext(mContext);
+        Window.Handler = lHandler;
+        var lAlerts = typeof(Window).GetProperty("AlertManager", Internal).GetValue(Window);
+        lAlerts.GetType().GetMethod("Subscribe").Invoke(lAlerts, null);
+
+        Window.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == nameof(Window.Page)) Shown(Window.Page);
+        };
+        Window.ModalPushed += (s, e) => Shown(e.Modal);
+        Window.ModalPopped += (s, e) => Shown(CurrentPage);
+        Shown(Window.Page);
+        ((IWindow)Window).Created();
+        ((IWindow)Window).Activated();
+    }
+
+    /// <summary>Switches the app off: logs out so its timers and connection stop, and lets the
+    /// calls under way finish.</summary>
+    public void Stop()
+    {
+        sUi.Invoke(() => App.Instance?.Api?.Logout());
+        Thread.Sleep(300);
+        sUi.Invoke(() => { });
+    }
+
+    /// <summary>The page on top: the last modal page, else the window's page.</summary>
+    public Page CurrentPage => sUi.Invoke(() => Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page);
+
+    /// <summary>A page is on the screen: it can show alerts, and its maps get their Android views.</summary>
+    private void Shown(Page page)
+    {
+        if (page == null) return;
+        typeof(VisualElement).GetProperty("IsPlatformEnabled", Internal | BindingFlags.Public).SetValue(page, true);
+        foreach (var lMap in ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<MapsMap>().Where(m => m.Handler == null))
+        {
+            lMap.ToHandler(mContext);
+        }
+        Record(Pages, "page", page.GetType().Name);
+    }
+
+    internal bool Record(List<string> list, string kind, string text)
+    {
+        lock (list) list.Add(text);
+        Console.WriteLine(kind + ": " + text);
+        return true;
+    }
+
+    #region Alerts
+
+    /// <summary>The answer to the next alert: true/false for an alert, a text for a choice or prompt.</summary>
+    public void Answer(object answer) => mAnswers.Enqueue(answer);
+
+    private T Next<T>(T whenEmpty) => mAnswers.TryDequeue(out var lAnswer) ? (T)lAnswer : whenEmpty;
+
+    private Task<bool> ShowAlert(Page page, AlertArguments args)
+    {
+        bool lAnswer = Next(true);
+        Record(Alerts, "alert", args.Title + ": " + args.Message + " -> " + (lAnswer ? args.Accept ?? args.Cancel : args.Cancel));
+        return Task.FromResult(lAnswer);
+    }
+
+    private Task<string> ShowActionSheet(Page page, ActionSheetArguments args)
+    {
+        string lAnswer = Next(args.Buttons.FirstOrDefault());
+        Record(Alerts, "choice", args.Title + ": " + string.Join(" | ", args.Buttons) + " -> " + lAnswer);
+        return Task.FromResult(lAnswer);
+    }
+
+    private Task<string> ShowPrompt(Page page, PromptArguments args)
+    {
+        string lAnswer = Next(args.InitialValue ?? "");
+        Record(Alerts, "prompt", args.Title + ": " + args.Message + " -> " + lAnswer);
+        return Task.FromResult(lAnswer);
+    }
+
+    /// <summary>The app's services, with the phone's alert dialogs added.</summary>
+    private sealed class PhoneServices : IServiceProvider, IKeyedServiceProvider
+    {
+        private readonly IServiceProvider mApp;
+        private readonly IKeyedServiceProvider mDialogs;
+
+        public PhoneServices(IServiceProvider app, Phone phone)
+        {
+            mApp = app;
+            mDialogs = (IKeyedServiceProvider)new ServiceCollection()
+                .AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", (s, k) => phone.ShowAlert)
+                .AddKeyedSingleton<Func<Page, ActionSheetArguments, Task<string>>>("Microsoft.Maui.Controls.DisplayActionSheet", (s, k) => phone.ShowActionSheet)
+                .AddKeyedSingleton<Func<Page, PromptArguments, Task<string>>>("Microsoft.Maui.Controls.DisplayPrompt", (s, k) => phone.ShowPrompt)
+                .BuildServiceProvider();
+        }
+
+        public object GetService(Type serviceType) => mApp.GetService(serviceType);
+        public object GetKeyedService(Type serviceType, object serviceKey) => mDialogs.GetKeyedService(serviceType, serviceKey) ?? ((IKeyedServiceProvider)mApp).GetKeyedService(serviceType, serviceKey);
+        public object GetRequiredKeyedService(Type serviceType, object serviceKey) => GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException(serviceType + " " + serviceKey);
+    }
+
+    private sealed class PhoneWindowHandler : ElementHandler<IWindow, object>
+    {
+        public PhoneWindowHandler() : base(new PropertyMapper<IWindow, PhoneWindowHandler>())
+        {
+        }
+
+        protected override object CreatePlatformElement() => new object();
+    }
+
+    #endregion
+
+    #region Input
+
+    /// <summary>The view of that name on the page on top.</summary>
+    public T Find<T>(string name) where T : Element => sUi.Invoke(() => CurrentPage.FindByName<T>(name)) ?? throw new KeyNotFoundException(name + " on " + CurrentPage.GetType().Name);
+
+    /// <summary>A finger on the view: its tap recognizers fire.</summary>
+    public void Tap(View view) => sUi.Invoke(() =>
+    {
+        foreach (var lTap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+        {
+            typeof(TapGestureRecognizer).GetMethod("SendTapped", Internal).Invoke(lTap, new object[] { view, null });
+        }
+    });
+
+    public void Tap(string name) => Tap(Find<View>(name));
+
+    public void Click(Button button) => sUi.Invoke(() => ((IButton)button).Clicked());
+
+    public void Click(string name) => Click(Find<Button>(name));
+
+    /// <summary>Text typed into the entry; with complete, the enter key after it.</summary>
+    public void Type(Entry entry, string text, bool complete = false) => sUi.Invoke(() =>
+    {
+        entry.Text = text;
+        if (complete) ((IEntry)entry).Completed();
+    });
+
+    public void Type(string name, string text, bool complete = false) => Type(Find<Entry>(name), text, complete);
+
+    /// <summary>The item shown with this text chosen in the picker.</summary>
+    public void Pick(Picker picker, string text) => sUi.Invoke(() =>
+    {
+        int lIndex = picker.Items.IndexOf(text);
+        if (lIndex < 0) throw new KeyNotFoundException(text + " in " + string.Join(", ", picker.Items));
+        picker.SelectedIndex = lIndex;
+    });
+
+    public void Pick(string name, string text) => Pick(Find<Picker>(name), text);
+
+    public void Toggle(Switch toggle, bool on) => sUi.Invoke(() => toggle.IsToggled = on);
+
+    public void Toggle(string name, bool on) => Toggle(Find<Switch>(name), on);
+
+    /// <summary>The date chosen in the picker's dialog and OK pressed.</summary>
+    public void PickDate(CustomDatePicker picker, DateTime date) => sUi.Invoke(() => picker.SendOkPressed(date));
+
+    /// <summary>The row a list shows for an item, as it scrolls into view.</summary>
+    public View Row(ItemsView list, object item) => sUi.Invoke(() =>
+    {
+        var lTemplate = list.ItemTemplate is DataTemplateSelector lSelector ? lSelector.SelectTemplate(item, list) : list.ItemTemplate;
+        var lRow = (View)lTemplate.CreateContent();
+        lRow.BindingContext = item;
+        return lRow;
+    });
+
+    /// <summary>The view inside a row whose tap does the job named.</summary>
+    public View Tappable(View row, string handler) => sUi.Invoke(() =>
+        ((IVisualTreeElement)row).GetVisualTreeDescendants().OfType<View>().Prepend(row)
+            .First(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => HandlerOf(t) == handler)));
+
+    private static string HandlerOf(TapGestureRecognizer tap) =>
+        (typeof(TapGestureRecognizer).GetField("Tapped", Internal)?.GetValue(tap) as Delegate)?.GetInvocationList().FirstOrDefault()?.Method.Name;
+
+    /// <summary>Waits until the condition, read on the UI thread, holds.</summary>
+    public void WaitFor(Func<bool> condition, string what, int seconds = 15)
+    {
+        var lUntil = DateTime.UtcNow.AddSeconds(seconds);
+        while (!sUi.Invoke(condition))
+        {
+            if (DateTime.UtcNow > lUntil) throw new TimeoutException("Waited for " + what + " on " + CurrentPage?.GetType().Name);
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Waits until the page on top is of this type.</summary>
+    public T WaitForPage<T>(int seconds = 15) where T : Page
+    {
+        WaitFor(() => CurrentPage is T, typeof(T).Name, seconds);
+        return (T)CurrentPage;
+    }
+
+    #endregion
+}

@@ -1,0 +1,43 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TeltaBex.Tests;
+
+/// <summary>
+/// Each test gets the server stand-in with its seed data and a phone with no stored settings,
+/// pointed at it; the app starts as the host starts it.
+/// </summary>
+public abstract class PhoneTest : IDisposable
+{
+    protected TrackingServer Server { get; }
+    protected Phone Phone { get; }
+    protected string DataDirectory { get; } = Directory.CreateTempSubdirectory("teltabex-").FullName;
+
+    protected PhoneTest()
+    {
+        Server = TrackingServer.Start().GetAwaiter().GetResult();
+        Phone = Phone.Start(DataDirectory, Server.ApiUrl);
+    }
+
+    protected ApiAccess Api => App.Instance.Api;
+
+    /// <summary>Logs in on the login page as a user would, and waits for the device list.</summary>
+    protected FleetMapPage LogIn(string user = "alice", string password = "alice123", bool remember = false, bool autoLogin = false)
+    {
+        Phone.WaitForPage<LoginPage>();
+        Phone.Type("txtAccount", "demo");
+        Phone.Type("txtUsername", user);
+        Phone.Type("txtPassword", password);
+        Phone.Toggle("chkRememberMe", remember);
+        Phone.Toggle("chkAutoLogin", autoLogin);
+        Phone.Click("btnLogin");
+        var lPage = Phone.WaitForPage<FleetMapPage>();
+        Phone.WaitFor(() => Api.Devices.Count == 3, "the devices");
+        return lPage;
+    }
+
+    public virtual void Dispose()
+    {
+        Phone.Stop();
+        Server.Stop().GetAwaiter().GetResult();
+    }
+}
