@@ -13,5 +13,13 @@ namespace TeltaBex
         public string ImageText { get; set; }
         public string Image { get; set; }
         public string ImageColor { get; set; }
+
+        /// <summary>
+        /// How the extras drawer shows the reading.
+        /// </summary>
+        public override string ToString()
+        {
+            return Text + ": " + QcText;
+        }
     }
 }

@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Alerts;
-using Commissioning.Helpers;
 using Commissioning.Models;
 using CommunityToolkit.Maui.Core;
 

@@ -1,6 +1,4 @@
-using TeltaBex.Enum;
 using Commissioning;
-using Commissioning.Enum;
 using Commissioning.Models;
 using Newtonsoft.Json;
 using SkiaSharp;

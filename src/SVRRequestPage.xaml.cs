@@ -1,8 +1,6 @@
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
 using Commissioning;
-using Commissioning.Api.SvrApi;
-using Commissioning.Api.SvrApi.Models;
 using Commissioning.Models;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
@@ -16,6 +14,27 @@ namespace TeltaBex;
 
 public partial class SVRRequestPage : ContentPage
 {
+    #region Fields
+    internal SVRRequestModel mRequest;
+    internal List<SVRAvailableTypes> mTypes = new List<SVRAvailableTypes>();
+    internal SVRTestReqObj mTest;
+    private SVRViableDevices mActiveDevice;
+    private int mPageIndex;
+    private MyTimer mTimer;
+    private bool mReadOnly;
+    private CMSVRTest mTestResults;
+    private bool mTestOverride;
+    private double mWidth;
+    private double mStep;
+    #endregion
+
+    public SVRRequestPage(SVRViableDevices Device)
+    {
+        InitializeComponent();
+        mActiveDevice = Device;
+        App.Instance.Api.SvrApi.PhotoTaken += Api_PhotoTaken;
+    }
+
     #region Functions
     /// <summary>
     /// Fills the editable form from mRequest, creating an empty model when none is loaded. Needs
@@ -271,7 +290,7 @@ public partial class SVRRequestPage : ContentPage
     /// Shows an existing request read-only on the summary page (PageIndex 10) for the given device.
     /// Every failure is caught and dropped, and the loading spinner is always stopped in finally.
     /// </summary>
-    private async void LoadRequest(SVRViableDevices Device)
+    protected async void LoadRequest(SVRViableDevices Device)
     {
         try
         {

@@ -87,8 +87,6 @@ public sealed class Phone
         var lHandler = new PhoneWindowHandler();
         lHandler.SetMauiContext(mContext);
         Window.Handler = lHandler;
-        var lAlerts = typeof(Window).GetProperty("AlertManager", Internal).GetValue(Window);
-        lAlerts.GetType().GetMethod("Subscribe").Invoke(lAlerts, null);
 
         Window.PropertyChanged += (s, e) =>
         {
@@ -113,14 +111,25 @@ public sealed class Phone
     /// <summary>The page on top: the last modal page, else the window's page.</summary>
     public Page CurrentPage => sUi.Invoke(() => Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page);
 
-    /// <summary>A page is on the screen: it can show alerts, and its maps get their Android views.</summary>
+    /// <summary>A page is on the screen: the window shows its alerts, its views are loaded and its
+    /// maps get their Android views.</summary>
     private void Shown(Page page)
     {
         if (page == null) return;
+        // After the window has let go of the page it showed before, as a platform page would.
+        sUi.Dispatch(() =>
+        {
+            var lAlerts = typeof(Window).GetProperty("AlertManager", Internal).GetValue(Window);
+            lAlerts.GetType().GetMethod("Subscribe").Invoke(lAlerts, null);
+        });
         typeof(VisualElement).GetProperty("IsPlatformEnabled", Internal | BindingFlags.Public).SetValue(page, true);
         foreach (var lMap in ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<MapsMap>().Where(m => m.Handler == null))
         {
             lMap.ToHandler(mContext);
+        }
+        foreach (var lView in ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<VisualElement>())
+        {
+            typeof(VisualElement).GetMethod("SendLoaded", Internal, System.Type.EmptyTypes).Invoke(lView, null);
         }
         Record(Pages, "page", page.GetType().Name);
     }

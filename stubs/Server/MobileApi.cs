@@ -36,6 +36,10 @@ public partial class TrackingServer
         return (JObject)(lPhones[serial ?? ""] ??= new JObject { ["Value"] = account["Push"]["Value"], ["DevName"] = account["Push"]["DevName"] });
     }
 
+    /// <summary>The device of that id if the session's account may see it.</summary>
+    private JObject VisibleDevice(Session session, string dbID) =>
+        int.TryParse(dbID, out int lID) ? Store.DevicesOf(session.AccountID).FirstOrDefault(d => (int)d["dbID"] == lID) : null;
+
     private void MapMobileApi(WebApplication app)
     {
         app.MapGet(Mobile + "Login", context =>
@@ -101,6 +105,18 @@ public partial class TrackingServer
                 ["SessionGUID"] = session.SessionGUID,
                 ["Devices"] = lDevices
             });
+        }));
+
+        app.MapPost(Mobile + "ArmDevice", Authorised(async (context, session) =>
+        {
+            var lDevice = VisibleDevice(session, Q(context, "DBID"));
+            if (lDevice == null || !bool.TryParse(Q(context, "Arm"), out bool lArm) || !(bool)lDevice["ArmEnable"])
+            {
+                return Json(false);
+            }
+            lDevice["MotionAlarmEnabled"] = lArm;
+            await Store.Changed(lDevice);
+            return Json(true);
         }));
 
         app.MapGet("/MobileAPI/icons/{name}", (string name) =>

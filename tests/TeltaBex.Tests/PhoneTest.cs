@@ -35,6 +35,18 @@ public abstract class PhoneTest : IDisposable
         return lPage;
     }
 
+    protected CMDevice Device(string name) => Api.Devices.First(d => d.Name == name);
+
+    /// <summary>Taps the details of the device's row in the list, as a user opens a device.</summary>
+    protected void OpenDevice(FleetMapPage page, string name)
+    {
+        var lRow = Phone.Row(page.FindByName<CollectionView>("lvwDevices"), Device(name));
+        Phone.Tap(Phone.Tappable(lRow, "Details_Tapped"));
+        Phone.WaitFor(() => Api.SelectedDevice?.Name == name, name + " open");
+    }
+
+    protected T Read<T>(Func<T> value) => Phone.Ui.Invoke(value);
+
     public virtual void Dispose()
     {
         Phone.Stop();

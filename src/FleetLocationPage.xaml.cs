@@ -6,11 +6,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Maps;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
-public partial class FleetHistoryPage : ContentPage
+public partial class FleetLocationPage : ContentPage
 {
 	private vm.FleetViewModel vm;
 
-	public FleetHistoryPage()
+	public FleetLocationPage()
 	{
 		BindingContext = vm = new vm.FleetViewModel();
 		InitializeComponent();
