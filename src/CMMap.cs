@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Maui.Controls.Maps;
+using Microsoft.Maui.Maps;
 
 namespace TeltaBex
 {
@@ -21,6 +22,8 @@ namespace TeltaBex
 
         public bool IsReplayMap { get; set; }
 
+        private readonly List<MapElement> mFences = new List<MapElement>();
+
         public void Clear()
         {
             Pins.Clear();
@@ -37,6 +40,10 @@ namespace TeltaBex
             }
         }
 
+        /// <summary>
+        /// Hands the markers to the map, and puts back the fences if the map's elements were
+        /// cleared.
+        /// </summary>
         public void DrawMapObjects()
         {
             Pins.Clear();
@@ -44,6 +51,38 @@ namespace TeltaBex
             {
                 Pins.Add(lMarker);
             }
+            foreach (var lFence in mFences.Where(x => !MapElements.Contains(x)))
+            {
+                MapElements.Add(lFence);
+            }
+        }
+
+        /// <summary>
+        /// Shows these fences instead of those shown before: a circle round the first point of a
+        /// fence with a radius, else the outline of its path. Null shows none.
+        /// </summary>
+        public void DrawFences(List<Fence> Fences)
+        {
+            foreach (var lFence in mFences)
+            {
+                MapElements.Remove(lFence);
+            }
+            mFences.Clear();
+            foreach (var lFence in (Fences ?? new List<Fence>()).Where(x => x.Path != null && x.Path.Count > 0))
+            {
+                var lPath = lFence.Path.Select(x => new Microsoft.Maui.Devices.Sensors.Location(x.Latitude, x.Longitude)).ToList();
+                if (lFence.Radius > 0)
+                {
+                    mFences.Add(new Circle() { Center = lPath[0], Radius = Distance.FromMeters(lFence.RadiusMetres), StrokeColor = Colors.Red });
+                }
+                else
+                {
+                    var lPolygon = new Polygon() { StrokeColor = Colors.Red };
+                    lPath.ForEach(lPolygon.Geopath.Add);
+                    mFences.Add(lPolygon);
+                }
+            }
+            DrawMapObjects();
         }
 
         public void SetAsHistory()

@@ -83,6 +83,7 @@ namespace TeltaBex
                     lblTotalDistance.GestureRecognizers.Add(tgr);
                     ListHeader.GestureRecognizers.Add(tgr);
                     lvwJourneys.SelectionChanged += LvwJourneys_ItemTapped;
+                    lvwJourneys.ItemTemplate = new DataTemplate(() => new im(this).LoadDataTemplate());
                 }
                 else
                 {
@@ -121,7 +122,7 @@ namespace TeltaBex
 
         private void DtpHistory_OkPressed(object? sender, DateChangedEventArgs e)
         {
-            GetHistory(dtpHistory.Date);
+            GetHistory(dtpHistory.Date.Value);
         }
         private void DtpHistory_HandlerChanged(object? sender, EventArgs e)
         {
@@ -177,6 +178,14 @@ namespace TeltaBex
         }
 
 
+        void Fences_Tapped(object? sender, EventArgs e)
+        {
+            // The flag and the fences drawn change together, so the icon matches the map.
+            mFences = !mFences;
+            HistoryMap.DrawFences(mFences ? App.Instance.Api.Fences : null);
+            imgFence.Source = ImageSource.FromStream(() => { return new MemoryStream(Convert.FromBase64String(App.FenceBase64(mFences))); });
+        }
+
         private void Report_Tapped(object sender, EventArgs e)
         {
             // The report table and the map are mutually exclusive. Each button hides itself and
@@ -207,8 +216,8 @@ namespace TeltaBex
 
         private void dtpHistory_DateSelected(object sender, DateChangedEventArgs e)
         {
-            GetHistory(e.NewDate);
-            SelDate = e.NewDate;
+            GetHistory(e.NewDate.Value);
+            SelDate = e.NewDate.Value;
         }
 
         public async Task<bool> UpdateMapHistory()
@@ -220,7 +229,7 @@ namespace TeltaBex
 
             HistoryMap.SetAsHistory();
 
-            List<Location> path = new List<Location>();
+            List<Microsoft.Maui.Devices.Sensors.Location> path = new List<Microsoft.Maui.Devices.Sensors.Location>();
 
 
           // The names are swapped against their meaning. "north" and "west" start at MaxValue and
@@ -255,7 +264,7 @@ namespace TeltaBex
                             {
                                 CMMarker p = new CMMarker()
                                 {
-                                    Location = new Location()
+                                    Location = new Microsoft.Maui.Devices.Sensors.Location()
                                     {
                                         Latitude = item.Lat,
                                         Longitude = item.Lon
@@ -307,7 +316,7 @@ namespace TeltaBex
                                 Pins.Add(p);
                             }
 
-                            path.Add(new Location() { Latitude = item.Lat, Longitude = item.Lon });
+                            path.Add(new Microsoft.Maui.Devices.Sensors.Location() { Latitude = item.Lat, Longitude = item.Lon });
 
                             northLat = Math.Min(item.Lat, northLat);
                             southLat = Math.Max(item.Lat, southLat);
@@ -353,7 +362,7 @@ namespace TeltaBex
 
                             // The camera move is dispatched to the UI thread, because this method
                             // can continue off it after an await.
-                            Dispatcher.Dispatch(() => { HistoryMap.MoveToRegion(MapSpan.FromCenterAndRadius(new Location(centreLat, centreLng), Distance.FromKilometers(maxDistanceInKM))); });
+                            Dispatcher.Dispatch(() => { HistoryMap.MoveToRegion(MapSpan.FromCenterAndRadius(new Microsoft.Maui.Devices.Sensors.Location(centreLat, centreLng), Distance.FromKilometers(maxDistanceInKM))); });
                                     }
                         else
                         {
@@ -643,7 +652,7 @@ namespace TeltaBex
             // The flag must be set before GetHistory is called, because the fetch reads it to
             // choose its filter. Each toggle fetches the day again from the server.
             IsStartStopOnly = e.Value;
-            GetHistory(dtpHistory.Date);
+            GetHistory(dtpHistory.Date.Value);
         }
 
         private async void ContentPage_Disappearing(object sender, EventArgs e)

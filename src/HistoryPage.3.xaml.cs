@@ -7,16 +7,26 @@ namespace TeltaBex
 	{
 		private sealed partial class im
 		{
+			private readonly object[] parentValues;
+
+			/// <summary>
+			/// The row looks its resources up in these, nearest first, then in the application.
+			/// </summary>
+			public im(params object[] ParentValues)
+			{
+				parentValues = ParentValues;
+			}
+
 			internal object LoadDataTemplate()
 			{
 				// Input passes through the frame rather than being taken by it.
-				Frame frame = new Frame
+				Microsoft.Maui.Controls.Frame frame = new Microsoft.Maui.Controls.Frame
 				{
 					InputTransparent = true,
 					CornerRadius = 0f,
 					Padding = new Thickness(0.0)
 				};
-				frame.SetValue(Frame.BorderColorProperty, FindResource("BackgroundColor"));
+				frame.SetValue(Microsoft.Maui.Controls.Frame.BorderColorProperty, FindResource("BackgroundColor"));
 				frame.SetValue(VisualElement.BackgroundColorProperty, FindResource("ListBackground"));
 
 				VisualStateGroup commonStates = new VisualStateGroup
@@ -154,10 +164,9 @@ namespace TeltaBex
 			{
 				foreach (object parent in parentValues)
 				{
-					// Only providers whose resource dictionary already exists are checked, and the
-					// first match in parentValues wins, so a nearer key shadows the same key
+					// The first match in parentValues wins, so a nearer key shadows the same key
 					// further out and in the application.
-					if (parent is IResourcesProvider provider && provider.IsResourcesCreated && provider.Resources.TryGetValue(key, out object value))
+					if (parent is VisualElement provider && provider.Resources.TryGetValue(key, out object value))
 					{
 						return value;
 					}

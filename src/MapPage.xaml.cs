@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Maps;
 using Microsoft.Maui.Maps;
 using MapLocation = Microsoft.Maui.Devices.Sensors.Location;
 
@@ -10,7 +9,6 @@ namespace TeltaBex
     {
         private bool mDrawerOpen;
         private CMDevice mDevice;
-        private readonly List<MapElement> mFenceElements = new List<MapElement>();
 
         public FleetMapPage()
         {
@@ -28,6 +26,7 @@ namespace TeltaBex
             AddTap(imgFence, Fence_Tapped);
             AddTap(imgRoute, Route_Tapped);
             AddTap(imgArm, Arm_Tapped);
+            AddTap(imgHistory, History_Tapped);
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;
@@ -143,6 +142,7 @@ namespace TeltaBex
             MapGrid.BindingContext = Device;
             cmbDevices.SelectedItem = Device;
             imgArm.IsVisible = Device.ArmEnable;
+            imgHistory.IsVisible = Device.HistoryEnabled;
             DeviceGrid.IsVisible = false;
             MapGrid.IsVisible = true;
             DrawDevice(true);
@@ -230,29 +230,7 @@ namespace TeltaBex
             imgRoute.Source = lCache.Route ? "route_on.png" : "route_off.png";
             imgFence.Source = ImageSource.FromStream(() => new MemoryStream(Convert.FromBase64String(App.FenceBase64(lCache.ShowFencesOnMap))));
 
-            foreach (var lElement in mFenceElements)
-            {
-                MainMap.MapElements.Remove(lElement);
-            }
-            mFenceElements.Clear();
-            if (lCache.ShowFencesOnMap && App.Instance.Api.Fences != null)
-            {
-                foreach (var lFence in App.Instance.Api.Fences.Where(x => x.Path != null && x.Path.Count > 0))
-                {
-                    var lPath = lFence.Path.Select(x => new MapLocation(x.Latitude, x.Longitude)).ToList();
-                    if (lFence.Radius > 0)
-                    {
-                        mFenceElements.Add(new Circle() { Center = lPath[0], Radius = Distance.FromMeters(lFence.RadiusMetres), StrokeColor = Colors.Red });
-                    }
-                    else
-                    {
-                        var lPolygon = new Polygon() { StrokeColor = Colors.Red };
-                        lPath.ForEach(lPolygon.Geopath.Add);
-                        mFenceElements.Add(lPolygon);
-                    }
-                }
-                mFenceElements.ForEach(MainMap.MapElements.Add);
-            }
+            MainMap.DrawFences(lCache.ShowFencesOnMap ? App.Instance.Api.Fences : null);
         }
 
         private async Task SaveMapSettings()
@@ -293,6 +271,15 @@ namespace TeltaBex
             {
                 await App.Instance.Api.GetRoute(App.Instance.CurrentLocation, new Coordinates() { Latitude = mDevice.Lat, Longitude = mDevice.Lon });
             }
+        }
+
+        #endregion
+
+        #region Other screens
+
+        private async void History_Tapped(object sender, EventArgs e)
+        {
+            await Navigation.PushModalAsync(new FleetHistoryPage());
         }
 
         #endregion
