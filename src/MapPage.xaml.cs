@@ -28,6 +28,8 @@ namespace TeltaBex
             AddTap(imgFence, Fence_Tapped);
             AddTap(imgRoute, Route_Tapped);
             AddTap(imgArm, Arm_Tapped);
+            AddTap(imgReports, Reports_Tapped);
+            AddTap(imgCloseReports, CloseReports_Tapped);
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;
@@ -39,6 +41,7 @@ namespace TeltaBex
             lGroups.AddRange(lLogin.Groups ?? new List<CMGroup>());
             cmbGroups.ItemsSource = lGroups;
             cmbGroups.SelectedIndex = 0;
+            imgReports.IsVisible = lLogin.ShowVehicleReports;
             cmbDevices.ItemsSource = App.Instance.Api.Devices;
 
             ApplyMapSettings();
@@ -297,8 +300,28 @@ namespace TeltaBex
 
         #endregion
 
-        private void Reports_Clicked(object sender, EventArgs e)
+        #region Reports
+
+        private async void Reports_Tapped(object sender, EventArgs e)
         {
+            cmbReports.ItemsSource = await App.Instance.Api.GetReports();
+            ReportsPopup.IsVisible = true;
+        }
+
+        private void CloseReports_Tapped(object sender, EventArgs e)
+        {
+            ReportsPopup.IsVisible = false;
+        }
+
+        #endregion
+
+        private async void Reports_Clicked(object sender, EventArgs e)
+        {
+            if (cmbReports.SelectedItem is ReportModel lReport)
+            {
+                ReportsPopup.IsVisible = false;
+                await Navigation.PushModalAsync(new FleetReportViewer(lReport, dtpFrom.Date.Value, dtpTo.Date.Value));
+            }
         }
     }
 }

@@ -219,7 +219,9 @@ public sealed class Phone
 
     public void Click(Button button) => sUi.Invoke(() => ((IButton)button).Clicked());
 
-    public void Click(string name) => Click(Find<Button>(name));
+    /// <summary>The button of that name, or else the one showing that text.</summary>
+    public void Click(string name) => Click(sUi.Invoke(() => CurrentPage.FindByName<Button>(name)
+        ?? ((IVisualTreeElement)CurrentPage).GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Text == name)) ?? Find<Button>(name));
 
     /// <summary>Text typed into the entry; with complete, the enter key after it.</summary>
     public void Type(Entry entry, string text, bool complete = false) => sUi.Invoke(() =>
