@@ -27,6 +27,8 @@ namespace TeltaBex
             AddTap(imgRoute, Route_Tapped);
             AddTap(imgArm, Arm_Tapped);
             AddTap(imgHistory, History_Tapped);
+            AddTap(imgReports, Reports_Tapped);
+            AddTap(imgCloseReports, CloseReports_Tapped);
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;
@@ -38,6 +40,7 @@ namespace TeltaBex
             lGroups.AddRange(lLogin.Groups ?? new List<CMGroup>());
             cmbGroups.ItemsSource = lGroups;
             cmbGroups.SelectedIndex = 0;
+            imgReports.IsVisible = lLogin.ShowVehicleReports;
             cmbDevices.ItemsSource = App.Instance.Api.Devices;
 
             ApplyMapSettings();
@@ -284,8 +287,28 @@ namespace TeltaBex
 
         #endregion
 
-        private void Reports_Clicked(object sender, EventArgs e)
+        #region Reports
+
+        private async void Reports_Tapped(object sender, EventArgs e)
         {
+            cmbReports.ItemsSource = await App.Instance.Api.GetReports();
+            ReportsPopup.IsVisible = true;
+        }
+
+        private void CloseReports_Tapped(object sender, EventArgs e)
+        {
+            ReportsPopup.IsVisible = false;
+        }
+
+        #endregion
+
+        private async void Reports_Clicked(object sender, EventArgs e)
+        {
+            if (cmbReports.SelectedItem is ReportModel lReport)
+            {
+                ReportsPopup.IsVisible = false;
+                await Navigation.PushModalAsync(new FleetReportViewer(lReport, dtpFrom.Date.Value, dtpTo.Date.Value));
+            }
         }
     }
 }
