@@ -1,7 +1,6 @@
 #nullable disable
 namespace TeltaBex;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class FleetCommandsPage : ContentPage
 {
     private DataTemplate CreateCommandItemTemplate()
@@ -50,7 +49,7 @@ public partial class FleetCommandsPage : ContentPage
         });
         state.Setters.Add(new Setter
         {
-            Property = Frame.BorderColorProperty,
+            Property = Microsoft.Maui.Controls.Frame.BorderColorProperty,
             Value = Colors.Gray
         });
         return state;

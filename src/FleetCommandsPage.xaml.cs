@@ -42,6 +42,7 @@ namespace TeltaBex
             {
                 Loading.IsRunning = true;
                 lvwCommands.SelectionChanged += LvwCommands_SelectionChanged;
+                lvwCommands.ItemTemplate = CreateCommandItemTemplate();
                 if (await App.Instance.Api.GetDeviceCommands())
                 {
                     lvwCommands.ItemsSource = App.Instance.Api.ActiveCommands;

@@ -27,6 +27,7 @@ namespace TeltaBex
             AddTap(imgRoute, Route_Tapped);
             AddTap(imgArm, Arm_Tapped);
             AddTap(imgHistory, History_Tapped);
+            AddTap(imgCommands, Commands_Tapped);
             AddTap(imgReports, Reports_Tapped);
             AddTap(imgCloseReports, CloseReports_Tapped);
 
@@ -146,6 +147,7 @@ namespace TeltaBex
             cmbDevices.SelectedItem = Device;
             imgArm.IsVisible = Device.ArmEnable;
             imgHistory.IsVisible = Device.HistoryEnabled;
+            imgCommands.IsVisible = Device.CommandsEnabled;
             DeviceGrid.IsVisible = false;
             MapGrid.IsVisible = true;
             DrawDevice(true);
@@ -283,6 +285,11 @@ namespace TeltaBex
         private async void History_Tapped(object sender, EventArgs e)
         {
             await Navigation.PushModalAsync(new FleetHistoryPage());
+        }
+
+        private async void Commands_Tapped(object sender, EventArgs e)
+        {
+            await Navigation.PushModalAsync(new FleetCommandsPage());
         }
 
         #endregion

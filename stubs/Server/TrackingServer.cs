@@ -45,6 +45,7 @@ public partial class TrackingServer
         lApp.MapHub<SignalHub>("/tracking/SignalHub");
         lServer.MapMobileApi(lApp);
         lServer.MapHistory(lApp);
+        lServer.MapCommands(lApp);
         lServer.MapReports(lApp);
         lServer.mApp = lApp;
         await lApp.StartAsync();
