@@ -28,6 +28,7 @@ namespace TeltaBex
             AddTap(imgFence, Fence_Tapped);
             AddTap(imgRoute, Route_Tapped);
             AddTap(imgArm, Arm_Tapped);
+            AddTap(imgDevice, Device_Tapped);
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;
@@ -293,6 +294,15 @@ namespace TeltaBex
             {
                 await App.Instance.Api.GetRoute(App.Instance.CurrentLocation, new Coordinates() { Latitude = mDevice.Lat, Longitude = mDevice.Lon });
             }
+        }
+
+        #endregion
+
+        #region Bluetooth
+
+        private async void Device_Tapped(object sender, EventArgs e)
+        {
+            await Navigation.PushModalAsync(new BluetoothConnectPage());
         }
 
         #endregion

@@ -15,6 +15,9 @@ namespace TeltaBex
                 .UseMauiPdfView()
                 .ConfigureMauiHandlers(handlers => handlers.AddHandler<CMMap, CMMapHandler>());
 
+            DependencyService.Register<ITeltonicaConnect, BluetoothConnect.Helpers.TeltonicaConnect>();
+            DependencyService.Register<IDeviceDisplay, Platforms.Droid.AndroidDeviceDisplay>();
+
             return builder.Build();
         }
     }

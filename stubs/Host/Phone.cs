@@ -219,7 +219,19 @@ public sealed class Phone
 
     public void Click(Button button) => sUi.Invoke(() => ((IButton)button).Clicked());
 
-    public void Click(string name) => Click(Find<Button>(name));
+    /// <summary>The button of that name, else the button on screen showing that text, a list's rows included.</summary>
+    public void Click(string name) => Click(sUi.Invoke(() => CurrentPage.FindByName<Button>(name) ?? Buttons(CurrentPage).FirstOrDefault(b => b.Text == name && Shown(b)))
+        ?? throw new KeyNotFoundException(name + " on " + CurrentPage.GetType().Name));
+
+    private static IEnumerable<Button> Buttons(Page page)
+    {
+        var lViews = ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<View>().ToList();
+        var lRows = lViews.OfType<ListView>().Select(l => ((ITemplatedItemsView<Cell>)l).TemplatedItems)
+            .SelectMany(t => Enumerable.Range(0, t.Count).Select(i => t[i])).OfType<ViewCell>();
+        return lViews.Concat(lRows.SelectMany(c => ((IVisualTreeElement)c.View).GetVisualTreeDescendants())).OfType<Button>();
+    }
+
+    private static bool Shown(Element element) => element == null || (element is not VisualElement v || v.IsVisible) && Shown(element.Parent);
 
     /// <summary>Text typed into the entry; with complete, the enter key after it.</summary>
     public void Type(Entry entry, string text, bool complete = false) => sUi.Invoke(() =>

@@ -16,6 +16,11 @@ public static class Program
             var lServer = await TrackingServer.Start();
             lApiUrl = lServer.ApiUrl;
             Console.WriteLine("server: stand-in at " + lApiUrl);
+            // The seed devices' trackers are within the phone's Bluetooth reach.
+            foreach (var lBluetooth in lServer.Store.Devices.Select(d => d["Server"]["Bluetooth"]).Where(b => b != null))
+            {
+                Android.Bluetooth.BluetoothAdapter.DefaultAdapter.InRange((string)lBluetooth["MAC"], (string)lBluetooth["Pin"]);
+            }
         }
 
         var lPhone = Phone.Start(lData, lApiUrl);
