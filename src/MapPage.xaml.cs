@@ -30,6 +30,7 @@ namespace TeltaBex
             AddTap(imgCommands, Commands_Tapped);
             AddTap(imgReports, Reports_Tapped);
             AddTap(imgCloseReports, CloseReports_Tapped);
+            AddTap(imgDevice, Device_Tapped);
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;
@@ -281,6 +282,11 @@ namespace TeltaBex
         #endregion
 
         #region Other screens
+
+        private async void Device_Tapped(object sender, EventArgs e)
+        {
+            await Navigation.PushModalAsync(new BluetoothConnectPage());
+        }
 
         private async void History_Tapped(object sender, EventArgs e)
         {

@@ -47,6 +47,7 @@ public partial class TrackingServer
         lServer.MapHistory(lApp);
         lServer.MapCommands(lApp);
         lServer.MapReports(lApp);
+        lServer.MapBluetooth(lApp);
         lServer.mApp = lApp;
         await lApp.StartAsync();
         var lAddress = lApp.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
