@@ -65,7 +65,7 @@ namespace TeltaBex
             {
                 mSpeedKPH = value;
 
-                if (App.Instance.Api.DistanceUnits == "kph")
+                if (App.Instance.Api.SpeedUnits == "kph")
                     mSpeedStr = mSpeedKPH.ToString() + "kph";
                 else
                     mSpeedStr = ((Int32)(Math.Round(SpeedKPH * 0.621371192))).ToString() + "mph";

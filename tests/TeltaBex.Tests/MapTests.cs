@@ -74,6 +74,17 @@ public class MapTests : PhoneTest
     }
 
     [Fact]
+    public void AnAccountInKilometresSeesSpeedsInKph()
+    {
+        Server.Store.Account(101)["Account"]["SpeedUnits"] = 1;
+        var lPage = LogIn();
+
+        OpenDevice(lPage, "Van 1");
+
+        Assert.Equal("55kph", Api.SelectedDevice.SpeedStr);
+    }
+
+    [Fact]
     public void TheExtrasDrawerShowsTheDevicesReadings()
     {
         var lPage = LogIn();
