@@ -103,10 +103,6 @@ namespace TeltaBex
             });
         }
 
-        private void AccountSettings_Tapped(object sender, EventArgs e)
-        {
-        }
-
         #endregion
 
         #region Device on the map
@@ -298,6 +294,31 @@ namespace TeltaBex
         private void CloseReports_Tapped(object sender, EventArgs e)
         {
             ReportsPopup.IsVisible = false;
+        }
+
+        #endregion
+
+        #region Settings
+
+        /// <summary>
+        /// The cog: account settings, push settings or log out.
+        /// </summary>
+        private async void AccountSettings_Tapped(object sender, EventArgs e)
+        {
+            var lLogin = App.Instance.Api.CurrentLogin;
+            string lChoice = await DisplayActionSheet(null, null, null, lLogin.AccountSettingsText, lLogin.SettingsText, lLogin.LogoutText);
+            if (lChoice == lLogin.AccountSettingsText)
+            {
+                await Navigation.PushModalAsync(new FleetAccountSettings());
+            }
+            else if (lChoice == lLogin.SettingsText)
+            {
+                await Navigation.PushModalAsync(new FleetPushSettingsPage());
+            }
+            else if (lChoice == lLogin.LogoutText)
+            {
+                App.Instance.Logout();
+            }
         }
 
         #endregion

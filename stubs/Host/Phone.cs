@@ -240,11 +240,29 @@ public sealed class Phone
         picker.SelectedIndex = lIndex;
     });
 
-    public void Pick(string name, string text) => Pick(Find<Picker>(name), text);
+    /// <summary>The row of the list showing this text tapped.</summary>
+    public void Pick(ListView list, string text) => sUi.Invoke(() =>
+    {
+        list.SelectedItem = list.ItemsSource.Cast<object>().FirstOrDefault(i =>
+        {
+            var lCell = (TextCell)list.ItemTemplate.CreateContent();
+            lCell.BindingContext = i;
+            return lCell.Text == text;
+        }) ?? throw new KeyNotFoundException(text + " in " + list.StyleId);
+    });
+
+    public void Pick(string name, string text)
+    {
+        if (Find<View>(name) is ListView lList) Pick(lList, text);
+        else Pick(Find<Picker>(name), text);
+    }
 
     public void Toggle(Switch toggle, bool on) => sUi.Invoke(() => toggle.IsToggled = on);
 
-    public void Toggle(string name, bool on) => Toggle(Find<Switch>(name), on);
+    /// <summary>The switch of that name, or else the one beside the label showing that text.</summary>
+    public void Toggle(string name, bool on) => Toggle(sUi.Invoke(() => CurrentPage.FindByName<Switch>(name)
+        ?? ((IVisualTreeElement)CurrentPage).GetVisualTreeDescendants().OfType<Label>().Where(l => l.Text == name)
+            .Select(l => (l.Parent as Layout)?.Children.OfType<Switch>().FirstOrDefault()).FirstOrDefault(s => s != null)) ?? Find<Switch>(name), on);
 
     /// <summary>The date chosen in the picker's dialog and OK pressed.</summary>
     public void PickDate(CustomDatePicker picker, DateTime date) => sUi.Invoke(() => picker.SendOkPressed(date));

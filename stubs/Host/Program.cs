@@ -1,5 +1,6 @@
 // The start of the program: the server stand-in (unless an address is given) and the app on the
 // phone stand-in, driven from the keyboard.
+using System.Text.RegularExpressions;
 using TeltaBex.Server;
 
 namespace TeltaBex.Host;
@@ -32,9 +33,12 @@ public static class Program
                     case "click": lPhone.Click(lParts[1]); break;
                     case "type": lPhone.Type(lParts[1], lParts.ElementAtOrDefault(2) ?? "", true); break;
                     case "pick": lPhone.Pick(lParts[1], lParts[2]); break;
-                    case "toggle": lPhone.Toggle(lParts[1], lParts.ElementAtOrDefault(2) != "off"); break;
+                    case "toggle":
+                        string lName = string.Join(" ", lParts.Skip(1));
+                        lPhone.Toggle(Regex.Replace(lName, " (on|off)$", ""), !lName.EndsWith(" off"));
+                        break;
                     case "date": lPhone.PickDate(lPhone.Find<Controls.CustomDatePicker>(lParts[1]), DateTime.Parse(lParts[2])); break;
-                    case "answer": lPhone.Answer(lParts[1] == "yes" ? true : lParts[1] == "no" ? false : lParts[1]); break;
+                    case "answer": lPhone.Answer(lParts[1] == "yes" ? true : lParts[1] == "no" ? false : string.Join(" ", lParts.Skip(1))); break;
                     default: Console.WriteLine("unknown command"); break;
                 }
             }

@@ -44,6 +44,7 @@ public partial class TrackingServer
         lApp.UseWebSockets();
         lApp.MapHub<SignalHub>("/tracking/SignalHub");
         lServer.MapMobileApi(lApp);
+        lServer.MapSettings(lApp);
         lServer.MapHistory(lApp);
         lServer.MapReports(lApp);
         lServer.mApp = lApp;
