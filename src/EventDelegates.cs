@@ -1,5 +1,6 @@
 namespace TeltaBex;
 
+public delegate void DebugMessageHandler(string Message);
 public delegate void FenceSelectedHandler(Fence Fence);
 public delegate void FlagSwitchHandler(bool Flag);
 public delegate void FencesUpdatedHandler(List<Fence> Fences);

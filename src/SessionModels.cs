@@ -17,10 +17,4 @@ namespace TeltaBex
     public class IconCache
     {
     }
-
-    public delegate void DebugMessageHandler(string Message);
-
-    public class EntryPopup
-    {
-    }
 }
