@@ -28,6 +28,8 @@ namespace TeltaBex
             AddTap(imgFence, Fence_Tapped);
             AddTap(imgRoute, Route_Tapped);
             AddTap(imgArm, Arm_Tapped);
+            AddTap(imgSvr, BtnSVR_Clicked);
+            imgSvr.IsVisible = App.Instance.Api.CurrentLogin.isSVREnabled;
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;

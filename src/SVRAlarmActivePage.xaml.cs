@@ -88,6 +88,7 @@ public partial class SVRAlarmActivePage : ContentPage
     {
         // Only warns; the clear is still attempted, and a denial surfaces as the failure message
         // below.
+        await App.Instance.Api.RequestLocationPermissionAsync();
         if (!App.Instance.Api.mLocationAllowed)
         {
             await MessageBox.Show("Location Permissions Denied", "Please ensure access to location permission is enabled");

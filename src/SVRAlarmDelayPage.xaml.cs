@@ -42,6 +42,7 @@ public partial class SVRAlarmDelayPage : ContentPage
                 lblDelayTitle.SetDynamicResource(Label.TextColorProperty, "HighlightColor");
                 lblDelay.SetDynamicResource(Label.TextColorProperty, "HighlightColor");
                 btnClear.IsVisible = false;
+                btnSuspend.IsVisible = true;
                 ActiveStack.IsVisible = false;
                 InactiveStack.IsVisible = true;
             }

@@ -17,6 +17,8 @@ public class SVRInfoPage : SVRRequestPage
     public new async void LoadData()
     {
         mTypes = await App.Instance.Api.SvrApi.GetSVRApprovalTypes(mDevice.AssetID) ?? new List<SVRAvailableTypes>();
+        // The form is filled first: the move to the summary validates its first page.
+        base.LoadData();
         LoadRequest(mDevice);
     }
 }

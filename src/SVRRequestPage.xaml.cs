@@ -287,7 +287,7 @@ public partial class SVRRequestPage : ContentPage
     }
 
     /// <summary>
-    /// Shows an existing request read-only on the summary page (PageIndex 10) for the given device.
+    /// Shows an existing request read-only on the summary page (PageIndex 9) for the given device.
     /// Every failure is caught and dropped, and the loading spinner is always stopped in finally.
     /// </summary>
     protected async void LoadRequest(SVRViableDevices Device)
@@ -353,7 +353,7 @@ public partial class SVRRequestPage : ContentPage
                 imgSummaryPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.RegPhoto1); });
                 imgSummaryPhoto2.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.RegPhoto2); });
                 imgSummaryPhoto3.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto1); });
-                PageIndex = 10;
+                PageIndex = 9;
                 btnBack.Text = "Back";
                 // Only a pending request can be cancelled, so Next becomes the cancel button.
                 // Otherwise Next is hidden and Back widens to fill both columns.

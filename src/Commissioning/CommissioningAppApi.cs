@@ -75,6 +75,7 @@ namespace Commissioning
                 // Force is forwarded as Full, which the server reads to choose a full clear over a
                 // partial one.
                 lRequest.Full = Force;
+                await App.Instance.Api.GetCurrentLocationAsync();
                 // With no position fix, 0,0 is sent as latitude and longitude instead of leaving
                 // the fields unset.
                 if (App.Instance.CurrentLocation == null)

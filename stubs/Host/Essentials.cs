@@ -1,12 +1,17 @@
 // Part of the phone stand-in: MAUI Essentials as a phone fills them in. On net10.0 they are
 // reference builds that throw; their internal SetCurrent/SetDefault take these small
 // implementations instead. Permissions have no such hook: the phone's user grants what is asked.
+// The camera makes a small JPEG with SkiaSharp; the location is the phone's Location setting.
 using System.Reflection;
 using HarmonyLib;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
+using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
+using SkiaSharp;
+using PhoneLocation = Microsoft.Maui.Devices.Sensors.Location;
 
 namespace TeltaBex.Host;
 
@@ -18,6 +23,8 @@ internal static class Essentials
         SetInternal(typeof(DeviceInfo), "SetCurrent", new PhoneDeviceInfo());
         SetInternal(typeof(Launcher), "SetDefault", new PhoneLauncher());
         SetInternal(typeof(Share), "SetDefault", new PhoneShare());
+        SetInternal(typeof(MediaPicker), "SetDefault", new PhoneCamera());
+        SetInternal(typeof(Geolocation), "SetDefault", new PhoneGeolocation());
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)
             .Invoke(null, new object[] { (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Dispatch(a)) });
 
@@ -27,6 +34,15 @@ internal static class Essentials
             lHarmony.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), lName),
                 prefix: new HarmonyMethod(typeof(Essentials).GetMethod(nameof(Granted), BindingFlags.Static | BindingFlags.NonPublic)));
         }
+        lHarmony.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"),
+            prefix: new HarmonyMethod(typeof(Essentials).GetMethod(nameof(OpenFile), BindingFlags.Static | BindingFlags.NonPublic)));
+    }
+
+    /// <summary>A file the app was handed (a photo taken) is read from the phone's storage.</summary>
+    private static bool OpenFile(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
+        return false;
     }
 
     private static void SetInternal(Type type, string method, object implementation) =>
@@ -74,5 +90,49 @@ internal static class Essentials
         public Task RequestAsync(ShareFileRequest request) => Task.FromResult(Phone.Current.Record(Phone.Current.Shared, "share", request.File.FullPath));
         public Task RequestAsync(ShareMultipleFilesRequest request) =>
             Task.FromResult(Phone.Current.Record(Phone.Current.Shared, "share", string.Join(", ", request.Files.Select(f => f.FullPath))));
+    }
+
+    /// <summary>The camera: each photo taken is a small JPEG of a new colour in the cache folder.</summary>
+    private sealed class PhoneCamera : IMediaPicker
+    {
+        private int mTaken;
+
+        public bool IsCaptureSupported => true;
+
+        public Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null)
+        {
+            int lTaken = Interlocked.Increment(ref mTaken);
+            using var lBitmap = new SKBitmap(64, 48);
+            using (var lCanvas = new SKCanvas(lBitmap))
+            {
+                lCanvas.Clear(new SKColor((byte)(lTaken * 40), 120, (byte)(255 - lTaken * 20)));
+            }
+            var lFile = Path.Combine(FileSystem.CacheDirectory, "photo" + lTaken + ".jpg");
+            using (var lStream = File.Create(lFile))
+            {
+                lBitmap.Encode(lStream, SKEncodedImageFormat.Jpeg, 90);
+            }
+            return Task.FromResult(new FileResult(lFile));
+        }
+
+        public Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => throw new NotSupportedException();
+        public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions options = null) => throw new NotSupportedException();
+        public Task<FileResult> PickVideoAsync(MediaPickerOptions options = null) => throw new NotSupportedException();
+        public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions options = null) => throw new NotSupportedException();
+        public Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => throw new NotSupportedException();
+    }
+
+    /// <summary>The phone's position: its Location setting.</summary>
+    private sealed class PhoneGeolocation : IGeolocation
+    {
+        public bool IsListeningForeground => false;
+        public bool IsEnabled => true;
+        public event EventHandler<GeolocationLocationChangedEventArgs> LocationChanged;
+        public event EventHandler<GeolocationListeningFailedEventArgs> ListeningFailed;
+
+        public Task<PhoneLocation> GetLastKnownLocationAsync() => Task.FromResult(new PhoneLocation(Phone.Current.Location));
+        public Task<PhoneLocation> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) => GetLastKnownLocationAsync();
+        public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request) => Task.FromResult(false);
+        public void StopListeningForeground() { }
     }
 }

@@ -40,6 +40,9 @@ public sealed class Phone
     public List<string> Launched { get; } = new();
     public List<string> Shared { get; } = new();
 
+    /// <summary>Where the phone is (Leeds by default), as its location service gives it.</summary>
+    public Microsoft.Maui.Devices.Sensors.Location Location { get; set; } = new(53.7960, -1.5470);
+
     private Phone(string dataDirectory)
     {
         DataDirectory = dataDirectory;

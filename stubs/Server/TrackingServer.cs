@@ -44,6 +44,7 @@ public partial class TrackingServer
         lApp.UseWebSockets();
         lApp.MapHub<SignalHub>("/tracking/SignalHub");
         lServer.MapMobileApi(lApp);
+        lServer.MapSvr(lApp);
         lServer.mApp = lApp;
         await lApp.StartAsync();
         var lAddress = lApp.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();

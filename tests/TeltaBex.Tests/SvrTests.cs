@@ -1,0 +1,236 @@
+using Commissioning.Models;
+using CommunityToolkit.Maui.Views;
+using Maui.PDFView;
+using Newtonsoft.Json.Linq;
+using UglyToad.PdfPig;
+
+namespace TeltaBex.Tests;
+
+public class SvrTests : PhoneTest
+{
+    private SVRHomePage mHome;
+
+    private List<SVRViableDevices> Listed() =>
+        Read(() => ((IEnumerable<SVRViableDevices>)mHome.FindByName<ListView>("lvwStatus").ItemsSource)?.ToList() ?? new());
+
+    /// <summary>Opens SVR from the device list and waits for its devices.</summary>
+    private void OpenSvr()
+    {
+        LogIn();
+        Phone.Tap("imgSvr");
+        mHome = Phone.WaitForPage<SVRHomePage>();
+        Phone.WaitFor(() => Listed().Count == 3, "the SVR devices");
+    }
+
+    /// <summary>Clicks the status button on the device's row, as it scrolls into view.</summary>
+    private void Status(string name)
+    {
+        Phone.Click(Read(() =>
+        {
+            var lCell = (ViewCell)mHome.FindByName<ListView>("lvwStatus").ItemTemplate.CreateContent();
+            lCell.BindingContext = Listed().First(d => d.Name == name);
+            return ((IVisualTreeElement)lCell).GetVisualTreeDescendants().OfType<Button>().Single();
+        }));
+    }
+
+    /// <summary>The existing request of the device, opened from the SVR list.</summary>
+    private SVRInfoPage Info(string name)
+    {
+        OpenSvr();
+        Status(name);
+        var lPage = Phone.WaitForPage<SVRInfoPage>();
+        Phone.WaitFor(() => lPage.FindByName<View>("ThatchamSummary").IsVisible, "the summary");
+        return lPage;
+    }
+
+    private T View<T>(Page page, string name) where T : Element => Read(() => page.FindByName<T>(name));
+
+    private Button Button(Page page, string text) =>
+        Read(() => ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisible));
+
+    /// <summary>Waits for the page's message box and clicks its button; gives the message shown.</summary>
+    private string Answer(string button)
+    {
+        var lPage = Phone.CurrentPage;
+        var lBox = View<CMMessageBox>(lPage, "MessageBox");
+        Phone.WaitFor(() => lBox.IsVisible && Button(lPage, button) != null, "a message");
+        string lMessage = Read(() => string.Join(" | ", ((IVisualTreeElement)lBox).GetVisualTreeDescendants().OfType<Label>()
+            .Where(l => l.FontFamily != "FontAwesome" && !string.IsNullOrEmpty(l.Text)).Select(l => l.Text)));
+        Phone.Click(Button(lPage, button));
+        return lMessage;
+    }
+
+    /// <summary>Next, and waits for the panel it leads to.</summary>
+    private void Next(Page page, string panel)
+    {
+        Phone.Click("btnNext");
+        Phone.WaitFor(() => page.FindByName<View>(panel).IsVisible, panel);
+    }
+
+    private JObject Svr(int dbID) => (JObject)Server.Store.Device(dbID)["Server"]["Svr"];
+
+    [Fact]
+    public void TheHomePageListsTheDevicesWithTheirSvrStatus()
+    {
+        OpenSvr();
+
+        Assert.Equal(new[] { "Van 1 Active", "Car 2 Apply", "Truck 3 Pending" }, Listed().Select(d => d.Name + " " + d.StatusTxt));
+    }
+
+    [Fact]
+    public void ANewRequestFilledPageByPageReachesTheServerAndTheDeviceWaitsForApproval()
+    {
+        OpenSvr();
+        Status("Car 2");
+        var lPage = Phone.WaitForPage<SVRRequestPage>();
+        Phone.WaitFor(() => lPage.FindByName<Picker>("cmbApprovalType").Items.Count == 3, "the approval types");
+
+        Phone.Pick("cmbApprovalType", "Thatcham S7");
+        Phone.Type("txtCustomnerInsurance", "Acme Insurance");
+        Next(lPage, "ThatchamGrid01");
+        Phone.Type("txtCustomerName", "Jo Bloggs");
+        Phone.Type("txtCustomerPostcode", "SW1A 1AA");
+        Next(lPage, "ThatchamGrid1");
+        foreach (var (lEntry, lText) in new[] { ("txtReg", "LN70 CAR"), ("txtMake", "Kia"), ("txtModel", "Niro"), ("txtVIN", "KNACC81GFL5012345"), ("txtColor", "Grey") })
+        {
+            Phone.Type(lEntry, lText);
+        }
+        Next(lPage, "ThatchamGrid6");
+        Phone.Tap("imgRegPhoto1");
+        Phone.WaitFor(() => lPage.FindByName<Image>("imgRegPhoto1").Source != null, "the front photo");
+        Next(lPage, "ThatchamGrid7");
+        Phone.Tap("imgRegPhoto2");
+        Phone.WaitFor(() => lPage.FindByName<Image>("imgRegPhoto2").Source != null, "the rear photo");
+        Next(lPage, "ThatchamGrid8");
+        Phone.Tap("imgCamera1");
+        Phone.WaitFor(() => lPage.FindByName<Image>("imgPhoto1").IsVisible, "the install photo");
+        Next(lPage, "ThatchamGrid9");
+        Phone.Type("txtContact1Name", "Jo Bloggs");
+        Phone.Type("txtContact1Phone2", "07700 900999");
+        Phone.Type("txtContact1Email", "jo@example.com");
+        Next(lPage, "ThatchamGrid10");
+        Next(lPage, "ThatchamGrid11");
+        Next(lPage, "ThatchamSummary");
+        Assert.Equal("LN70 CAR", View<Label>(lPage, "lblReg").Text);
+
+        // The device test: its items complete one a poll, then it has passed.
+        Next(lPage, "ThatchamTest");
+        var lTest = View<ContentView>(lPage, "TestResultStack");
+        Assert.Equal(3, Read(() => ((Layout)lTest.Content).Count));
+        Assert.Equal(("87%", 0), (View<Label>(lPage, "lblTestBattery").Text, (int)Svr(2)["Test"]["Polls"]));
+        Phone.WaitFor(() => lPage.FindByName<Label>("lblSuccess").IsVisible, "the test to pass", 30);
+        Assert.Equal(3, (int)Svr(2)["Test"]["Polls"]);
+
+        Next(lPage, "ThatchamSig");
+        Phone.Ui.Invoke(() => lPage.FindByName<DrawingView>("DrawBoard").Draw(new(10, 10), new(80, 40), new(150, 20)));
+        Phone.WaitFor(() => lPage.FindByName<Image>("ImageView").Source != null, "the signature");
+        Phone.Type("txtCompletedBy", "Jo Fitter");
+        Phone.Toggle("chkSig", true);
+        Next(lPage, "ThatchamResult");
+
+        var lRequest = (JObject)Svr(2)["Request"];
+        Assert.Equal(("LN70 CAR", "Jo Bloggs", "Acme Insurance", 1, true), ((string)lRequest["VehicleReg"], (string)lRequest["Contact1Name"], (string)lRequest["InsuranceCompany"], (int)lRequest["tType"], (bool)lRequest["Pending"]));
+        Assert.Equal("SW1A 1AA", (string)lRequest["CustomerInfo"]["PostCode"]);
+        var lPhotos = ((JObject)Svr(2)["Photos"]).Properties().ToList();
+        Assert.Equal(3, lPhotos.Count);
+        Assert.All(lPhotos, p => Assert.Equal(new byte[] { 0xFF, 0xD8 }, Convert.FromBase64String((string)p.Value)[..2]));
+        Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(Convert.FromBase64String((string)lRequest["SignatureSubmit"]["Base64"]), 1, 3));
+
+        Phone.Click("btnBack");
+        Phone.WaitForPage<SVRHomePage>();
+        Phone.WaitFor(() => Listed().Any(d => d.Name == "Car 2" && d.StatusTxt == "Pending"), "the device to wait for approval");
+    }
+
+    [Fact]
+    public void NextWithoutAnApprovalTypeShowsThePagesMessage()
+    {
+        OpenSvr();
+        Status("Car 2");
+        var lPage = Phone.WaitForPage<SVRRequestPage>();
+
+        Phone.Click("btnNext");
+
+        Assert.Equal("Please select an approval type", Answer("OK"));
+        Assert.True(View<View>(lPage, "ThatchamGrid0").IsVisible);
+    }
+
+    [Fact]
+    public void APendingRequestCancelledFromItsInfoPageIsGoneOnTheServer()
+    {
+        var lPage = Info("Truck 3");
+        Assert.Equal(("MX19 TRK", "Cancel Request"), (View<Label>(lPage, "lblReg").Text, View<Button>(lPage, "btnNext").Text));
+
+        Phone.Click("btnNext");
+        Answer("Yes");
+
+        Phone.WaitFor(() => lPage.FindByName<View>("ThatchamGrid0").IsVisible, "the first page");
+        Assert.Null(Svr(3)["Request"]);
+        Assert.Equal(0, (int)Svr(3)["Status"]);
+    }
+
+    [Fact]
+    public void AnAlarmActivatedShowsWithItsContactAndClearsOnlyNearTheVehicle()
+    {
+        var lPage = Info("Van 1");
+        Phone.Click("btnActivateAlarm");
+        Phone.Tap("ActivateContact2");
+        Assert.Contains("Ann Lee will be notified", Answer("Yes"));
+        Phone.WaitFor(() => lPage.FindByName<Button>("btnActiveAlarm").IsVisible, "the active alarm");
+
+        Phone.Click("btnActiveAlarm");
+        var lAlarm = Phone.WaitForPage<SVRAlarmActivePage>();
+        Assert.Equal("Alarm activated by the customer, contact Ann Lee", View<Label>(lAlarm, "lblReason").Text);
+        Assert.Equal("Demo Secure Control Room", View<Label>(lAlarm, "lblHandler").Text);
+        Phone.Type("txtCrimeRef", "CR/123/26");
+        Phone.Type("txtAuthority", "West Yorkshire Police");
+        Phone.Click(Button(lAlarm, "Update Details"));
+        Assert.Equal("Alarm Updated | The active alarm was successfully updated", Answer("OK"));
+        Assert.Equal("CR/123/26", (string)Svr(1)["Alert"]["CRNAuthorityReference"]);
+
+        // The phone is in Leeds, half a kilometre from the van: the clear is refused.
+        Phone.Click(Button(lAlarm, "Clear Alarm"));
+        Answer("Yes");
+        Assert.StartsWith("Unable to Clear Alarm", Answer("OK"));
+        Assert.Equal(2, (int)Svr(1)["Status"]);
+
+        Phone.Location = new(53.8010, -1.5490);
+        Phone.Click(Button(lAlarm, "Clear Alarm"));
+        Answer("Yes");
+        Assert.StartsWith("Alarm Cleared", Answer("OK"));
+        Phone.WaitForPage<SVRInfoPage>();
+        Assert.Null(Svr(1)["Alert"]);
+        Assert.Equal(1, (int)Svr(1)["Status"]);
+    }
+
+    [Fact]
+    public void ASuspensionSetIsReadBack()
+    {
+        Info("Van 1");
+        Phone.Click("btnDelayAlarm");
+        var lPage = Phone.WaitForPage<SVRAlarmDelayPage>();
+
+        Phone.Click("btnSuspend");
+        Answer("Yes");
+
+        Phone.WaitFor(() => lPage.FindByName<View>("ActiveStack").IsVisible, "the suspension");
+        var lUntil = DateTime.Parse((string)Svr(1)["Delay"]["UTCTime"]).ToLocalTime();
+        Assert.InRange(lUntil, DateTime.Now.AddMinutes(119), DateTime.Now.AddMinutes(121));
+        Assert.Equal(lUntil.ToString("dd MMM HH:mm"), View<Label>(lPage, "lblSuspended").Text);
+    }
+
+    [Fact]
+    public void TheCertificateHoldsTheRequestsVehicleAndCanBeShared()
+    {
+        var lInfo = Info("Van 1");
+        Phone.Click(Button(lInfo, "Certificate"));
+        var lPage = Phone.WaitForPage<SVRCertificatePage>();
+
+        string lFile = View<PdfView>(lPage, "pdfviewer").Uri;
+        using (var lPdf = PdfDocument.Open(lFile))
+        {
+            Assert.Contains("Vehicle: YX21 VNA Ford Transit White", lPdf.GetPage(1).Text);
+        }
+        Phone.Tap("imgSave");
+        Assert.Equal(lFile, Phone.Shared.Single());
+    }
+}
