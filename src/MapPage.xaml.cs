@@ -31,6 +31,7 @@ namespace TeltaBex
             AddTap(imgReports, Reports_Tapped);
             AddTap(imgCloseReports, CloseReports_Tapped);
             AddTap(imgDevice, Device_Tapped);
+            AddTap(imgSvr, BtnSVR_Clicked);
 
             txtSearch.TextChanged += Search_TextChanged;
             cmbGroups.SelectedIndexChanged += Groups_SelectedIndexChanged;
@@ -43,6 +44,7 @@ namespace TeltaBex
             cmbGroups.ItemsSource = lGroups;
             cmbGroups.SelectedIndex = 0;
             imgReports.IsVisible = lLogin.ShowVehicleReports;
+            imgSvr.IsVisible = lLogin.isSVREnabled;
             cmbDevices.ItemsSource = App.Instance.Api.Devices;
 
             ApplyMapSettings();

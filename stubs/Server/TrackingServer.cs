@@ -49,6 +49,7 @@ public partial class TrackingServer
         lServer.MapCommands(lApp);
         lServer.MapReports(lApp);
         lServer.MapBluetooth(lApp);
+        lServer.MapSvr(lApp);
         lServer.mApp = lApp;
         await lApp.StartAsync();
         var lAddress = lApp.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
