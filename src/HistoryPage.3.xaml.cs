@@ -20,7 +20,7 @@ namespace TeltaBex
 			internal object LoadDataTemplate()
 			{
 				// Input passes through the frame rather than being taken by it.
-				Microsoft.Maui.Controls.Frame frame = new Microsoft.Maui.Controls.Frame
+				Frame frame = new Frame
 				{
 					InputTransparent = true,
 					CornerRadius = 0f,
