@@ -85,15 +85,20 @@ public partial class TrackingServer
             .OrderBy(r => r.At)
             .Select(r => $"{r.At:dd/MM/yyyy HH:mm:ss}   {(int)r.Row["SpeedKPH"]} km/h   {r.Row["Location"]}");
 
-        var lLines = new[] { (string)lType["ReportName"] + ": " + lDevice["Name"], "From " + request["StartDate"] + " to " + request["EndDate"] }.Concat(lRows).ToList();
+        return TextPdf(new[] { (string)lType["ReportName"] + ": " + lDevice["Name"], "From " + request["StartDate"] + " to " + request["EndDate"] }.Concat(lRows).ToList());
+    }
+
+    /// <summary>The lines as a PDF in Helvetica, a page every 50 lines.</summary>
+    internal static byte[] TextPdf(List<string> Lines)
+    {
         var lBuilder = new PdfDocumentBuilder();
         var lFont = lBuilder.AddStandard14Font(Standard14Font.Helvetica);
         const int PerPage = 50;
-        for (int i = 0; i < lLines.Count; i += PerPage)
+        for (int i = 0; i < Lines.Count; i += PerPage)
         {
             var lPage = lBuilder.AddPage(PageSize.A4);
             double y = 800;
-            foreach (var lLine in lLines.Skip(i).Take(PerPage))
+            foreach (var lLine in Lines.Skip(i).Take(PerPage))
             {
                 lPage.AddText(lLine, 10, new PdfPoint(40, y), lFont);
                 y -= 15;

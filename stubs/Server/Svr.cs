@@ -5,10 +5,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 
 namespace TeltaBex.Server;
 
@@ -352,7 +348,7 @@ public partial class TrackingServer
         var lSvr = SvrOf(device);
         var lRequest = (JObject)lSvr["Request"];
         var lType = SvrService["Types"].FirstOrDefault(t => (int)t["RowID"] == (int?)lRequest["SVRTypeRowID"]);
-        var lLines = new[]
+        return TextPdf(new List<string>
         {
             "SVR Certificate",
             "Certificate: " + lRequest["Id"],
@@ -363,14 +359,6 @@ public partial class TrackingServer
             "Customer: " + lRequest["CustomerInfo"]?["Name"],
             "Installed by: " + lRequest["InstallationCompletedBy"],
             "Valid until: " + lSvr["Expires"]
-        };
-        var lBuilder = new PdfDocumentBuilder();
-        var lFont = lBuilder.AddStandard14Font(Standard14Font.Helvetica);
-        var lPage = lBuilder.AddPage(PageSize.A4);
-        for (int i = 0; i < lLines.Length; i++)
-        {
-            lPage.AddText(lLines[i], i == 0 ? 20 : 12, new PdfPoint(50, 780 - i * 24), lFont);
-        }
-        return lBuilder.Build();
+        });
     }
 }
