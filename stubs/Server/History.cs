@@ -25,7 +25,7 @@ public partial class TrackingServer
         double lMiles = 0;
         for (int i = 1; i < rows.Count; i++)
         {
-            lMiles += Kilometres(rows[i - 1], rows[i]) * MilesPerKm;
+            lMiles += Metres((double)rows[i - 1]["Lat"], (double)rows[i - 1]["Lon"], (double)rows[i]["Lat"], (double)rows[i]["Lon"]) / 1000 * MilesPerKm;
         }
         var lMoving = rows.Select(r => (double)r["SpeedKPH"] * MilesPerKm).Where(s => s > 0).ToList();
         return new JObject
@@ -34,14 +34,6 @@ public partial class TrackingServer
             ["AvgSpeed"] = lMoving.Count > 0 ? Math.Round(lMoving.Average(), 1) : 0,
             ["MaxSpeed"] = lMoving.Count > 0 ? Math.Round(lMoving.Max(), 1) : 0
         };
-    }
-
-    internal static double Kilometres(JObject from, JObject to)
-    {
-        double lLat1 = (double)from["Lat"] * Math.PI / 180, lLat2 = (double)to["Lat"] * Math.PI / 180;
-        double lDLat = lLat2 - lLat1, lDLon = ((double)to["Lon"] - (double)from["Lon"]) * Math.PI / 180;
-        double lA = Math.Sin(lDLat / 2) * Math.Sin(lDLat / 2) + Math.Cos(lLat1) * Math.Cos(lLat2) * Math.Sin(lDLon / 2) * Math.Sin(lDLon / 2);
-        return 6371 * 2 * Math.Atan2(Math.Sqrt(lA), Math.Sqrt(1 - lA));
     }
 
     private void MapHistory(WebApplication app)

@@ -40,6 +40,16 @@ public partial class TrackingServer
     private JObject VisibleDevice(Session session, string dbID) =>
         int.TryParse(dbID, out int lID) ? Store.DevicesOf(session.AccountID).FirstOrDefault(d => (int)d["dbID"] == lID) : null;
 
+    /// <summary>Keeps the phone's position the call sends, for the other users of the account.</summary>
+    private static void NoteLocation(HttpContext context, Session session)
+    {
+        if (double.TryParse(Q(context, "Lat"), out double lLat) && double.TryParse(Q(context, "Lon"), out double lLon))
+        {
+            session.Lat = lLat;
+            session.Lon = lLon;
+        }
+    }
+
     private void MapMobileApi(WebApplication app)
     {
         app.MapGet(Mobile + "Login", context =>
@@ -86,11 +96,7 @@ public partial class TrackingServer
 
         app.MapGet(Mobile + "GetDeviceData", Authorised((context, session) =>
         {
-            if (double.TryParse(Q(context, "Lat"), out double lLat) && double.TryParse(Q(context, "Lon"), out double lLon))
-            {
-                session.Lat = lLat;
-                session.Lon = lLon;
-            }
+            NoteLocation(context, session);
             var lDevices = new JArray(Store.DevicesOf(session.AccountID).Select(d =>
             {
                 var lDevice = (JObject)d.DeepClone();
@@ -126,11 +132,7 @@ public partial class TrackingServer
 
         app.MapGet(Mobile + "GetOtherUsers", Authorised((context, session) =>
         {
-            if (double.TryParse(Q(context, "Lat"), out double lLat) && double.TryParse(Q(context, "Lon"), out double lLon))
-            {
-                session.Lat = lLat;
-                session.Lon = lLon;
-            }
+            NoteLocation(context, session);
             return Json(new JArray(Store.SessionsOf(session.AccountID).Where(s => s.SessionID != session.SessionID)
                 .Select(s => new JObject { ["Username"] = s.Username, ["Lat"] = s.Lat, ["Lon"] = s.Lon })));
         }));
