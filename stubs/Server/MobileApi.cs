@@ -61,7 +61,15 @@ public partial class TrackingServer
                 return Results.Text("Invalid account, user name or password", statusCode: 401).ExecuteAsync(context);
             }
             var lSession = Store.Open((int)lAccount["AccountID"], (string)lUser["Username"]);
-            var lLogin = (JObject)lAccount["Account"].DeepClone();
+            var lLogin = Store.SettingsOf(lSession);
+            lLogin["SecurityResult"] = new JObject
+            {
+                ["Username"] = lUser["Username"],
+                ["AccountName"] = lAccount["AccountName"],
+                ["AccountsID"] = lAccount["AccountID"],
+                ["MasterAccountID"] = lAccount["MasterAccountID"],
+                ["SuperAdmin"] = (bool?)lUser["SuperAdmin"] ?? false
+            };
             lLogin["AccountID"] = lAccount["AccountID"];
             lLogin["MasterAccountID"] = lAccount["MasterAccountID"];
             lLogin["SessionID"] = lSession.SessionID;
@@ -97,10 +105,15 @@ public partial class TrackingServer
         app.MapGet(Mobile + "GetDeviceData", Authorised((context, session) =>
         {
             NoteLocation(context, session);
+            bool lMiles = (int)Store.SettingsOf(session)["SpeedUnits"] == 0;
             var lDevices = new JArray(Store.DevicesOf(session.AccountID).Select(d =>
             {
                 var lDevice = (JObject)d.DeepClone();
                 lDevice.Remove("Server");
+                lDevice.Remove("State");
+                // The list's title for the device: its name, what it is doing and its speed in the user's unit.
+                int lKph = (int)d["SpeedKPH"];
+                lDevice["StatusText"] = d["Name"] + ": " + d["State"] + " " + (lMiles ? Math.Round(lKph * 0.621371192) + "mph" : lKph + "kph");
                 return lDevice;
             }));
             return Json(new JObject

@@ -28,6 +28,15 @@ public class Store
 
     public JObject Account(int accountID) => Accounts.FirstOrDefault(a => (int)a["AccountID"] == accountID);
 
+    /// <summary>The account settings the user logs in with: the account's, with the user's own over them.</summary>
+    public JObject SettingsOf(Session session)
+    {
+        var lAccount = Account(session.AccountID);
+        var lSettings = (JObject)lAccount["Account"].DeepClone();
+        lSettings.Merge(lAccount["Users"].First(u => (string)u["Username"] == session.Username)["Account"]);
+        return lSettings;
+    }
+
     public JObject Device(int dbID) => Devices.FirstOrDefault(d => (int)d["dbID"] == dbID);
 
     /// <summary>The devices the account may see.</summary>

@@ -110,7 +110,7 @@ public partial class TrackingServer
         // An engineer searches every device, others their own: by account name and/or IMEI.
         app.MapPost(Svr + "SVREngineeerSearch", SvrCall((body, session) =>
         {
-            bool lEngineer = ((int)Store.Account(session.AccountID)["Account"]["AccountCustomSettings"] & 0x40000000) != 0;
+            bool lEngineer = ((int)Store.SettingsOf(session)["AccountCustomSettings"] & 0x40000000) != 0;
             string lAccount = (string)body["string1"], lImei = (string)body["string2"];
             return (lEngineer ? Store.Devices : Store.DevicesOf(session.AccountID))
                 .Where(d => string.IsNullOrEmpty(lImei) || (string)d["UID"] == lImei)

@@ -2,9 +2,9 @@ namespace TeltaBex.Tests;
 
 public class CommandTests : PhoneTest
 {
-    private FleetCommandsPage OpenCommands()
+    private FleetCommandsPage OpenCommands(string user = "alice", string password = "alice123")
     {
-        OpenDevice(LogIn(), "Van 1");
+        OpenDevice(LogIn(user, password), "Van 1");
         Phone.Tap("imgCommands");
         var lPage = Phone.WaitForPage<FleetCommandsPage>();
         Phone.WaitFor(() => Listed(lPage).Count == 4, "the commands");
@@ -36,8 +36,7 @@ public class CommandTests : PhoneTest
     [Fact]
     public void EachTransportReachesTheServerAndSmsTakesACredit()
     {
-        Server.Store.Account(101)["Account"]["AccountCustomSettings2"] = 4 | 1024;
-        var lPage = OpenCommands();
+        var lPage = OpenCommands("bob", "bob123");
 
         Choose(lPage, "Locate now");
         Phone.Click("btnSaveDataLink");
@@ -67,9 +66,8 @@ public class CommandTests : PhoneTest
     [Fact]
     public void AnSmsWithNoCreditsLeftFails()
     {
-        Server.Store.Account(101)["Account"]["AccountCustomSettings2"] = 4 | 1024;
         Server.Store.Account(101)["Account"]["SMSCredits"] = 0;
-        var lPage = OpenCommands();
+        var lPage = OpenCommands("bob", "bob123");
 
         Choose(lPage, "Locate now");
         Phone.Click("btnSaveSMS");

@@ -79,6 +79,9 @@ public class MapTests : PhoneTest
         Server.Store.Account(101)["Account"]["SpeedUnits"] = 1;
         var lPage = LogIn();
 
+        var lRow = Phone.Row(lPage.FindByName<CollectionView>("lvwDevices"), Device("Van 1"));
+        Assert.Contains("Van 1: Moving 55kph", Read(() => ((IVisualTreeElement)lRow).GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList()));
+
         OpenDevice(lPage, "Van 1");
 
         Assert.Equal("55kph", Api.SelectedDevice.SpeedStr);

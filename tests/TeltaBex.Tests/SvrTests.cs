@@ -14,9 +14,9 @@ public class SvrTests : PhoneTest
         Read(() => ((IEnumerable<SVRViableDevices>)mHome.FindByName<ListView>("lvwStatus").ItemsSource)?.ToList() ?? new());
 
     /// <summary>Opens SVR from the device list and waits for its devices.</summary>
-    private void OpenSvr()
+    private void OpenSvr(string user = "alice", string password = "alice123")
     {
-        LogIn();
+        LogIn(user, password);
         Phone.Tap("imgSvr");
         mHome = Phone.WaitForPage<SVRHomePage>();
         Phone.WaitFor(() => Listed().Count == 3, "the SVR devices");
@@ -75,6 +75,23 @@ public class SvrTests : PhoneTest
         OpenSvr();
 
         Assert.Equal(new[] { "Van 1 Active", "Car 2 Apply", "Truck 3 Pending" }, Listed().Select(d => d.Name + " " + d.StatusTxt));
+        Assert.False(View<View>(mHome, "SearchGrid").IsVisible);
+    }
+
+    [Fact]
+    public void AnEngineerFindsARequestByItsImei()
+    {
+        OpenSvr("bob", "bob123");
+        Assert.True(View<View>(mHome, "SearchGrid").IsVisible);
+
+        Phone.Type("txtSrchIMEI", "356307042441999");
+        Phone.Click("DevSearchDevice");
+        Phone.WaitFor(() => Phone.Toasts.Contains("Device not found, please try again"), "the unknown device");
+
+        Phone.Type("txtSrchIMEI", "356307042441039");
+        Phone.Click("DevSearchDevice");
+        var lPage = Phone.WaitForPage<SVRRequestPage>();
+        Assert.Equal("MX19 TRK", View<Entry>(lPage, "txtReg").Text);
     }
 
     [Fact]
