@@ -1,7 +1,7 @@
 namespace TeltaBex.Controls
 {
     /// <summary>
-    /// The fleet map: one pin a device, with ItemTemplate as the callout of each.
+    /// The fleet map of FleetLocationPage, on which FleetViewModel puts one pin a device.
     /// </summary>
     public class CustomMapControl : Microsoft.Maui.Controls.Maps.Map
     {

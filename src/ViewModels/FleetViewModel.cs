@@ -7,7 +7,7 @@ using MapLocation = Microsoft.Maui.Devices.Sensors.Location;
 namespace TeltaBex.vm;
 
 /// <summary>
-/// Every device of the account on one map, each a pin with its callout.
+/// Every device of the account on one map, each a pin whose info window gives its name and address.
 /// </summary>
 public class FleetViewModel
 {
@@ -29,7 +29,6 @@ public class FleetViewModel
         {
             Map.Pins.Add(new Pin() { Label = lDevice.Name, Address = lDevice.Address, Location = new MapLocation(lDevice.Lat, lDevice.Lon) });
         }
-        Map.ItemsSource = Fleets;
         return Task.CompletedTask;
     }
 

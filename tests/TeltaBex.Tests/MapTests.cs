@@ -207,7 +207,9 @@ public class MapTests : PhoneTest
         var lPage = Phone.WaitForPage<FleetLocationPage>();
         var lMap = lPage.FindByName<MapsMap>("FleetMap");
         Phone.WaitFor(() => lMap.Pins.Count == 3, "the pins");
-        Assert.Equal(new[] { "Car 2", "Truck 3", "Van 1" }, Read(() => lMap.Pins.Select(p => p.Label).ToList()));
+        Assert.Equal(new[] { "Car 2: The Mall, London SW1A", "Truck 3: Piccadilly, Manchester M1", "Van 1: Park Row, Leeds LS1" },
+            Read(() => lMap.Pins.Select(p => p.Label + ": " + p.Address).ToList()));
+        Assert.Null(Read(() => lMap.ItemsSource));
         Assert.NotNull(Read(() => lMap.VisibleRegion));
     }
 }
