@@ -88,6 +88,13 @@ public class CommandTests : PhoneTest
 
         var lList = lPage.FindByName<ListView>("lvwResponses");
         Phone.WaitFor(() => lList.ItemsSource is List<DeviceResponseData> l && l.Count == 1 && l[0].IsDelivered, "the delivered response");
+        var lRow = Read(() =>
+        {
+            var lCell = (ViewCell)lList.ItemTemplate.CreateContent();
+            lCell.BindingContext = ((List<DeviceResponseData>)lList.ItemsSource)[0];
+            return ((IVisualTreeElement)lCell.View).GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList();
+        });
+        Assert.Matches(@"^\d\d/\d\d/\d{4} \d\d:\d\d:\d\d \| Locate now$", string.Join(" | ", lRow));
         Assert.True(Api.Storage.LoadFromStorage().Result.AutoRefreshResponses);
 
         Phone.Click("btnResponse");
