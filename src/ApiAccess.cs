@@ -1806,6 +1806,7 @@ namespace TeltaBex {
                 this.ClearError();
 
                 PushSettings.Value = NewValue;
+                PushSettings.DevName = DevName;
             }
 
             return lResult;

@@ -46,7 +46,7 @@ public partial class FleetAccountSettings : ContentPage
 
         //Add Speed options
         mDistances.Add(new BaseModel { ID = 0, Name = "mph" });
-        // IDs are cast to DisanceUnits on save, so they must equal that enum's values.
+        // IDs are cast to SpeedUnits on save, so they must equal that enum's values.
         mDistances.Add(new BaseModel { ID = 1, Name = "kph" });
 
         //Add Date Format options
@@ -74,11 +74,11 @@ public partial class FleetAccountSettings : ContentPage
         App.Instance.Api.SelectedLanguage = null;
 
         //Pre-select the speed
-        if (lAccount.DistanceUnits.HasValue)
+        if (lAccount.SpeedUnits.HasValue)
         {
             // Find returns null if the stored value has no entry in the list. The label then stays
             // empty and nothing is written back for this setting.
-            App.Instance.Api.SelectedUnitSpeed = mDistances.Find(x => x.ID == (int)lAccount.DistanceUnits.Value);
+            App.Instance.Api.SelectedUnitSpeed = mDistances.Find(x => x.ID == (int)lAccount.SpeedUnits.Value);
         }
 
         if (App.Instance.Api.SelectedUnitSpeed != null)
@@ -175,7 +175,7 @@ public partial class FleetAccountSettings : ContentPage
         // A null selection leaves the account value as it was.
         if (App.Instance.Api.SelectedUnitSpeed != null)
         {
-            lAccount.DistanceUnits = (DisanceUnits)App.Instance.Api.SelectedUnitSpeed.ID;
+            lAccount.SpeedUnits = (SpeedUnits)App.Instance.Api.SelectedUnitSpeed.ID;
         }
 
         if (App.Instance.Api.SelectedDateFormat != null)

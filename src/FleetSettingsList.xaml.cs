@@ -23,19 +23,19 @@ public partial class FleetSettingsList : ContentPage
     {
         lvwSettings.ItemsSource = Settings;
 
-        // mMode picks which CurrentLogin value is pre-selected: 0 = DistanceUnits, 1 = DateFormat,
+        // mMode picks which CurrentLogin value is pre-selected: 0 = SpeedUnits, 1 = DateFormat,
         // any other value = Lang.
         switch (mMode)
         {
             case 0:
                 lblTitle.Text = "Unit Speed";
 
-                if (App.Instance.Api.CurrentLogin.DistanceUnits != null)
+                if (App.Instance.Api.CurrentLogin.SpeedUnits != null)
                 {
                     // Setting SelectedItem here raises ItemSelected, so subscribers attached after
                     // construction miss it. If no item's ID matches, Find returns null and nothing
                     // is selected.
-                    lvwSettings.SelectedItem = Settings.Find(x => x.ID == (int)App.Instance.Api.CurrentLogin.DistanceUnits);
+                    lvwSettings.SelectedItem = Settings.Find(x => x.ID == (int)App.Instance.Api.CurrentLogin.SpeedUnits);
                 }
 
                 break;

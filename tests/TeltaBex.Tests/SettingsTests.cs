@@ -10,10 +10,16 @@ public class SettingsTests : PhoneTest
     }
 
     [Fact]
-    public void ADateFormatSavedOnTheAccountSettingsPageComesBackOnTheNextLogin()
+    public void ASpeedUnitAndDateFormatSavedOnTheAccountSettingsPageComeBackOnTheNextLogin()
     {
         LogIn();
         Choose("Account Settings");
+        Phone.WaitForPage<FleetAccountSettings>();
+
+        Phone.Tap("SpeedGrid");
+        Phone.WaitForPage<FleetSettingsList>();
+        Phone.Pick("lvwSettings", "kph");
+        Phone.Tap("imgBack");
         Phone.WaitForPage<FleetAccountSettings>();
 
         Phone.Tap("DateGrid");
@@ -27,8 +33,9 @@ public class SettingsTests : PhoneTest
 
         Phone.Tap("imgBack");
         Choose("Log Out");
-        LogIn();
+        OpenDevice(LogIn(), "Van 1");
         Assert.Equal(DateFormat.US, Api.CurrentLogin.DateFormat);
+        Assert.Equal("55kph", Api.SelectedDevice.SpeedStr);
     }
 
     [Fact]
@@ -62,6 +69,13 @@ public class SettingsTests : PhoneTest
 
         Assert.True(Api.GetPushSettings().Result);
         Assert.Equal((12, "Alices phone"), (Api.PushSettings.Value, Api.PushSettings.DevName));
+
+        Phone.Tap("imgBack");
+        Choose("Log Out");
+        LogIn();
+        Choose("Push Settings");
+        Phone.WaitForPage<FleetPushSettingsPage>();
+        Assert.Equal("Alices phone", Read(() => Phone.Find<Entry>("txtDevName").Text));
     }
 
     [Fact]
