@@ -18,6 +18,22 @@ namespace TeltaBex
             chkAutoLogin.IsToggled = App.Instance.Api.Cache.AutoLogin;
         }
 
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            await App.Instance.Api.UpdateBLEUI(chkBleStatic, chkBleRoll, cmbBLEDevSel, PTG, chkBleStaticlbl, chkBleRolllbl, cmbBLEDevSellbl, null, false);
+            // Hooked up once filled, so that filling the views doesn't store half-filled choices.
+            chkBleStatic.CheckedChanged += PhoneTag_Changed;
+            chkBleRoll.CheckedChanged += PhoneTag_Changed;
+            cmbBLEDevSel.SelectedIndexChanged += PhoneTag_Changed;
+        }
+
+        private async void PhoneTag_Changed(object sender, EventArgs e)
+        {
+            cmbBLEDevSellbl.IsVisible = cmbBLEDevSel.IsVisible = chkBleRoll.IsChecked;
+            await App.Instance.Api.UpdateBLESettings(chkBleStatic, chkBleRoll, cmbBLEDevSel);
+        }
+
         private async void Login_Clicked(object sender, EventArgs e)
         {
             btnLogin.IsEnabled = false;

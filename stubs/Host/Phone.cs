@@ -270,12 +270,13 @@ public sealed class Phone
         else Pick(Find<Picker>(name), text);
     }
 
-    public void Toggle(Switch toggle, bool on) => sUi.Invoke(() => toggle.IsToggled = on);
+    /// <summary>A switch switched, or a check box ticked, on or off.</summary>
+    public void Toggle(View toggle, bool on) => sUi.Invoke(() => { if (toggle is CheckBox lBox) lBox.IsChecked = on; else ((Switch)toggle).IsToggled = on; });
 
-    /// <summary>The switch of that name, or else the one beside the label showing that text.</summary>
-    public void Toggle(string name, bool on) => Toggle(sUi.Invoke(() => CurrentPage.FindByName<Switch>(name)
+    /// <summary>The switch or check box of that name, or else the one beside the label showing that text.</summary>
+    public void Toggle(string name, bool on) => Toggle(sUi.Invoke(() => CurrentPage.FindByName(name) as View
         ?? ((IVisualTreeElement)CurrentPage).GetVisualTreeDescendants().OfType<Label>().Where(l => l.Text == name)
-            .Select(l => (l.Parent as Layout)?.Children.OfType<Switch>().FirstOrDefault()).FirstOrDefault(s => s != null)) ?? Find<Switch>(name), on);
+            .Select(l => (l.Parent as Layout)?.Children.OfType<View>().FirstOrDefault(v => v is Switch or CheckBox)).FirstOrDefault(s => s != null)) ?? Find<View>(name), on);
 
     /// <summary>The date chosen in the picker's dialog and OK pressed.</summary>
     public void PickDate(CustomDatePicker picker, DateTime date) => sUi.Invoke(() => picker.SendOkPressed(date));

@@ -1,3 +1,4 @@
+using System.Text;
 using Android.Bluetooth;
 using Android.Content;
 using Newtonsoft.Json.Linq;
@@ -77,14 +78,29 @@ public class BluetoothTests : PhoneTest
     }
 
     [Fact]
-    public void WithStaticAdvertisingLoggingInStartsTheBeaconWhichAdvertisesTheAccountsUuid()
+    public void PhoneTaggingChosenOnTheLoginPageAdvertisesTheTagsUntilUnticked()
     {
-        Phone.WaitForPage<LoginPage>();
-        Read(() => Api.Cache.AdvertiseStatic = true);
-        LogIn();
+        LogIn(remember: true);
+        Phone.Start(DataDirectory, Server.ApiUrl).WaitForPage<LoginPage>();
+        Assert.True(Read(() => Phone.Find<Grid>("PTG").IsVisible));
+        Phone.Toggle("chkBleStatic", true);
+        Phone.Toggle("Advertise rolling code", true);
+        Assert.True(Read(() => Phone.Find<Picker>("cmbBLEDevSel").IsVisible));
+        Phone.Pick("cmbBLEDevSel", "Van 1");
+        LogIn(remember: true);
 
         Assert.True(Context.RunningServices.ContainsKey(typeof(BeaconForegroundService)));
         var lAdvertised = BluetoothAdapter.DefaultAdapter.BluetoothLeAdvertiser.Advertising.Single();
         Assert.Equal("6f2c1a9e-3b7d-4c1e-9a55-2d8e1f0b7c31", lAdvertised.ServiceUuids.Single().ToString());
+        string lCode = Encoding.ASCII.GetString(lAdvertised.ManufacturerSpecificData.Values.Single());
+        Assert.Contains(lCode, new[] { 0, -30 }.Select(s => BleBeaconService.RollingCode("VAN1TAGSECRET", DateTimeOffset.UtcNow.AddSeconds(s))));
+
+        Phone.Start(DataDirectory, Server.ApiUrl).WaitForPage<LoginPage>();
+        Assert.True(Read(() => Phone.Find<CheckBox>("chkBleStatic").IsChecked && Phone.Find<CheckBox>("chkBleRoll").IsChecked));
+        Assert.Equal("Van 1", Read(() => Phone.Find<Picker>("cmbBLEDevSel").SelectedItem.ToString()));
+        Phone.Toggle("chkBleStatic", false);
+        Phone.Toggle("chkBleRoll", false);
+        LogIn(remember: true);
+        Assert.Empty(BluetoothAdapter.DefaultAdapter.BluetoothLeAdvertiser.Advertising);
     }
 }

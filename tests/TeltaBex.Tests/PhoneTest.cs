@@ -9,13 +9,14 @@ namespace TeltaBex.Tests;
 public abstract class PhoneTest : IDisposable
 {
     protected TrackingServer Server { get; }
-    protected Phone Phone { get; }
+    /// <summary>The phone the app runs on now, a restarted one (Phone.Start) included.</summary>
+    protected Phone Phone => Phone.Current;
     protected string DataDirectory { get; } = Directory.CreateTempSubdirectory("teltabex-").FullName;
 
     protected PhoneTest()
     {
         Server = TrackingServer.Start().GetAwaiter().GetResult();
-        Phone = Phone.Start(DataDirectory, Server.ApiUrl);
+        Phone.Start(DataDirectory, Server.ApiUrl);
     }
 
     protected ApiAccess Api => App.Instance.Api;
