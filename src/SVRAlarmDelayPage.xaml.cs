@@ -17,6 +17,8 @@ public partial class SVRAlarmDelayPage : ContentPage
     public SVRAlarmDelayPage(SVRSuspend Suspended)
     {
         InitializeComponent();
+        cmbHours.ItemsSource = Enumerable.Range(0, 24).Select(i => i.ToString()).ToList();
+        cmbMinutes.ItemsSource = Enumerable.Range(0, 60).Select(i => i.ToString()).ToList();
 
         LoadPage(Suspended);
     }
@@ -45,6 +47,9 @@ public partial class SVRAlarmDelayPage : ContentPage
                 btnSuspend.IsVisible = true;
                 ActiveStack.IsVisible = false;
                 InactiveStack.IsVisible = true;
+                // The length offered is the record's, or what remained of it after Update.
+                cmbHours.SelectedIndex = Suspended.Hours;
+                cmbMinutes.SelectedIndex = Suspended.Minutes;
             }
             else
             {
@@ -117,12 +122,26 @@ public partial class SVRAlarmDelayPage : ContentPage
 
     }
 
+    /// <summary>
+    /// The length chosen in the pickers and the end time it makes from now.
+    /// </summary>
+    string DelayText()
+    {
+        TimeSpan tsDuration = new TimeSpan(cmbHours.SelectedIndex, cmbMinutes.SelectedIndex, 0);
+        return tsDuration.Hours + " h " + tsDuration.Minutes + " min, until " + DateTime.Now.Add(tsDuration).ToString("dd MMM HH:mm");
+    }
+
+    void Delay_SelectedIndexChanged(object sender, EventArgs e)
+    {
+        lblDelay.Text = DelayText();
+    }
+
     async void Suspend_Clicked(object sender, EventArgs e)
     {
-        string strEnd = DateTime.Now.ToString("dd MMM HH:mm");
-
-        if (await MessageBox.YesNoPrompt("Suspend Alarms", "SVR alarms will be suspended until " + strEnd + ". Continue?"))
+        if (await MessageBox.YesNoPrompt("Suspend Alarms", "SVR alarms will be suspended for " + DelayText() + ". Continue?"))
         {
+            mDelay.Hours = cmbHours.SelectedIndex;
+            mDelay.Minutes = cmbMinutes.SelectedIndex;
             if (await App.Instance.Api.SvrApi.UpdateSVRAlarmDelay(mDelay))
             {
                 SVRSuspend sus = await App.Instance.Api.SvrApi.GetSVRAlarmDelay(mDelay.AssetID);

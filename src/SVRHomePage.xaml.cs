@@ -56,9 +56,9 @@ public partial class SVRHomePage : ContentPage
 
             if(Req != null)
             {
-                // The search returns only a request, so a minimal device carrying just its asset
-                // id is built to open the request page.
-                SVRViableDevices Svr = new SVRViableDevices() { AssetID = Req.AssetID };
+                // The search returns only a request, so a minimal device carrying its asset id and
+                // the name of the account's device of that id is built to open the request page.
+                SVRViableDevices Svr = new SVRViableDevices() { AssetID = Req.AssetID, Name = Req.Asset?.Name };
                 SVRRequestPage Page = new SVRRequestPage(Svr);
                 Page.mRequest = Req;
                 Page.mTypes = await App.Instance.Api.SvrApi.GetSVRApprovalTypes(Req.AssetID);

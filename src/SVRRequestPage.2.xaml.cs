@@ -105,7 +105,8 @@ public partial class SVRRequestPage : ContentPage
                     case 10:
                         btnBack.Text = "Cancel Test";
                         btnNext.Text = "Continue";
-                        btnNext.IsVisible = true;
+                        // Shown by Polled once the test has passed or is overridden.
+                        btnNext.IsVisible = false;
                         Grid.SetColumnSpan(btnBack, 1);
                         btnBack.SetDynamicResource(Button.BackgroundColorProperty, "WarningColor");
                         break;
@@ -387,12 +388,10 @@ public partial class SVRRequestPage : ContentPage
         using (var inputStream = new MemoryStream(originalImageBytes))
         using (var originalBitmap = SKBitmap.Decode(inputStream))
         {
-            int targetWidth = maxWidth;
-            int targetHeight = maxHeight;
+            // Images already within the bounds keep their own size.
+            int targetWidth = originalBitmap.Width;
+            int targetHeight = originalBitmap.Height;
 
-            // Images already within the bounds keep the requested max size as their target, not
-            // their own size. A smaller photo is therefore scaled to exactly maxWidth x maxHeight
-            // and may be stretched.
             if (originalBitmap.Width > maxWidth || originalBitmap.Height > maxHeight)
             {
                 // Calculate aspect ratio and determine final dimensions
@@ -638,7 +637,8 @@ public partial class SVRRequestPage : ContentPage
                     mRequest.tType = (cmbApprovalType.SelectedItem as SVRAvailableTypes).ReqType;
                 }
                 mRequest.InsuranceCompany = txtCustomnerInsurance.Text;
-                ValidateRequest(PageIndex);
+                if (!ValidateRequest(PageIndex))
+                    break;
                 if (await SubmitSVR(mRequest))
                 {
                     if (PageIndex == 0)
@@ -655,7 +655,7 @@ public partial class SVRRequestPage : ContentPage
                     if (await MessageBox.YesNoPrompt("Cancel Pending Approval", "This will cancel the current request which has already been submitted. Are you sure you want to cancel?"))
                     {
                         if (await App.Instance.Api.SvrApi.CancelSVRRequest(mRequest))
-                            PageIndex = 0;
+                            GoHome();
                     }
                 }
                 else
@@ -765,12 +765,12 @@ public partial class SVRRequestPage : ContentPage
         }
         else
         {
-            // From the summary page, a read-only request returns to the first page rather than the
-            // previous one.
+            // From the summary page, a read-only request returns to the SVR home page rather than
+            // the previous one.
             if (mPageIndex == 9)
             {
                 if (mReadOnly)
-                    PageIndex = 0;
+                    GoHome();
                 else
                     PageIndex--;
             }

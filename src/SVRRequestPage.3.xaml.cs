@@ -324,11 +324,10 @@ public partial class SVRRequestPage : ContentPage
         switch (PageIndex)
         {
             case 0:
-                if (cmbApprovalType.SelectedItem != null && cmbApprovalType.SelectedItem is SVRAvailableTypes)
+                // Index 0 is the "Select Approval Type" placeholder, not a type.
+                if (cmbApprovalType.SelectedIndex > 0 && cmbApprovalType.SelectedItem is SVRAvailableTypes)
                 {
                     mTest.tType = ((SVRAvailableTypes)cmbApprovalType.SelectedItem).ReqType;
-                    // Index 0 is not copied into the request type fields, although mTest.tType
-                    // above takes the type of any selected item.
                     if (cmbApprovalType.SelectedIndex > 0)
                     {
                         mRequest.SVRTypeRowID = (cmbApprovalType.SelectedItem as SVRAvailableTypes).RowID;

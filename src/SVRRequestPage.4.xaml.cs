@@ -55,20 +55,14 @@ namespace TeltaBex
             }
         }
 
-        private void LPage_AlarmClosed(bool Success)
+        private async void LPage_AlarmClosed(bool Success)
         {
-            // A cleared alarm sends the flow back to step 0; otherwise it jumps to step 10 and
-            // reloads the request for the active device.
-            if (Success == true)
-            {
-                PageIndex = 0;
-            }
-            else
-            {
-                PageIndex = 10;
+            // Cleared or not, the summary is reloaded with the device's status from the server,
+            // which decides the alarm buttons shown.
+            List<SVRViableDevices> lViableDevices = await App.Instance.Api.SvrApi.GetSVRViableDevices(new SVRRequestObj());
+            mActiveDevice = lViableDevices?.Find(x => x.AssetID == mActiveDevice.AssetID) ?? mActiveDevice;
 
-                LoadRequest(mActiveDevice);
-            }
+            LoadRequest(mActiveDevice);
         }
 
         private async void ContentPage_SizeChanged(object sender, EventArgs e)

@@ -49,11 +49,11 @@ public partial class SVRRequestPage : ContentPage
         cmbApprovalType.ItemsSource = mTypes;
         // Each photo is only bound when its bytes exist, so a missing photo leaves whatever image
         // the control already showed.
-        if (mRequest.InstallPhoto1 != null) { imgPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto1); }); }
-        if (mRequest.InstallPhoto2 != null) { imgPhoto2.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto2); }); }
-        if (mRequest.InstallPhoto3 != null) { imgPhoto3.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto3); }); }
-        if (mRequest.InstallPhoto4 != null) { imgPhoto4.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto4); }); }
-        if (mRequest.InstallPhoto5 != null) { imgPhoto5.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto5); }); }
+        if (mRequest.InstallPhoto1 != null) { imgPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto1); }); imgPhoto1.IsVisible = true; }
+        if (mRequest.InstallPhoto2 != null) { imgPhoto2.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto2); }); imgPhoto2.IsVisible = true; }
+        if (mRequest.InstallPhoto3 != null) { imgPhoto3.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto3); }); imgPhoto3.IsVisible = true; }
+        if (mRequest.InstallPhoto4 != null) { imgPhoto4.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto4); }); imgPhoto4.IsVisible = true; }
+        if (mRequest.InstallPhoto5 != null) { imgPhoto5.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto5); }); imgPhoto5.IsVisible = true; }
         if (mRequest.RegPhoto1 != null) { imgRegPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.RegPhoto1); }); }
         if (mRequest.RegPhoto2 != null) { imgRegPhoto2.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.RegPhoto2); }); }
 

@@ -2,6 +2,7 @@ using Commissioning.Models;
 using CommunityToolkit.Maui.Views;
 using Maui.PDFView;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 using UglyToad.PdfPig;
 
 namespace TeltaBex.Tests;
@@ -105,6 +106,20 @@ public class SvrTests : PhoneTest
         Phone.Tap("imgCamera1");
         Phone.WaitFor(() => lPage.FindByName<Image>("imgPhoto1").IsVisible, "the install photo");
         Next(lPage, "ThatchamGrid9");
+
+        // Left and opened again, the draft shows its install photo.
+        Phone.Ui.Invoke(() => lPage.SendBackButtonPressed());
+        Answer("Yes");
+        Phone.WaitForPage<SVRHomePage>();
+        Phone.WaitFor(() => Listed().Count == 3, "the SVR devices");
+        Status("Car 2");
+        lPage = Phone.WaitForPage<SVRRequestPage>();
+        foreach (var lPanel in new[] { "ThatchamGrid01", "ThatchamGrid1", "ThatchamGrid6", "ThatchamGrid7", "ThatchamGrid8" })
+        {
+            Next(lPage, lPanel);
+        }
+        Assert.True(View<Image>(lPage, "imgPhoto1").IsVisible);
+        Next(lPage, "ThatchamGrid9");
         Phone.Type("txtContact1Name", "Jo Bloggs");
         Phone.Type("txtContact1Phone2", "07700 900999");
         Phone.Type("txtContact1Email", "jo@example.com");
@@ -118,8 +133,9 @@ public class SvrTests : PhoneTest
         var lTest = View<ContentView>(lPage, "TestResultStack");
         Assert.Equal(3, Read(() => ((Layout)lTest.Content).Count));
         Assert.Equal(("87%", 0), (View<Label>(lPage, "lblTestBattery").Text, (int)Svr(2)["Test"]["Polls"]));
+        Assert.False(View<Button>(lPage, "btnNext").IsVisible);
         Phone.WaitFor(() => lPage.FindByName<Label>("lblSuccess").IsVisible, "the test to pass", 30);
-        Assert.Equal(3, (int)Svr(2)["Test"]["Polls"]);
+        Assert.Equal((3, true), ((int)Svr(2)["Test"]["Polls"], View<Button>(lPage, "btnNext").IsVisible));
 
         Next(lPage, "ThatchamSig");
         Phone.Ui.Invoke(() => lPage.FindByName<DrawingView>("DrawBoard").Draw(new(10, 10), new(80, 40), new(150, 20)));
@@ -134,6 +150,7 @@ public class SvrTests : PhoneTest
         var lPhotos = ((JObject)Svr(2)["Photos"]).Properties().ToList();
         Assert.Equal(3, lPhotos.Count);
         Assert.All(lPhotos, p => Assert.Equal(new byte[] { 0xFF, 0xD8 }, Convert.FromBase64String((string)p.Value)[..2]));
+        Assert.All(lPhotos, p => Assert.Equal(new SKSizeI(64, 48), SKBitmap.DecodeBounds(Convert.FromBase64String((string)p.Value)).Size));
         Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(Convert.FromBase64String((string)lRequest["SignatureSubmit"]["Base64"]), 1, 3));
 
         Phone.Click("btnBack");
@@ -151,7 +168,12 @@ public class SvrTests : PhoneTest
         Phone.Click("btnNext");
 
         Assert.Equal("Please select an approval type", Answer("OK"));
+        Phone.Pick("cmbApprovalType", "Select Approval Type");
+        Phone.Click("btnNext");
+
+        Assert.Equal("Please select an approval type", Answer("OK"));
         Assert.True(View<View>(lPage, "ThatchamGrid0").IsVisible);
+        Assert.Null(Svr(2)["Request"]);
     }
 
     [Fact]
@@ -163,7 +185,8 @@ public class SvrTests : PhoneTest
         Phone.Click("btnNext");
         Answer("Yes");
 
-        Phone.WaitFor(() => lPage.FindByName<View>("ThatchamGrid0").IsVisible, "the first page");
+        Phone.WaitForPage<SVRHomePage>();
+        Phone.WaitFor(() => Listed().Any(d => d.Name == "Truck 3" && d.StatusTxt == "Apply"), "the list reloaded", 5);
         Assert.Null(Svr(3)["Request"]);
         Assert.Equal(0, (int)Svr(3)["Status"]);
     }
@@ -198,8 +221,12 @@ public class SvrTests : PhoneTest
         Answer("Yes");
         Assert.StartsWith("Alarm Cleared", Answer("OK"));
         Phone.WaitForPage<SVRInfoPage>();
+        Phone.WaitFor(() => lPage.FindByName<View>("ThatchamSummary").IsVisible && !lPage.FindByName<View>("btnActiveAlarm").IsVisible, "the summary reloaded");
         Assert.Null(Svr(1)["Alert"]);
         Assert.Equal(1, (int)Svr(1)["Status"]);
+
+        Phone.Click("btnBack");
+        Phone.WaitForPage<SVRHomePage>();
     }
 
     [Fact]
@@ -208,13 +235,20 @@ public class SvrTests : PhoneTest
         Info("Van 1");
         Phone.Click("btnDelayAlarm");
         var lPage = Phone.WaitForPage<SVRAlarmDelayPage>();
+        Assert.Equal(("2", "0"), ((string)View<Picker>(lPage, "cmbHours").SelectedItem, (string)View<Picker>(lPage, "cmbMinutes").SelectedItem));
 
+        Phone.Pick("cmbHours", "1");
+        Phone.Pick("cmbMinutes", "30");
+        string[] lDelay = View<Label>(lPage, "lblDelay").Text.Split(", until ");
+        Assert.Equal("1 h 30 min", lDelay[0]);
+        Assert.InRange(DateTime.ParseExact(lDelay[1], "dd MMM HH:mm", null), DateTime.Now.AddMinutes(89), DateTime.Now.AddMinutes(91));
         Phone.Click("btnSuspend");
-        Answer("Yes");
+        Assert.Contains("suspended for 1 h 30 min, until", Answer("Yes"));
 
         Phone.WaitFor(() => lPage.FindByName<View>("ActiveStack").IsVisible, "the suspension");
         var lUntil = DateTime.Parse((string)Svr(1)["Delay"]["UTCTime"]).ToLocalTime();
-        Assert.InRange(lUntil, DateTime.Now.AddMinutes(119), DateTime.Now.AddMinutes(121));
+        Assert.InRange(lUntil, DateTime.Now.AddMinutes(89), DateTime.Now.AddMinutes(91));
+        Assert.Equal((1, 30), ((int)Svr(1)["Delay"]["Hours"], (int)Svr(1)["Delay"]["Minutes"]));
         Assert.Equal(lUntil.ToString("dd MMM HH:mm"), View<Label>(lPage, "lblSuspended").Text);
     }
 
