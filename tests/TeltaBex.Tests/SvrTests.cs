@@ -92,7 +92,7 @@ public class SvrTests : PhoneTest
         Phone.Type("txtSrchIMEI", "356307042441039");
         Phone.Click("DevSearchDevice");
         var lPage = Phone.WaitForPage<SVRRequestPage>();
-        Assert.Equal("MX19 TRK", View<Entry>(lPage, "txtReg").Text);
+        Assert.Equal(("MX19 TRK", "Truck 3"), (View<Entry>(lPage, "txtReg").Text, View<Label>(lPage, "lblDevice").Text));
     }
 
     [Fact]
