@@ -414,7 +414,7 @@ namespace TeltaBex
                 if (lDevice != null)
                 {
                     // When Clear is true the server call is skipped and the waypoints already held
-                    // on the device are re-filtered. No caller shown here passes true.
+                    // on the device are re-filtered. The whole-day button passes true.
                     if (!Clear)
                     {
                         lRetVal = await App.Instance.Api.Journeys(lDevice, ForDate);
@@ -422,21 +422,6 @@ namespace TeltaBex
 
                     if (lRetVal || Clear)
                     {
-
-                        // The waypoints are filtered before the journeys array is checked, so a
-                        // null or empty Journeys throws here. The catch swallows it and the
-                        // summary labels keep their previous text.
-                        if (IsStartStopOnly)
-                        {
-                            // In start/stop mode the points are reordered by dt. The full list
-                            // keeps the order the server returned.
-                            HistoryData = lDevice.Journeys[0].AllWaypoints.Where(x => x.msgtype == MessageType.Start || x.msgtype == MessageType.Stop).OrderBy(x => x.dt).ToList();
-                        }
-                        else
-                        {
-                            HistoryData = lDevice.Journeys[0].AllWaypoints.ToList();
-                        }
-                        lvwHistory.ItemsSource = HistoryData;
 
                         // An empty day returns early, but the finally block still runs, so
                         // UpdateMapHistory clears the map and shows its own "No history data"
@@ -449,6 +434,18 @@ namespace TeltaBex
                             await App.MakeToast("No history found for selected date", ToastDuration.Short);
                             return;
                         }
+
+                        if (IsStartStopOnly)
+                        {
+                            // In start/stop mode the points are reordered by dt. The full list
+                            // keeps the order the server returned.
+                            HistoryData = lDevice.Journeys[0].AllWaypoints.Where(x => x.msgtype == MessageType.Start || x.msgtype == MessageType.Stop).OrderBy(x => x.dt).ToList();
+                        }
+                        else
+                        {
+                            HistoryData = lDevice.Journeys[0].AllWaypoints.ToList();
+                        }
+                        lvwHistory.ItemsSource = HistoryData;
 
                         lOverview = lDevice.Journeys[0];
 
@@ -501,7 +498,6 @@ namespace TeltaBex
 
         public async Task<bool> SelJourney()
         {
-            CMDevice lDevice = App.Instance.Api.SelectedDevice;
             try
             {
                 if (lJourney != null)
@@ -557,18 +553,11 @@ namespace TeltaBex
                 }
                 else
                 {
-                    // With no journey selected, the whole day's waypoints are shown again. This
-                    // assumes Journeys[0] exists, so it must only run after a successful
-                    // GetHistory.
-                    if (IsStartStopOnly)
-                    {
-                        HistoryData = lDevice.Journeys[0].AllWaypoints.Where(x => x.msgtype == MessageType.Start || x.msgtype == MessageType.Stop).OrderBy(x => x.dt).ToList();
-                    }
-                    else
-                    {
-                        HistoryData = lDevice.Journeys[0].AllWaypoints.ToList();
-                    }
-                    lvwHistory.ItemsSource = HistoryData;
+                    // With no journey selected, the journey is forgotten and the day held on the
+                    // device is shown again with its summary; GetHistory redraws the map.
+                    mJourney = null;
+                    GetHistory(dtpHistory.Date.Value, true);
+                    return true;
                 }
                 await UpdateMapHistory();
             }
@@ -585,6 +574,11 @@ namespace TeltaBex
             try
             {
 
+                // Clearing the selection (GetHistory, the whole-day button) is not a journey pick.
+                if (lvwJourneys.SelectedItem == null)
+                {
+                    return;
+                }
                 lvwHistory.ItemsSource = null;
 
                 // Tapping the selected journey a second time clears lJourney, which switches the

@@ -18,6 +18,15 @@ public class HistoryTests : PhoneTest
 
     private string Text(FleetHistoryPage page, string label) => Read(() => page.FindByName<Label>(label).Text);
 
+    private List<string> Texts(View row) => Read(() => ((IVisualTreeElement)row).GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList());
+
+    private void PickTheNoonJourney(FleetHistoryPage page)
+    {
+        var lList = page.FindByName<CollectionView>("lvwJourneys");
+        Phone.Ui.Invoke(() => lList.SelectedItem = ((Journeyoverview[])lList.ItemsSource)[1]);
+        Phone.WaitFor(() => Map(page).Pins.Count == 6, "the journey's points");
+    }
+
     [Fact]
     public void ADayDrawsItsRouteMarkersAndJourneysWithTheirTotals()
     {
@@ -34,7 +43,14 @@ public class HistoryTests : PhoneTest
         var lJourneys = Read(() => ((IEnumerable<Journeyoverview>)lPage.FindByName<CollectionView>("lvwJourneys").ItemsSource).ToList());
         Assert.Equal(new[] { "08:00-08:28", "12:00-12:20" }, lJourneys.Select(j => j.StartTime + "-" + j.EndTime));
         var lRow = Phone.Row(lPage.FindByName<CollectionView>("lvwJourneys"), lJourneys[1]);
-        Assert.Contains("Westgate, Wakefield WF1", Read(() => ((IVisualTreeElement)lRow).GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList()));
+        Assert.Contains("Westgate, Wakefield WF1", Texts(lRow));
+
+        Phone.Tap("imgReport");
+        var lTable = lPage.FindByName<CollectionView>("lvwHistory");
+        Assert.True(Read(() => lTable.IsVisible));
+        var lPoints = Read(() => (List<Data>)lTable.ItemsSource);
+        Assert.Equal(14, lPoints.Count);
+        Assert.Equal(new[] { "12/12/2026 08:04:00", "32mph", "Park Row, Leeds LS1 to Westgate, Wakefield WF1" }, Texts(Phone.Row(lTable, lPoints[1])));
     }
 
     [Fact]
@@ -42,12 +58,14 @@ public class HistoryTests : PhoneTest
     {
         var lPage = OpenHistory("Van 1", new DateTime(2026, 12, 12));
         Phone.WaitFor(() => Map(lPage).Pins.Count == 14, "the day");
+        PickTheNoonJourney(lPage);
 
         Phone.Toggle("switchMap", true);
 
         Phone.WaitFor(() => Map(lPage).Pins.Count == 4, "start and stop points");
         Assert.All(Read(() => Map(lPage).Pins.Select(p => p.Label).ToList()), l => Assert.Matches("^(Start|Stop) - ", l));
         Assert.Equal("Start/Stop", Text(lPage, "lblFilter"));
+        Assert.DoesNotContain("No history data", Read(() => Phone.Toasts.ToList()));
     }
 
     [Fact]
@@ -55,24 +73,30 @@ public class HistoryTests : PhoneTest
     {
         var lPage = OpenHistory("Van 1", new DateTime(2026, 12, 12));
         Phone.WaitFor(() => Map(lPage).Pins.Count == 14, "the day");
-        var lList = lPage.FindByName<CollectionView>("lvwJourneys");
 
-        Phone.Ui.Invoke(() => lList.SelectedItem = ((Journeyoverview[])lList.ItemsSource)[1]);
-
-        Phone.WaitFor(() => Map(lPage).Pins.Count == 6, "the journey's points");
+        PickTheNoonJourney(lPage);
         Assert.Equal("Total Distance: 8.39mi", Text(lPage, "lblTotalDistance"));
 
         Phone.Tap("imgdesel");
         Phone.WaitFor(() => Map(lPage).Pins.Count == 14, "the whole day");
+        Assert.Equal("Total Distance: 16.78miles", Text(lPage, "lblTotalDistance"));
+        Assert.Equal("Avg Speed: 34mph", Text(lPage, "lblAvgSpeed"));
+
+        PickTheNoonJourney(lPage);
     }
 
     [Fact]
     public void ADayWithoutDataShowsThePagesToast()
     {
-        var lPage = OpenHistory("Van 1", new DateTime(2026, 12, 10));
+        var lPage = OpenHistory("Van 1", new DateTime(2026, 12, 12));
+        Phone.WaitFor(() => Map(lPage).Pins.Count == 14, "the day");
+
+        Phone.PickDate(lPage.FindByName<CustomDatePicker>("dtpHistory"), new DateTime(2026, 12, 10));
 
         Phone.WaitFor(() => Phone.Toasts.Contains("No history data"), "the toast");
+        Assert.Contains("No history found for selected date", Read(() => Phone.Toasts.ToList()));
         Assert.Empty(Read(() => Map(lPage).Pins));
+        Assert.Equal(new[] { "Avg Speed: -", "Max Speed: -", "Total Distance: -" }, new[] { "lblAvgSpeed", "lblMaxSpeed", "lblTotalDistance" }.Select(l => Text(lPage, l)));
     }
 
     [Fact]
