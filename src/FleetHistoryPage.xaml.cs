@@ -409,6 +409,7 @@ namespace TeltaBex
                 Pins.Clear();
                 lvwJourneys.ItemsSource = null;
                 lvwJourneys.SelectedItem = null;
+                lvwHistory.ItemsSource = null;
 
                 CMDevice lDevice = App.Instance.Api.SelectedDevice;
                 if (lDevice != null)

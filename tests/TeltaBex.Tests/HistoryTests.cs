@@ -86,7 +86,7 @@ public class HistoryTests : PhoneTest
     }
 
     [Fact]
-    public void ADayWithoutDataShowsThePagesToast()
+    public void ADayWithoutDataShowsThePagesToastAndAnEmptyTable()
     {
         var lPage = OpenHistory("Van 1", new DateTime(2026, 12, 12));
         Phone.WaitFor(() => Map(lPage).Pins.Count == 14, "the day");
@@ -97,6 +97,9 @@ public class HistoryTests : PhoneTest
         Assert.Contains("No history found for selected date", Read(() => Phone.Toasts.ToList()));
         Assert.Empty(Read(() => Map(lPage).Pins));
         Assert.Equal(new[] { "Avg Speed: -", "Max Speed: -", "Total Distance: -" }, new[] { "lblAvgSpeed", "lblMaxSpeed", "lblTotalDistance" }.Select(l => Text(lPage, l)));
+
+        Phone.Tap("imgReport");
+        Assert.Null(Read(() => lPage.FindByName<CollectionView>("lvwHistory").ItemsSource));
     }
 
     [Fact]
