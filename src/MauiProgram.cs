@@ -17,6 +17,7 @@ namespace TeltaBex
 
             DependencyService.Register<ITeltonicaConnect, BluetoothConnect.Helpers.TeltonicaConnect>();
             DependencyService.Register<IDeviceDisplay, Platforms.Droid.AndroidDeviceDisplay>();
+            ApiAccess.SerialNo = Android.Provider.Settings.Secure.GetString(Android.App.Application.Context.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
 
             return builder.Build();
         }

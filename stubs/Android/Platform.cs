@@ -1,5 +1,5 @@
 // Stand-in for the Android platform: Java.Lang.Object, contexts, the application, activities,
-// services and intents. Services really start and stop: StartForegroundService creates the
+// services and intents, and the secure settings (the phone's id). Services really start and stop: StartForegroundService creates the
 // service class the intent names and runs its lifecycle.
 namespace Java.Lang
 {
@@ -19,6 +19,7 @@ namespace Android.Content
         public static IReadOnlyDictionary<Type, Android.App.Service> RunningServices => sRunning;
 
         public Android.Content.Res.Resources Resources { get; } = new Android.Content.Res.Resources();
+        public ContentResolver ContentResolver { get; } = new ContentResolver();
 
         public ComponentName StartForegroundService(Intent intent) => StartService(intent);
 
@@ -48,6 +49,12 @@ namespace Android.Content
             return true;
         }
 
+    }
+
+    public class ContentResolver : Java.Lang.Object
+    {
+        /// <summary>The phone's secure settings by name; the phone stand-in fills them.</summary>
+        public Dictionary<string, string> SecureSettings { get; } = new();
     }
 
     public class ComponentName : Java.Lang.Object
@@ -89,6 +96,19 @@ namespace Android.OS
         {
             public static string Release { get; set; } = "14";
             public static int SdkInt { get; set; } = 34;
+        }
+    }
+}
+
+namespace Android.Provider
+{
+    public static class Settings
+    {
+        public static class Secure
+        {
+            public const string AndroidId = "android_id";
+
+            public static string GetString(Android.Content.ContentResolver resolver, string name) => resolver.SecureSettings.GetValueOrDefault(name);
         }
     }
 }

@@ -1,7 +1,7 @@
-// Stand-in for the phone: the Android side of MAUI that runs the app on this machine. It builds
-// MauiProgram.CreateMauiApp(), creates the App's window, prints each page as it is shown and each
-// toast and alert, answers alerts from a queue (accept when empty), and offers the input a user
-// gives: tap, click, type, pick, toggle, pick a date.
+// Stand-in for the phone: the Android side of MAUI that runs the app on this machine, with its own
+// id kept in its data folder. It builds MauiProgram.CreateMauiApp(), creates the App's window,
+// prints each page as it is shown and each toast and alert, answers alerts from a queue (accept
+// when empty), and offers the input a user gives: tap, click, type, pick, toggle, pick a date.
 using System.Collections.Concurrent;
 using System.Reflection;
 using CommunityToolkit.Maui.Alerts;
@@ -57,6 +57,7 @@ public sealed class Phone
         sCurrent?.Stop();
         var lPhone = sCurrent = new Phone(dataDirectory);
         lPhone.SetServerAddress(apiUrl);
+        lPhone.KeepAndroidId();
         sUi.Invoke(lPhone.Boot);
         return lPhone;
     }
@@ -69,6 +70,14 @@ public sealed class Phone
         var lSettings = File.Exists(lFile) ? JObject.Parse(File.ReadAllText(lFile)) : new JObject();
         lSettings["ApiUrl"] = apiUrl;
         File.WriteAllText(lFile, lSettings.ToString());
+    }
+
+    /// <summary>The phone's own id: made at its first start and kept in its data folder.</summary>
+    private void KeepAndroidId()
+    {
+        var lFile = Path.Combine(DataDirectory, "android_id");
+        if (!File.Exists(lFile)) File.WriteAllText(lFile, Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8)));
+        Android.App.Application.Context.ContentResolver.SecureSettings[Android.Provider.Settings.Secure.AndroidId] = File.ReadAllText(lFile);
     }
 
     private void Boot()

@@ -69,6 +69,8 @@ public class SettingsTests : PhoneTest
 
         Assert.True(Api.GetPushSettings().Result);
         Assert.Equal((12, "Alices phone"), (Api.PushSettings.Value, Api.PushSettings.DevName));
+        var lPhoneId = File.ReadAllText(Path.Combine(DataDirectory, "android_id"));
+        Assert.Equal("Alices phone", (string)Server.Store.Account(101)["Phones"][lPhoneId]["DevName"]);
 
         Phone.Tap("imgBack");
         Choose("Log Out");
