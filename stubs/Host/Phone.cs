@@ -1,7 +1,8 @@
 // Stand-in for the phone: the Android side of MAUI that runs the app on this machine, with its own
 // id kept in its data folder. It builds MauiProgram.CreateMauiApp(), creates the App's window,
 // prints each page as it is shown and each toast and alert, answers alerts from a queue (accept
-// when empty), and offers the input a user gives: tap, click, type, pick, toggle, pick a date.
+// when empty), offers the input a user gives: tap, click, type, pick, toggle, pick a date, draw, the
+// back button, and shows the screen as text.
 using System.Collections.Concurrent;
 using System.Reflection;
 using CommunityToolkit.Maui.Alerts;
@@ -229,6 +230,39 @@ public sealed class Phone
 
     public void Tap(string name) => Tap(Find<View>(name));
 
+    /// <summary>
+    /// With a text: in a list, the tappable view of the row showing it; on a map, the marker titled
+    /// with it, giving its info window's texts. Without a view of that name: the view showing that text.
+    /// </summary>
+    public List<string> Tap(string name, string text)
+    {
+        var lView = sUi.Invoke(() => CurrentPage.FindByName(name) as View);
+        if (lView == null) Tap(Showing(text == null ? name : name + " " + text));
+        else if (text == null) Tap(lView);
+        else if (lView is MapsMap lMap) return TapMarker(lMap, text);
+        else
+        {
+            var lRow = sUi.Invoke(() => RowShowing(lView, text).Row);
+            Tap(Tappable(lRow as View ?? ((ViewCell)lRow).View));
+        }
+        return new List<string>();
+    }
+
+    private View Showing(string text) => sUi.Invoke(() => ((IVisualTreeElement)CurrentPage).GetVisualTreeDescendants().OfType<View>()
+        .FirstOrDefault(v => TextOf(v) == text && Shown(v))) ?? throw new KeyNotFoundException(text + " on " + CurrentPage.GetType().Name);
+
+    /// <summary>A finger on the map's marker: the texts of the info window it opens.</summary>
+    private List<string> TapMarker(MapsMap map, string title) => sUi.Invoke(() =>
+    {
+        var lMap = ((Microsoft.Maui.Maps.Handlers.MapHandler)map.Handler).Map;
+        var lMarker = lMap.Markers.FirstOrDefault(m => m.Title?.Contains(title) == true) ?? throw new KeyNotFoundException(title + " on " + map.StyleId);
+        lMap.ClickMarker(lMarker);
+        if (!lMarker.IsInfoWindowShown) return new List<string>();
+        return lMarker.InfoWindow is Android.Views.ViewGroup lWindow
+            ? lWindow.Children.OfType<Android.Widget.TextView>().Select(t => t.Text).ToList()
+            : new List<string> { lMarker.Title, lMarker.Snippet };
+    });
+
     public void Click(Button button) => sUi.Invoke(() => ((IButton)button).Clicked());
 
     /// <summary>The button of that name, else the button on screen showing that text, a list's rows included.</summary>
@@ -245,14 +279,14 @@ public sealed class Phone
 
     private static bool Shown(Element element) => element == null || (element is not VisualElement v || v.IsVisible) && Shown(element.Parent);
 
-    /// <summary>Text typed into the entry; with complete, the enter key after it.</summary>
-    public void Type(Entry entry, string text, bool complete = false) => sUi.Invoke(() =>
+    /// <summary>Text typed into an entry, editor or search bar; with complete, the enter key after an entry's.</summary>
+    public void Type(InputView input, string text, bool complete = false) => sUi.Invoke(() =>
     {
-        entry.Text = text;
-        if (complete) ((IEntry)entry).Completed();
+        input.Text = text;
+        if (complete && input is IEntry lEntry) lEntry.Completed();
     });
 
-    public void Type(string name, string text, bool complete = false) => Type(Find<Entry>(name), text, complete);
+    public void Type(string name, string text, bool complete = false) => Type(Find<InputView>(name), text, complete);
 
     /// <summary>The item shown with this text chosen in the picker.</summary>
     public void Pick(Picker picker, string text) => sUi.Invoke(() =>
@@ -262,22 +296,27 @@ public sealed class Phone
         picker.SelectedIndex = lIndex;
     });
 
-    /// <summary>The row of the list showing this text tapped.</summary>
-    public void Pick(ListView list, string text) => sUi.Invoke(() =>
-    {
-        list.SelectedItem = list.ItemsSource.Cast<object>().FirstOrDefault(i =>
-        {
-            var lCell = (TextCell)list.ItemTemplate.CreateContent();
-            lCell.BindingContext = i;
-            return lCell.Text == text;
-        }) ?? throw new KeyNotFoundException(text + " in " + list.StyleId);
-    });
-
+    /// <summary>The row of a list (ListView or CollectionView) whose shown texts include this text, tapped.</summary>
     public void Pick(string name, string text)
     {
-        if (Find<View>(name) is ListView lList) Pick(lList, text);
-        else Pick(Find<Picker>(name), text);
+        var lView = Find<View>(name);
+        if (lView is Picker lPicker) Pick(lPicker, text);
+        else sUi.Invoke(() =>
+        {
+            var lItem = RowShowing(lView, text).Item;
+            if (lView is ListView lList) lList.SelectedItem = lItem;
+            else ((SelectableItemsView)lView).SelectedItem = lItem;
+        });
     }
+
+    /// <summary>A list's rows as it shows them: a ListView's cells, a CollectionView's item views.</summary>
+    private IEnumerable<(object Item, Element Row)> Rows(View list) => list is ListView lList
+        ? ((ITemplatedItemsView<Cell>)lList).TemplatedItems.Cast<Cell>().Select(c => (c.BindingContext, (Element)c))
+        : (((ItemsView)list).ItemsSource?.Cast<object>() ?? Enumerable.Empty<object>()).Select(i => (i, (Element)Row((ItemsView)list, i)));
+
+    private (object Item, Element Row) RowShowing(View list, string text) =>
+        Rows(list).FirstOrDefault(r => Texts(r.Row).Any(t => t.Contains(text))) is var lRow && lRow.Row != null
+            ? lRow : throw new KeyNotFoundException(text + " in " + list.StyleId);
 
     /// <summary>A switch switched, or a check box ticked, on or off.</summary>
     public void Toggle(View toggle, bool on) => sUi.Invoke(() => { if (toggle is CheckBox lBox) lBox.IsChecked = on; else ((Switch)toggle).IsToggled = on; });
@@ -290,6 +329,72 @@ public sealed class Phone
     /// <summary>The date chosen in the picker's dialog and OK pressed.</summary>
     public void PickDate(CustomDatePicker picker, DateTime date) => sUi.Invoke(() => picker.SendOkPressed(date));
 
+    /// <summary>A finger drawing one line through the points.</summary>
+    public void Draw(string name, params PointF[] points) => sUi.Invoke(() => Find<CommunityToolkit.Maui.Views.DrawingView>(name).Draw(points));
+
+    /// <summary>The phone's back button: the page on top handles it, or else it is popped.</summary>
+    public void Back() => sUi.Invoke(() =>
+    {
+        if (!((IWindow)Window).BackButtonClicked() && Window.Navigation.ModalStack.Count > 0) Window.Navigation.PopModalAsync();
+    });
+
+    /// <summary>
+    /// The page on top as its screen shows it: each visible view's text, led by its name where it
+    /// has one, each list's rows and each map's pins and route lines.
+    /// </summary>
+    public List<string> Screen() => sUi.Invoke(() =>
+    {
+        var lLines = new List<string> { "screen: " + CurrentPage.GetType().Name };
+        Describe(CurrentPage, lLines);
+        return lLines;
+    });
+
+    private void Describe(Element element, List<string> lines)
+    {
+        foreach (var lChild in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().Where(e => e is not VisualElement v || v.IsVisible && v.Opacity > 0))
+        {
+            string lName = string.IsNullOrEmpty(lChild.StyleId) ? "" : lChild.StyleId + ": ";
+            if (lChild is ListView or ItemsView)
+            {
+                var lRows = Rows((View)lChild).ToList();
+                lines.Add("  " + lName + lRows.Count + " rows");
+                lines.AddRange(lRows.Select(r => "    " + string.Join(" | ", Texts(r.Row))));
+            }
+            else if (lChild is MapsMap lMap)
+            {
+                lines.Add("  " + lName + "map");
+                lines.AddRange(lMap.Pins.Select(p => "    pin: " + p.Label + " | " + p.Address));
+                lines.AddRange(lMap.MapElements.OfType<Microsoft.Maui.Controls.Maps.Polyline>().Select(l => "    route: "
+                    + string.Join(" ", l.Geopath.Select(g => g.Latitude + "," + g.Longitude))));
+            }
+            else if (TextOf(lChild) is string lText) lines.Add("  " + lName + lText);
+            else
+            {
+                if (lName != "" && lChild is View lView && lView.GestureRecognizers.Any()) lines.Add("  [" + lChild.StyleId + "]");
+                Describe(lChild, lines);
+            }
+        }
+    }
+
+    /// <summary>The texts a list's row shows.</summary>
+    private static List<string> Texts(Element row) => ((IVisualTreeElement)row).GetVisualTreeDescendants().OfType<Element>()
+        .Where(e => Shown(e)).Select(TextOf).Where(t => !string.IsNullOrEmpty(t)).ToList();
+
+    /// <summary>What the view shows as text; none for a container, an image or an icon.</summary>
+    private static string TextOf(Element view) => view switch
+    {
+        Label l when (l.Text ?? l.FormattedText?.ToString()) is string lText && lText != "" && !lText.All(c => c >= '\uE000' && c <= '\uF8FF') => lText,
+        Button b => "[" + b.Text + "]",
+        Entry { IsPassword: true } e => new string('*', e.Text?.Length ?? 0),
+        InputView i => i.Text ?? "",
+        Picker p => p.SelectedIndex < 0 ? p.Title ?? "" : p.Items[p.SelectedIndex],
+        Switch s => s.IsToggled ? "on" : "off",
+        CheckBox c => c.IsChecked ? "on" : "off",
+        DatePicker d => d.Date?.ToString(d.Format) ?? "",
+        TextCell c => c.Text + (string.IsNullOrEmpty(c.Detail) ? "" : " " + c.Detail),
+        _ => null
+    };
+
     /// <summary>The row a list shows for an item, as it scrolls into view.</summary>
     public View Row(ItemsView list, object item) => sUi.Invoke(() =>
     {
@@ -299,10 +404,11 @@ public sealed class Phone
         return lRow;
     });
 
-    /// <summary>The view inside a row whose tap does the job named.</summary>
-    public View Tappable(View row, string handler) => sUi.Invoke(() =>
+    /// <summary>The view inside a row whose tap does the job named, or with none named, the first that takes a tap.</summary>
+    public View Tappable(View row, string handler = null) => sUi.Invoke(() =>
         ((IVisualTreeElement)row).GetVisualTreeDescendants().OfType<View>().Prepend(row)
-            .First(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => HandlerOf(t) == handler)));
+            .FirstOrDefault(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => handler == null || HandlerOf(t) == handler)))
+        ?? throw new KeyNotFoundException("no view in the row takes a tap" + (handler == null ? "" : " for " + handler));
 
     private static string HandlerOf(TapGestureRecognizer tap) =>
         (typeof(TapGestureRecognizer).GetField("Tapped", Internal)?.GetValue(tap) as Delegate)?.GetInvocationList().FirstOrDefault()?.Method.Name;
