@@ -269,11 +269,10 @@ public sealed class Phone
     public void Click(string name) => Click(sUi.Invoke(() => CurrentPage.FindByName<Button>(name) ?? Buttons(CurrentPage).FirstOrDefault(b => b.Text == name && Shown(b)))
         ?? throw new KeyNotFoundException(name + " on " + CurrentPage.GetType().Name));
 
-    private static IEnumerable<Button> Buttons(Page page)
+    private IEnumerable<Button> Buttons(Page page)
     {
         var lViews = ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<View>().ToList();
-        var lRows = lViews.OfType<ListView>().Select(l => ((ITemplatedItemsView<Cell>)l).TemplatedItems)
-            .SelectMany(t => Enumerable.Range(0, t.Count).Select(i => t[i])).OfType<ViewCell>();
+        var lRows = lViews.OfType<ListView>().SelectMany(Rows).Select(r => r.Row).OfType<ViewCell>();
         return lViews.Concat(lRows.SelectMany(c => ((IVisualTreeElement)c.View).GetVisualTreeDescendants())).OfType<Button>();
     }
 
