@@ -540,8 +540,8 @@ namespace TeltaBex {
 
                 mLogin = null;
 
-                string lUrl = "api/MobileApp/Login?AccountName=" + Account + "&AccountUserName=" + Username + "&AccountPassword=" + Password + "&pType=" + (((int)App.ApplicationType).ToString());
-                LogCall(lUrl.Replace("&AccountPassword=" + Password + "&", "&AccountPassword=***&"), true);
+                string lUrl = "api/MobileApp/Login?AccountName=" + Uri.EscapeDataString(Account ?? "") + "&AccountUserName=" + Uri.EscapeDataString(Username ?? "") + "&AccountPassword=" + Uri.EscapeDataString(Password ?? "") + "&pType=" + (((int)App.ApplicationType).ToString());
+                LogCall(lUrl.Replace("&AccountPassword=" + Uri.EscapeDataString(Password ?? "") + "&", "&AccountPassword=***&"), true);
           
                 var response = await lRequest.GetAsync(lUrl);
                 if (response != null) {
@@ -869,8 +869,8 @@ namespace TeltaBex {
 
                 StringContent content = new StringContent("");
 
-                string lUrl = "api/MobileApp/SendCommand?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&DBID=" + Device.dbID.ToString() + "&CommandPassword=" + Device.CommandPassword + "&CommandID=" + Command.ToString() + "&Credits=true&Transport=" + Transport.ToString();
-                LogCall(lUrl.Replace("&CommandPassword=" + Device.CommandPassword + "&", "&CommandPassword=***&"), false);
+                string lUrl = "api/MobileApp/SendCommand?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&DBID=" + Device.dbID.ToString() + "&CommandPassword=" + Uri.EscapeDataString(Device.CommandPassword ?? "") + "&CommandID=" + Command.ToString() + "&Credits=true&Transport=" + Transport.ToString();
+                LogCall(lUrl.Replace("&CommandPassword=" + Uri.EscapeDataString(Device.CommandPassword ?? "") + "&", "&CommandPassword=***&"), false);
                 HttpResponseMessage? response = await lRequest.PostAsync(lUrl, content);
                 if (response != null && response.IsSuccessStatusCode) {
                     string responseString = await response.Content.ReadAsStringAsync();
@@ -978,10 +978,10 @@ namespace TeltaBex {
 
                 StringContent content = new StringContent("");
 
-                lUrl = "api/MobileApp/ChangePassword?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&OldPassword=" + Old + "&NewPassword=" + New;
+                lUrl = "api/MobileApp/ChangePassword?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&OldPassword=" + Uri.EscapeDataString(Old) + "&NewPassword=" + Uri.EscapeDataString(New);
 
                 HttpResponseMessage? response = await lRequest.PostAsync(lUrl, content);
-                LogCall(lUrl.Replace("&OldPassword=" + Old + "&NewPassword=" + New, "&OldPassword=***&NewPassword=***"), false);
+                LogCall(lUrl.Replace("&OldPassword=" + Uri.EscapeDataString(Old) + "&NewPassword=" + Uri.EscapeDataString(New), "&OldPassword=***&NewPassword=***"), false);
                 if (response != null && response.IsSuccessStatusCode) {
                     string responseString = await response.Content.ReadAsStringAsync();
 
@@ -1324,9 +1324,9 @@ namespace TeltaBex {
                         }
 
                         string lUrl = "api/MobileApp/GetDeviceData?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() +
-                                    "&Account=" + mLogin.AccountName + "&Username=" + mLogin.Username + "&Password=" + mLogin.Password + "&PullAll=False&PushToken=" + mOneSignalID +
+                                    "&Account=" + Uri.EscapeDataString(mLogin.AccountName ?? "") + "&Username=" + Uri.EscapeDataString(mLogin.Username ?? "") + "&Password=" + Uri.EscapeDataString(mLogin.Password ?? "") + "&PullAll=False&PushToken=" + mOneSignalID +
                                     "&PushSettings=" + PushSettings.Value + "&Serial=" + SerialNo + "&Lat=" + y.ToString() + "&Lon=" + x.ToString() + "&GetCommands=false&pType=" + (((int)App.ApplicationType).ToString());
-                        LogCall(lUrl.Replace("&Password=" + mLogin.Password + "&", "&Password=***&"), true, null, LogItemTypeEnum.Devices);
+                        LogCall(lUrl.Replace("&Password=" + Uri.EscapeDataString(mLogin.Password ?? "") + "&", "&Password=***&"), true, null, LogItemTypeEnum.Devices);
                         response = await lRequest.GetAsync(lUrl);
                     }
 
@@ -1590,8 +1590,8 @@ namespace TeltaBex {
             try {
 
                 if (mLogin != null) {
-                    var lUrl = "api/MobileApp/GetFences?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&Username=" + mLogin.Username + "&Password=" + mLogin.Password;
-                    LogCall(lUrl.Replace("&Password=" + mLogin.Password, "&Password=***"));
+                    var lUrl = "api/MobileApp/GetFences?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&Username=" + Uri.EscapeDataString(mLogin.Username ?? "") + "&Password=" + Uri.EscapeDataString(mLogin.Password ?? "");
+                    LogCall(lUrl.Replace("&Password=" + Uri.EscapeDataString(mLogin.Password ?? ""), "&Password=***"));
                     lResponse = await lRequest.GetAsync(lUrl);
                 }
 
@@ -1659,7 +1659,7 @@ namespace TeltaBex {
 
             SearchResponse lResponse2 = null;
             try {
-                var lUrl = "api/MobileApp/Search?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&Value=" + Address;
+                var lUrl = "api/MobileApp/Search?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&Value=" + Uri.EscapeDataString(Address ?? "");
                 LogCall(lUrl);
                 lResponse = await lRequest.GetAsync(lUrl);
                 if(lResponse != null && lResponse.IsSuccessStatusCode) {
@@ -1683,8 +1683,8 @@ namespace TeltaBex {
             try {
                 
                 if (mLogin != null) {
-                    var lUrl = "api/MobileApp/GetFenceAlerts?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&Username=" + mLogin.Username + "&Password=" + mLogin.Password;
-                    LogCall(lUrl.Replace("&Password=" + mLogin.Password, "&Password=***"));
+                    var lUrl = "api/MobileApp/GetFenceAlerts?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&Username=" + Uri.EscapeDataString(mLogin.Username ?? "") + "&Password=" + Uri.EscapeDataString(mLogin.Password ?? "");
+                    LogCall(lUrl.Replace("&Password=" + Uri.EscapeDataString(mLogin.Password ?? ""), "&Password=***"));
                     lResponse = await lRequest.GetAsync(lUrl);
                 }
 
@@ -1767,7 +1767,7 @@ namespace TeltaBex {
 
             try {
                 if (mLogin != null) {
-                    var lUrl = "api/MobileApp/SavePushSettings?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&Serial=" + SerialNo + "&Value=" + NewValue.ToString() + "&DevName=" + DevName;
+                    var lUrl = "api/MobileApp/SavePushSettings?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&Serial=" + SerialNo + "&Value=" + NewValue.ToString() + "&DevName=" + Uri.EscapeDataString(DevName ?? "");
                     LogCall(lUrl, false);
                     lResponse = await lRequest.PostAsync(lUrl, new StringContent(""));
                 }
@@ -1826,7 +1826,7 @@ namespace TeltaBex {
 
             try {
                 if (mLogin != null) {
-                    var lUrl = "api/MobileApp/TachoCheck?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&search=" + Params;
+                    var lUrl = "api/MobileApp/TachoCheck?SessionID=" + mLogin.SessionID + "&AccountID=" + mLogin.AccountID.ToString() + "&search=" + Uri.EscapeDataString(Params ?? "");
                     LogCall(lUrl, false);
                     lResponse = await lRequest.PostAsync(lUrl, new StringContent(""));
                 }

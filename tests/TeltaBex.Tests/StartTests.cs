@@ -13,6 +13,16 @@ public class StartTests : PhoneTest
     }
 
     [Fact]
+    public void APasswordWithAnAmpersandPlusAndHashLogsIn()
+    {
+        Server.Store.Account(101)["Users"][0]["Password"] = "a&b+c#1";
+
+        LogIn(password: "a&b+c#1", remember: true);
+        Assert.Equal("alice", Api.CurrentLogin.Username);
+        Assert.DoesNotContain(Api.CallLog, l => l.Message.Contains(Uri.EscapeDataString("a&b+c#1")));
+    }
+
+    [Fact]
     public void AWrongPasswordStaysOnTheLoginPageWithTheServersReason()
     {
         Phone.WaitForPage<LoginPage>();
