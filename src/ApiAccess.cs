@@ -1145,6 +1145,8 @@ namespace TeltaBex {
             HttpClient? lRequest = PrepareRequest();
 
             try {
+                ActiveCommands = null;
+
                 if (App.Instance.Api.SelectedDevice != null) {
                     string lUrl = "api/MobileApp/GetDeviceCommands?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&DBID=" + App.Instance.Api.SelectedDevice.dbID.ToString() + "&Credits=true";
                     LogCall(lUrl);

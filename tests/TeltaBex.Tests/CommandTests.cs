@@ -34,6 +34,20 @@ public class CommandTests : PhoneTest
     }
 
     [Fact]
+    public void CommandsThatFailToLoadShowNoneOfTheLastDevicesCommands()
+    {
+        OpenCommands();
+        Phone.Back();
+        Phone.Pick("cmbDevices", "Car 2");
+        Server.Stop().Wait();
+
+        Phone.Tap("imgCommands");
+        var lPage = Phone.WaitForPage<FleetCommandsPage>();
+        Phone.WaitFor(() => !Read(() => lPage.FindByName<ActivityIndicator>("Loading").IsRunning), "the commands to load");
+        Assert.Empty(Listed(lPage));
+    }
+
+    [Fact]
     public void EachTransportReachesTheServerAndSmsTakesACredit()
     {
         var lPage = OpenCommands("bob", "bob123");
