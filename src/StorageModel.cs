@@ -135,16 +135,16 @@ namespace TeltaBex
             ObservableCollection<ApiAccess.MessageQueue>? lResult = null;
             try
             {
-                // CacheDirectory is tried first, and AppDataDirectory, where SaveMessageQToStorage
-                // writes, only when no file exists there.
-                var lFile = Path.Combine(Path.Combine(FileSystem.CacheDirectory, "CMStorage"), "MessageQ.json");
+                // AppDataDirectory, where SaveMessageQToStorage writes, is tried first, and an older
+                // copy under CacheDirectory only when no file exists there.
+                var lFile = Path.Combine(Path.Combine(FileSystem.AppDataDirectory, "CMStorage"), "MessageQ.json");
                 if (File.Exists(lFile))
                 {
                     Raw = await File.ReadAllTextAsync(lFile);
                 }
                 else
                 {
-                    lFile = Path.Combine(Path.Combine(FileSystem.AppDataDirectory, "CMStorage"), "MessageQ.json");
+                    lFile = Path.Combine(Path.Combine(FileSystem.CacheDirectory, "CMStorage"), "MessageQ.json");
                     if (File.Exists(lFile))
                     {
                         Raw = await File.ReadAllTextAsync(lFile);

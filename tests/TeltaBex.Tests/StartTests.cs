@@ -63,6 +63,18 @@ public class StartTests : PhoneTest
     }
 
     [Fact]
+    public void TheMessageQueueSavedLastComesBackOnTheNextStart()
+    {
+        var lOldFolder = Directory.CreateDirectory(Path.Combine(DataDirectory, "cache", "CMStorage")).FullName;
+        File.WriteAllText(Path.Combine(lOldFolder, "MessageQ.json"), "[{\"AssetID\":2}]");
+        Read(() => Api.AddSubmitSVRToQ(new Commissioning.Models.SVRRequestModel { AssetID = 1 })).Wait();
+        Phone.Stop();
+
+        Phone.Start(DataDirectory, Server.ApiUrl).WaitForPage<LoginPage>();
+        Assert.Equal(1, Api.mMsgQ.Single().AssetID);
+    }
+
+    [Fact]
     public void ThePanelAndSvrAddressesReplaceTheLastSegmentOfTheServerAddress()
     {
         Api.ApiUrl = "http://127.0.0.1:5000/MobileAPI/";
