@@ -1102,30 +1102,30 @@ namespace TeltaBex {
 
                     if (_timer == null) {
                         _timer = new System.Timers.Timer(5000);
-                    }
-                    _timer.Elapsed += async (s, e) => {
-                        if (!_isExecuting) {
-                            try {
-                                _isExecuting = true; // Prevent reentrancy
-                                if (this.isTracking) {
-                                    if (mLogin == null) {
+                        _timer.Elapsed += async (s, e) => {
+                            if (!_isExecuting) {
+                                try {
+                                    _isExecuting = true; // Prevent reentrancy
+                                    if (this.isTracking) {
+                                        if (mLogin == null) {
+                                            _timer.Stop();
+                                        }
+
+                                        await GetDevices(false);
+                                        if (mLogin != null && mLogin.ShowOtherAppUsers) {
+                                            await GetOtherUsers();
+                                        }
+
+                                        this.TimerCount = 0;
+                                    } else {
                                         _timer.Stop();
                                     }
-
-                                    await GetDevices(false);
-                                    if (mLogin != null && mLogin.ShowOtherAppUsers) {
-                                        await GetOtherUsers();
-                                    }
-
-                                    this.TimerCount = 0;
-                                } else {
-                                    _timer.Stop();
+                                } finally {
+                                    _isExecuting = false; // Reset after operation completes
                                 }
-                            } finally {
-                                _isExecuting = false; // Reset after operation completes
                             }
-                        }
-                    };
+                        };
+                    }
 
                     if (!_timer.Enabled) {
                         _timer.Start(); // Starts the timer
