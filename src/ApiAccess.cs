@@ -1798,7 +1798,7 @@ namespace TeltaBex {
             } catch (Exception ex) {   
             }
 
-            if (PushSettings == null) {
+            if (PushSettings == null || !lResult) {
                 if (mLogin != null) {
                     ErrorHandler(mLogin.FailToComText);
                 } else {
