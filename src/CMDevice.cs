@@ -634,7 +634,7 @@ namespace TeltaBex
                 if (mBLETOTPTagFound != value)
                 {
                     mBLETOTPTagFound = value;
-                    OnPropertyChanged("mBLETOTPTagFound");
+                    OnPropertyChanged("BLETOTPTagFound");
                 }
             }
         }
