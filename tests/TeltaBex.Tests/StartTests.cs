@@ -13,6 +13,16 @@ public class StartTests : PhoneTest
     }
 
     [Fact]
+    public void APasswordWithAnAmpersandPlusAndHashLogsIn()
+    {
+        Server.Store.Account(101)["Users"][0]["Password"] = "a&b+c#1";
+
+        LogIn(password: "a&b+c#1", remember: true);
+        Assert.Equal("alice", Api.CurrentLogin.Username);
+        Assert.DoesNotContain(Api.CallLog, l => l.Message.Contains(Uri.EscapeDataString("a&b+c#1")));
+    }
+
+    [Fact]
     public void AWrongPasswordStaysOnTheLoginPageWithTheServersReason()
     {
         Phone.WaitForPage<LoginPage>();
@@ -50,6 +60,18 @@ public class StartTests : PhoneTest
 
         lPhone.WaitForPage<LoginPage>();
         Assert.Equal("alice", lPhone.Ui.Invoke(() => lPhone.Find<Entry>("txtUsername").Text));
+    }
+
+    [Fact]
+    public void TheMessageQueueSavedLastComesBackOnTheNextStart()
+    {
+        var lOldFolder = Directory.CreateDirectory(Path.Combine(DataDirectory, "cache", "CMStorage")).FullName;
+        File.WriteAllText(Path.Combine(lOldFolder, "MessageQ.json"), "[{\"AssetID\":2}]");
+        Read(() => Api.AddSubmitSVRToQ(new Commissioning.Models.SVRRequestModel { AssetID = 1 })).Wait();
+        Phone.Stop();
+
+        Phone.Start(DataDirectory, Server.ApiUrl).WaitForPage<LoginPage>();
+        Assert.Equal(1, Api.mMsgQ.Single().AssetID);
     }
 
     [Fact]
