@@ -78,6 +78,22 @@ public class BluetoothTests : PhoneTest
     }
 
     [Fact]
+    public void BackWhileTheEndCommandsRunSendsThemOnceAndThePageClosesOnTheUiThread()
+    {
+        var lPage = OpenBluetooth();
+        WaitForOutput(lPage, "getinfo: OK");
+        var lPoppedOnUi = new List<bool>();
+        Phone.Window.ModalPopped += (s, e) => lPoppedOnUi.Add(Phone.Ui.IsCurrent);
+
+        Phone.Click("Disconnect");
+        Phone.Back();
+        Phone.WaitForPage<FleetMapPage>();
+        Phone.WaitFor(() => lPoppedOnUi.Count > 0, "the page closed");
+        Assert.Equal(new[] { "getver", "getinfo", "getio", "battery" }, SentInTheLog());
+        Assert.Equal(new[] { true }, lPoppedOnUi);
+    }
+
+    [Fact]
     public void PhoneTaggingChosenOnTheLoginPageAdvertisesTheTagsUntilUnticked()
     {
         LogIn(remember: true);

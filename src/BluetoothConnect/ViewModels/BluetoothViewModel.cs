@@ -28,6 +28,7 @@ public class BluetoothViewModel: ObservableObject, INotifyPropertyChanged
     private IEnumerable<CommandSet> _startCommands;
     private IEnumerable<CommandSet> _endCommands;
     private BtEventLog _eventLog;
+    private bool _disconnecting;
 
     /// <summary>
     /// This hides the base class event. Because the class lists INotifyPropertyChanged again,
@@ -190,10 +191,12 @@ public class BluetoothViewModel: ObservableObject, INotifyPropertyChanged
 
     private void OnDisconnect()
     {
-        if (IsConnected)
+        if (IsConnected && !_disconnecting)
         {
             // End commands go out while the link is still open, and only then disconnect and
-            // upload. If the upload fails, the log stays kept and goes to the retry page.
+            // upload. If the upload fails, the log stays kept and goes to the retry page. A second
+            // back or disconnect while they run does not start them again.
+            _disconnecting = true;
             RunCommands(_endCommands, async () =>
             {
                 _tcs.Disconnect();
@@ -201,7 +204,7 @@ public class BluetoothViewModel: ObservableObject, INotifyPropertyChanged
                 if (await App.Instance.Api.SendEventLog(_eventLog))
                 {
                     _eventLog = null;
-                    await Application.Current.MainPage.Navigation.PopModalAsync();
+                    RunOnMain(async () => await Application.Current.MainPage.Navigation.PopModalAsync());
                 }
                 else
                 {
