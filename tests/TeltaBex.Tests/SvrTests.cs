@@ -284,4 +284,24 @@ public class SvrTests : PhoneTest
         Phone.Tap("imgSave");
         Assert.Equal(lFile, Phone.Shared.Single());
     }
+
+    [Fact]
+    public void TheCloseIconOnTheAlarmClearedMessageGoesOnAsOkDoes()
+    {
+        var lPage = Info("Van 1");
+        Phone.Click("btnActivateAlarm");
+        Phone.Tap("ActivateContact2");
+        Answer("Yes");
+        Phone.WaitFor(() => lPage.FindByName<Button>("btnActiveAlarm").IsVisible, "the active alarm");
+        Phone.Click("btnActiveAlarm");
+        var lAlarm = Phone.WaitForPage<SVRAlarmActivePage>();
+        Phone.Location = new(53.8010, -1.5490);
+        Phone.Click(Button(lAlarm, "Clear Alarm"));
+        Answer("Yes");
+
+        var lBox = View<CMMessageBox>(lAlarm, "MessageBox");
+        Phone.WaitFor(() => lBox.IsVisible && Button(lAlarm, "OK") != null, "the message");
+        Phone.Tap(Read(() => ((IVisualTreeElement)lBox).GetVisualTreeDescendants().OfType<Label>().Single(l => l.FontFamily == "FontAwesome")));
+        Phone.WaitForPage<SVRInfoPage>();
+    }
 }

@@ -103,15 +103,15 @@ namespace Commissioning.Models
         }
 
         /// <summary>
-        /// The close icon finishes whichever mode is showing. An OK box is just hidden, so its Show
-        /// call stays pending until OK is pressed. A Yes/No box answers false, and a list answers
-        /// -1.
+        /// The close icon finishes whichever mode is showing. An OK box is hidden and its Show
+        /// answers false. A Yes/No box answers false, and a list answers -1.
         /// </summary>
         private void Close_Tapped(object sender, EventArgs e)
         {
             if (mOK.IsVisible)
             {
                 this.IsVisible = false;
+                mTCSFlag.SetResult(false);
             }
             else if (mYes.IsVisible)
             {
@@ -128,9 +128,10 @@ namespace Commissioning.Models
         private void OK_Clicked(object sender, EventArgs e)
         {
             // SetResult throws if the source has already completed, so a second tap on the same
-            // question will throw.
-            mTCSFlag.SetResult(true);
+            // question will throw. The box is hidden first: the awaiting caller resumes inside
+            // SetResult and may show its next question.
             this.IsVisible = false;
+            mTCSFlag.SetResult(true);
         }
 
         private void Yes_Clicked(object sender, EventArgs e)
@@ -144,7 +145,8 @@ namespace Commissioning.Models
         }
 
         /// <summary>
-        /// Returns true once OK is pressed. The box hides itself in OK_Clicked, not here.
+        /// Returns true once OK is pressed, false when the close icon is tapped. The box hides
+        /// itself in OK_Clicked and Close_Tapped, not here.
         /// </summary>
         public async Task<bool> Show(string Title, string Content)
         {
