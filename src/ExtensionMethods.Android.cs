@@ -14,13 +14,13 @@ public static class Extensions
     public static async Task<Android.Graphics.Bitmap> ToBitmap(this ImageSource source, Android.Content.Context context)
     {
         var imageSourceHandler = new FileImageSourceHandler();
-        // Each supported source type goes through the same handler instance.
+        // Each supported source type goes through its own handler.
         if (source is FileImageSource)
             return await imageSourceHandler.LoadImageAsync(source, context);
         else if (source is UriImageSource)
-            return await imageSourceHandler.LoadImageAsync(source, context);
+            return await new UriImageSourceHandler().LoadImageAsync(source, context);
         else if (source is StreamImageSource)
-            return await imageSourceHandler.LoadImageAsync(source, context);
+            return await new StreamImagesourceHandler().LoadImageAsync(source, context);
         return null;
     }
 }

@@ -235,24 +235,28 @@ namespace Microsoft.Maui.Controls.Compatibility.Platform.Android
 
     public class FileImageSourceHandler
     {
-        /// <summary>Reads the image's bytes from its file, address or stream.</summary>
+        /// <summary>Reads the image's bytes from its file; null for any other source.</summary>
+        public async Task<Bitmap> LoadImageAsync(ImageSource imagesource, global::Android.Content.Context context, CancellationToken cancelationToken = default)
+            => imagesource is FileImageSource lFile && File.Exists(lFile.File) ? new Bitmap(await File.ReadAllBytesAsync(lFile.File, cancelationToken)) : null;
+    }
+
+    public class UriImageSourceHandler
+    {
+        /// <summary>Reads the image's bytes from its address; null for any other source.</summary>
+        public async Task<Bitmap> LoadImageAsync(ImageSource imagesource, global::Android.Content.Context context, CancellationToken cancelationToken = default)
+            => imagesource is UriImageSource lUri ? new Bitmap(await new HttpClient().GetByteArrayAsync(lUri.Uri, cancelationToken)) : null;
+    }
+
+    public class StreamImagesourceHandler
+    {
+        /// <summary>Reads the image's bytes from its stream; null for any other source.</summary>
         public async Task<Bitmap> LoadImageAsync(ImageSource imagesource, global::Android.Content.Context context, CancellationToken cancelationToken = default)
         {
-            byte[] lData = imagesource switch
-            {
-                FileImageSource lFile when File.Exists(lFile.File) => await File.ReadAllBytesAsync(lFile.File, cancelationToken),
-                UriImageSource lUri => await new HttpClient().GetByteArrayAsync(lUri.Uri, cancelationToken),
-                IStreamImageSource lStream => await ReadAll(await lStream.GetStreamAsync(cancelationToken)),
-                _ => null
-            };
-            return lData == null ? null : new Bitmap(lData);
-        }
-
-        static async Task<byte[]> ReadAll(Stream stream)
-        {
+            if (imagesource is not IStreamImageSource lSource)
+                return null;
             using var lMemory = new MemoryStream();
-            await stream.CopyToAsync(lMemory);
-            return lMemory.ToArray();
+            await (await lSource.GetStreamAsync(cancelationToken)).CopyToAsync(lMemory, cancelationToken);
+            return new Bitmap(lMemory.ToArray());
         }
     }
 }
