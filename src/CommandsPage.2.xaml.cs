@@ -26,8 +26,8 @@ public partial class FleetCommandsPage : ContentPage
             VisualStateManager.GetVisualStateGroups(frame).Add(commonStates);
 
             var layout = new StackLayout();
-            // Only the content hides; the frame's border and padding stay visible.
-            layout.SetBinding(VisualElement.IsVisibleProperty, "isVisible");
+            // A hidden command hides the whole frame, its border and padding with it.
+            frame.SetBinding(VisualElement.IsVisibleProperty, "isVisible");
 
             var nameLabel = new Label();
             nameLabel.SetBinding(Label.TextProperty, "CommandName");

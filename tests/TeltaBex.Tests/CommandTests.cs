@@ -34,6 +34,17 @@ public class CommandTests : PhoneTest
     }
 
     [Fact]
+    public void AHiddenCommandShowsNoFrame()
+    {
+        Server.Store.Device(1)["Server"]["Commands"].First(c => (string)c["CommandName"] == "Block engine")["isVisible"] = false;
+        var lPage = OpenCommands();
+
+        var lList = lPage.FindByName<CollectionView>("lvwCommands");
+        Assert.False(Read(() => Phone.Row(lList, Api.ActiveCommands[1]).IsVisible));
+        Assert.True(Read(() => Phone.Row(lList, Api.ActiveCommands[0]).IsVisible));
+    }
+
+    [Fact]
     public void EachTransportReachesTheServerAndSmsTakesACredit()
     {
         var lPage = OpenCommands("bob", "bob123");
