@@ -481,12 +481,13 @@ namespace TeltaBex
         }
 
         /// <summary>
-        /// Only the flag is reset here. A timer that already stopped on disappearing is not
-        /// restarted by returning to the page.
+        /// The timer stops once it finds the page gone, so returning to the page starts it again
+        /// while auto-refresh is on.
         /// </summary>
         private void ContentPage_Appearing(object sender, EventArgs e)
         {
             mLoaded = true;
+            AutoRefresh();
         }
 
         private void ContentPage_Disappearing(object sender, EventArgs e)

@@ -115,6 +115,24 @@ public class CommandTests : PhoneTest
     }
 
     [Fact]
+    public void AutoRefreshGoesOnAfterTheResponsePageIsClosed()
+    {
+        var lPage = OpenCommands();
+        Phone.Toggle("chkAutoRefresh", true);
+        Phone.Click("btnResponse");
+        Phone.WaitForPage<FleetCommandsResponsePage>();
+        Thread.Sleep(6000); // the timer's next tick finds the page gone
+        Phone.Back();
+        Phone.WaitForPage<FleetCommandsPage>();
+
+        Choose(lPage, "Locate now");
+        Phone.Click("btnSaveMsg");
+
+        var lList = lPage.FindByName<ListView>("lvwResponses");
+        Phone.WaitFor(() => lList.ItemsSource is List<DeviceResponseData> l && l.Count == 1, "the response");
+    }
+
+    [Fact]
     public void TheSearchBoxFiltersTheCommands()
     {
         var lPage = OpenCommands();
