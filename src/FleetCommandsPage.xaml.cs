@@ -316,9 +316,9 @@ namespace TeltaBex
                 }
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                await App.MakeToast(ex.Message + " occurred while attempting to send command", ToastDuration.Long);
             }
             finally
             {
@@ -378,7 +378,7 @@ namespace TeltaBex
 
             catch (Exception)
             {
-
+                await App.MakeToast("Failed to Send Command", ToastDuration.Long);
             }
             finally
             {
@@ -438,7 +438,7 @@ namespace TeltaBex
 
             catch (Exception)
             {
-
+                await App.MakeToast("Failed to Send Command", ToastDuration.Long);
             }
             finally
             {
@@ -456,9 +456,9 @@ namespace TeltaBex
                 string lResponse = await App.Instance.Api.TachoCheck(txtTacho.Text);
                 await App.MakeToast(lResponse, ToastDuration.Long);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                await App.MakeToast(ex.Message + " occurred while attempting the tacho check", ToastDuration.Long);
             }
         }
 
