@@ -375,7 +375,7 @@ namespace TeltaBex
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                await ErrorHandler(ex.Message + " occurred while drawing the history");
             }
     
 
@@ -482,7 +482,7 @@ namespace TeltaBex
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                await ErrorHandler(ex.Message + " occurred while loading the history");
             }
             finally
             {

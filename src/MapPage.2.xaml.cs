@@ -120,7 +120,7 @@ namespace TeltaBex
             }
             catch (Exception x)
             {
-                x.ToString();
+                App.Instance.Api.ErrorHandler(x.Message + " occurred while attempting to show extras");
             }
             finally
             {
