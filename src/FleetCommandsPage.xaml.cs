@@ -141,7 +141,7 @@ namespace TeltaBex
                 return;
             }
 
-            for (int i = 0; i < App.Instance.Api.ActiveCommands.Count; i++)
+            for (int i = 0; i < App.Instance.Api.ActiveCommands?.Count; i++)
             {
                 // This is a case-insensitive substring match on the name. For example, "gps"
                 // matches "Reset GPS".

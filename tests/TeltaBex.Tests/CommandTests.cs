@@ -143,6 +143,20 @@ public class CommandTests : PhoneTest
     }
 
     [Fact]
+    public void SearchingCommandsThatCouldNotBeLoadedFindsNone()
+    {
+        OpenDevice(LogIn(), "Van 1");
+        Server.Stop().GetAwaiter().GetResult();
+        Phone.Tap("imgCommands");
+        var lPage = Phone.WaitForPage<FleetCommandsPage>();
+        Phone.WaitFor(() => !lPage.FindByName<ActivityIndicator>("Loading").IsRunning, "the failed load");
+
+        Phone.Type("searchBar", "gps");
+
+        Assert.Empty(Listed(lPage));
+    }
+
+    [Fact]
     public void TheTachoCheckShowsTheServersAnswer()
     {
         OpenCommands();
