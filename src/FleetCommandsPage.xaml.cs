@@ -141,7 +141,7 @@ namespace TeltaBex
                 return;
             }
 
-            for (int i = 0; i < App.Instance.Api.ActiveCommands.Count; i++)
+            for (int i = 0; i < App.Instance.Api.ActiveCommands?.Count; i++)
             {
                 // This is a case-insensitive substring match on the name. For example, "gps"
                 // matches "Reset GPS".
@@ -316,9 +316,9 @@ namespace TeltaBex
                 }
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                await App.MakeToast(ex.Message + " occurred while attempting to send command", ToastDuration.Long);
             }
             finally
             {
@@ -378,7 +378,7 @@ namespace TeltaBex
 
             catch (Exception)
             {
-
+                await App.MakeToast("Failed to Send Command", ToastDuration.Long);
             }
             finally
             {
@@ -438,7 +438,7 @@ namespace TeltaBex
 
             catch (Exception)
             {
-
+                await App.MakeToast("Failed to Send Command", ToastDuration.Long);
             }
             finally
             {
@@ -456,9 +456,9 @@ namespace TeltaBex
                 string lResponse = await App.Instance.Api.TachoCheck(txtTacho.Text);
                 await App.MakeToast(lResponse, ToastDuration.Long);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                await App.MakeToast(ex.Message + " occurred while attempting the tacho check", ToastDuration.Long);
             }
         }
 
@@ -481,12 +481,13 @@ namespace TeltaBex
         }
 
         /// <summary>
-        /// Only the flag is reset here. A timer that already stopped on disappearing is not
-        /// restarted by returning to the page.
+        /// The timer stops once it finds the page gone, so returning to the page starts it again
+        /// while auto-refresh is on.
         /// </summary>
         private void ContentPage_Appearing(object sender, EventArgs e)
         {
             mLoaded = true;
+            AutoRefresh();
         }
 
         private void ContentPage_Disappearing(object sender, EventArgs e)

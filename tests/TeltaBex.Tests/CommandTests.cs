@@ -45,6 +45,20 @@ public class CommandTests : PhoneTest
         var lPage = Phone.WaitForPage<FleetCommandsPage>();
         Phone.WaitFor(() => !Read(() => lPage.FindByName<ActivityIndicator>("Loading").IsRunning), "the commands to load");
         Assert.Empty(Listed(lPage));
+
+        Phone.Type("searchBar", "gps");
+        Assert.Empty(Listed(lPage));
+    }
+
+    [Fact]
+    public void AHiddenCommandShowsNoFrame()
+    {
+        Server.Store.Device(1)["Server"]["Commands"].First(c => (string)c["CommandName"] == "Block engine")["isVisible"] = false;
+        var lPage = OpenCommands();
+
+        var lList = lPage.FindByName<CollectionView>("lvwCommands");
+        Assert.False(Read(() => Phone.Row(lList, Api.ActiveCommands[1]).IsVisible));
+        Assert.True(Read(() => Phone.Row(lList, Api.ActiveCommands[0]).IsVisible));
     }
 
     [Fact]
@@ -115,6 +129,24 @@ public class CommandTests : PhoneTest
         var lResponses = Phone.WaitForPage<FleetCommandsResponsePage>();
         var lShown = Read(() => ((IEnumerable<DeviceResponseData>)lResponses.FindByName<CollectionView>("lvwResponses").ItemsSource).Single());
         Assert.Equal(("Locate now", true), (lShown.Data, lShown.IsDelivered));
+    }
+
+    [Fact]
+    public void AutoRefreshGoesOnAfterTheResponsePageIsClosed()
+    {
+        var lPage = OpenCommands();
+        Phone.Toggle("chkAutoRefresh", true);
+        Phone.Click("btnResponse");
+        Phone.WaitForPage<FleetCommandsResponsePage>();
+        Thread.Sleep(6000); // the timer's next tick finds the page gone
+        Phone.Back();
+        Phone.WaitForPage<FleetCommandsPage>();
+
+        Choose(lPage, "Locate now");
+        Phone.Click("btnSaveMsg");
+
+        var lList = lPage.FindByName<ListView>("lvwResponses");
+        Phone.WaitFor(() => lList.ItemsSource is List<DeviceResponseData> l && l.Count == 1, "the response");
     }
 
     [Fact]
