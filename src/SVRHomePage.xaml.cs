@@ -327,6 +327,8 @@ public partial class SVRHomePage : ContentPage
     /// </summary>
     private async void Back()
     {
+        // The list is no longer polled once the page is closed.
+        mPoller.Stop();
         await Navigation.PopModalAsync();
     }
 

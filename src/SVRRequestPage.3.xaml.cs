@@ -593,6 +593,9 @@ public partial class SVRRequestPage : ContentPage
 
     private async void AlarmDelay_Clicked(object sender, EventArgs e)
     {
+        // A tap while another call runs returns here, before the finally that stops the spinner.
+        if (actLoading.IsRunning == true)
+            return;
 
         try
         {
@@ -675,6 +678,10 @@ public partial class SVRRequestPage : ContentPage
     /// </summary>
     private async void ActivateAlarm(int Contact)
     {
+        // A tap while another call runs returns here, before the finally that stops the spinner.
+        if (actLoading.IsRunning == true)
+            return;
+
         try
         {
             if (actLoading.IsRunning == false)

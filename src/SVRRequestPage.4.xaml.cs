@@ -19,6 +19,10 @@ namespace TeltaBex
         /// </summary>
         private async Task DisplayAlarm(int Asset)
         {
+            // A call made while another runs returns here, before the finally that stops the spinner.
+            if (actLoading.IsRunning)
+                return;
+
             try
             {
                 if (!actLoading.IsRunning)
@@ -49,8 +53,8 @@ namespace TeltaBex
             }
             finally
             {
-                // Runs on every path, including the early return and any swallowed exception, so
-                // the spinner never stays on.
+                // Runs on every path in the try, including the return on a null response and any
+                // swallowed exception, so the spinner never stays on.
                 actLoading.IsRunning = false;
             }
         }

@@ -141,15 +141,19 @@ public partial class SVRRequestPage : ContentPage
     {
     }
     /// <summary>
-    /// async void: callers cannot await it, and any error inside the try is swallowed. If the API
-    /// call fails, the form keeps its previous values, but the type selection below still runs
-    /// against the old mRequest.
+    /// async void: callers cannot await it. If the API call fails or gives no request, the user is
+    /// told and the method stops.
     /// </summary>
     private async void NewRequest()
     {
         try
         {
             mRequest = await App.Instance.Api.SvrApi.GetSVRRequest(mActiveDevice.AssetID, "", "");
+            if (mRequest == null)
+            {
+                MessageBox.Show("", "Unable to get the SVR request at the moment");
+                return;
+            }
             // These bindings have no null checks. The stream is only built when the image loads,
             // so a missing photo fails at that point rather than here.
             imgPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto1); });
@@ -240,9 +244,10 @@ public partial class SVRRequestPage : ContentPage
         }
         catch (Exception)
         {
+            MessageBox.Show("", "Unable to get the SVR request at the moment");
+            return;
         }
-        // This runs even when the fetch failed. A null mRequest or mTest then throws here, and
-        // nothing catches it. The new request starts on page 1, whereas LoadData starts on page 0.
+        // The new request starts on page 1, whereas LoadData starts on page 0.
         if (mTypes.Count == 1)
         {
             cmbApprovalType.SelectedIndex = 0;
@@ -254,9 +259,9 @@ public partial class SVRRequestPage : ContentPage
         {
             if (mRequest.tType > 0)
             {
-                // Unlike LoadData, there is no try here. A tType missing from mTypes gives index
-                // -1 and a null SelectedItem, and the cast throws.
-                cmbApprovalType.SelectedIndex = mTypes.FindIndex(x => x.ReqType == mRequest.tType);
+                // A tType missing from mTypes selects the first entry, the "Select Approval Type"
+                // placeholder, as LoadData and LoadRequest do.
+                cmbApprovalType.SelectedIndex = Math.Max(mTypes.FindIndex(x => x.ReqType == mRequest.tType), 0);
                 mTest.tType = ((SVRAvailableTypes)cmbApprovalType.SelectedItem).ReqType;
             }
             PageIndex = 1;

@@ -284,4 +284,51 @@ public class SvrTests : PhoneTest
         Phone.Tap("imgSave");
         Assert.Equal(lFile, Phone.Shared.Single());
     }
+
+    [Fact]
+    public void ASuspensionClearedOffersSuspendAgain()
+    {
+        Info("Van 1");
+        Phone.Click("btnDelayAlarm");
+        var lPage = Phone.WaitForPage<SVRAlarmDelayPage>();
+        Phone.Click("btnSuspend");
+        Answer("Yes");
+        Phone.WaitFor(() => lPage.FindByName<View>("ActiveStack").IsVisible, "the suspension");
+
+        Phone.Click(Button(lPage, "Clear"));
+        Answer("Yes");
+
+        Phone.WaitFor(() => lPage.FindByName<View>("InactiveStack").IsVisible, "the inactive layout");
+        Assert.True(View<Button>(lPage, "btnSuspend").IsVisible);
+    }
+
+    [Fact]
+    public void TheActiveAlarmTappedAgainWhileItLoadsOpensOnce()
+    {
+        var lPage = Info("Van 1");
+        Phone.Click("btnActivateAlarm");
+        Phone.Tap("ActivateContact2");
+        Answer("Yes");
+        Phone.WaitFor(() => lPage.FindByName<Button>("btnActiveAlarm").IsVisible, "the active alarm");
+
+        // Tapped three times before the alarm's details arrive.
+        var lButton = View<Button>(lPage, "btnActiveAlarm");
+        Phone.Ui.Invoke(() => { Phone.Click(lButton); Phone.Click(lButton); Phone.Click(lButton); });
+        Phone.WaitForPage<SVRAlarmActivePage>();
+        Thread.Sleep(1000);
+        Assert.Single(Read(() => Phone.Window.Navigation.ModalStack.OfType<SVRAlarmActivePage>().ToList()));
+    }
+
+    [Fact]
+    public void TheClosedSvrPageStopsPolling()
+    {
+        OpenSvr();
+        Phone.Click("btnBack");
+        Phone.WaitForPage<FleetMapPage>();
+
+        lock (Server.Store) Svr(2)["Status"] = 4;
+        Thread.Sleep(17000);
+
+        Assert.Contains(Listed(), d => d.Name == "Car 2" && d.StatusTxt == "Apply");
+    }
 }
