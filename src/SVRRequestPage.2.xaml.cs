@@ -226,7 +226,7 @@ public partial class SVRRequestPage : ContentPage
                     {
                         imgPhoto5.Source = ImageSource.FromStream(() => new MemoryStream(Photo));
                         imgPhoto5.IsVisible = true;
-                        imgClearPhoto4.IsVisible = false;
+                        imgClearPhoto5.IsVisible = true;
                         imgSummaryPhoto7.Source = imgPhoto5.Source;
                     }
                     mRequest.InstallPhoto5 = Photo;
@@ -478,6 +478,7 @@ public partial class SVRRequestPage : ContentPage
                         flippedCanvas.Translate(flippedImageInfo.Width, flippedImageInfo.Height);
                         flippedCanvas.RotateDegrees(180);
                         flippedCanvas.DrawBitmap(originalBitmap, 0, 0);
+                        flippedCanvas.Dispose();
                         break;
 
                     case 90: // Rotate 90 degrees clockwise
@@ -492,6 +493,7 @@ public partial class SVRRequestPage : ContentPage
                         canvas90.Translate(rotated90ImageInfo.Width, 0);
                         canvas90.RotateDegrees(90);
                         canvas90.DrawBitmap(originalBitmap, 0, 0);
+                        canvas90.Dispose();
                         break;
 
                     case 270: // Rotate 270 degrees clockwise
@@ -504,6 +506,7 @@ public partial class SVRRequestPage : ContentPage
                         canvas270.Translate(0, rotated270ImageInfo.Height);
                         canvas270.RotateDegrees(270);
                         canvas270.DrawBitmap(originalBitmap, 0, 0);
+                        canvas270.Dispose();
                         break;
 
                     default:
@@ -511,6 +514,7 @@ public partial class SVRRequestPage : ContentPage
                 }
 
                 // Encode the rotated image
+                using (rotatedImage)
                 using (var outputStream = new MemoryStream())
                 {
                     rotatedImage.Encode(outputStream, SKEncodedImageFormat.Jpeg, 100);
@@ -553,7 +557,7 @@ public partial class SVRRequestPage : ContentPage
             }
             catch (Exception ex)
             {
-
+                App.MakeToast("Unable to take the photo, please try again");
             }
         }
 
@@ -611,11 +615,12 @@ public partial class SVRRequestPage : ContentPage
             // save the file into local storage
             lResult = Path.Combine(FileSystem.CacheDirectory, Photo.FileName);
             using (var stream = await Photo.OpenReadAsync())
-            using (var newStream = File.OpenWrite(lResult))
+            using (var newStream = File.Create(lResult))
                  await stream.CopyToAsync(newStream);
         }
         catch (Exception ex)
         {
+            lResult = null;
         }
 
         return lResult;
@@ -677,7 +682,7 @@ public partial class SVRRequestPage : ContentPage
                     var lm = ImageView.Source as StreamImageSource;
                     if (lm != null)
                     {
-                        var lr = await lm.Stream(CancellationToken.None);
+                        using var lr = await lm.Stream(CancellationToken.None);
                         using (var memoryStream = new System.IO.MemoryStream())
                         {
                             await lr.CopyToAsync(memoryStream);

@@ -67,8 +67,8 @@ public partial class SVRRequestPage : ContentPage
 
     /// <summary>
     /// Submits the request and returns true only when the server reports SubmittedOK. A null result
-    /// shows a retry message, and any exception is swallowed and returns false. The spinner is
-    /// always stopped in finally.
+    /// or an exception shows a retry message and returns false. The spinner is always stopped in
+    /// finally.
     /// </summary>
     private async Task<bool> SubmitSVR(SVRRequestModel lRequest)
     {
@@ -96,7 +96,7 @@ public partial class SVRRequestPage : ContentPage
 
 
         }
-        catch (Exception) { }
+        catch (Exception) { MessageBox.Show("", "Unable to submit your SVR request at the moment. please try again..."); }
         finally { actLoading.IsRunning = false; }
 
         return lResult;
@@ -611,7 +611,7 @@ public partial class SVRRequestPage : ContentPage
 
             }
         }
-        catch (Exception) { return; }
+        catch (Exception) { MessageBox.Show("", "Unable to get alarm delay settings at the moment"); }
         finally { actLoading.IsRunning = false; }
     }
 
@@ -719,9 +719,8 @@ public partial class SVRRequestPage : ContentPage
                         {
                             // The device list is fetched again so that the page reloads with the
                             // alarm state the server now reports. If the current device is no
-                            // longer in that list, mActiveDevice becomes null and the page is not
-                            // reloaded.
-                            mActiveDevice = lViableDevices.Find(x => x.AssetID == mActiveDevice.AssetID);
+                            // longer in that list, mActiveDevice is kept as it was.
+                            mActiveDevice = lViableDevices.Find(x => x.AssetID == mActiveDevice.AssetID) ?? mActiveDevice;
                             if (mActiveDevice != null)
                                 LoadRequest(mActiveDevice);
                         }
@@ -732,7 +731,7 @@ public partial class SVRRequestPage : ContentPage
                 }
             }
         }
-        catch (Exception) { return; }
+        catch (Exception) { MessageBox.Show("Unable to Activate", "Unable to activate alarm on this device"); }
         finally { actLoading.IsRunning = false; }
     }
 

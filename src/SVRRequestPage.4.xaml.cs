@@ -50,11 +50,12 @@ namespace TeltaBex
             }
             catch (Exception)
             {
+                MessageBox.Show("", "Unable to get alarm details at the moment");
             }
             finally
             {
-                // Runs on every path in the try, including the return on a null response and any
-                // swallowed exception, so the spinner never stays on.
+                // Runs on every path in the try, including the return on a null response and a
+                // failed fetch, so the spinner never stays on.
                 actLoading.IsRunning = false;
             }
         }

@@ -114,7 +114,6 @@ public partial class SVRRequestPage : ContentPage
         txtCustomerCounty.Text = mRequest.CustomerInfo.State;
         txtCustomerCountry.Text = mRequest.CustomerInfo.Country;
         txtCustomerPostcode.Text = mRequest.CustomerInfo.PostCode;
-        // Insurance is filled here, but NewRequest does not refill it.
         txtCustomnerInsurance.Text = mRequest.InsuranceCompany;
         txtReg.Text = mRequest.VehicleReg;
         txtMake.Text = mRequest.VehicleMake;
@@ -184,6 +183,7 @@ public partial class SVRRequestPage : ContentPage
             txtCustomerCounty.Text = mRequest.CustomerInfo.State;
             txtCustomerCountry.Text = mRequest.CustomerInfo.Country;
             txtCustomerPostcode.Text = mRequest.CustomerInfo.PostCode;
+            txtCustomnerInsurance.Text = mRequest.InsuranceCompany;
             txtReg.Text = mRequest.VehicleReg;
             txtMake.Text = mRequest.VehicleMake;
             txtModel.Text = mRequest.VehicleModel;
@@ -276,11 +276,12 @@ public partial class SVRRequestPage : ContentPage
     {
         ImageView.Dispatcher.Dispatch(async () =>
         {
-            var b = await DrawBoard.GetImageStream(300, 300);
-            // The stream is kept in a local so the factory returns that exact instance. A factory
-            // called a second time gets the same, already-read stream.
-            var stream = b;
-            ImageView.Source = ImageSource.FromStream(() => stream);
+            using var b = await DrawBoard.GetImageStream(300, 300);
+            // The image is kept as bytes, so each read of the source gets a fresh stream.
+            using var stream = new MemoryStream();
+            await b.CopyToAsync(stream);
+            byte[] lImage = stream.ToArray();
+            ImageView.Source = ImageSource.FromStream(() => new MemoryStream(lImage));
         });
 
     }
@@ -293,7 +294,7 @@ public partial class SVRRequestPage : ContentPage
 
     /// <summary>
     /// Shows an existing request read-only on the summary page (PageIndex 9) for the given device.
-    /// Every failure is caught and dropped, and the loading spinner is always stopped in finally.
+    /// A failure is caught and shown, and the loading spinner is always stopped in finally.
     /// </summary>
     protected async void LoadRequest(SVRViableDevices Device)
     {
@@ -393,7 +394,7 @@ public partial class SVRRequestPage : ContentPage
                         else
                         {
                             lblExpiry.Text = "Expires " + StartDate.ToString("ddd dd MMM yyyy HH:mm");
-                            lblExpiry.SetDynamicResource(Label.TextColorProperty, "WarningColor");
+                            lblExpiry.SetDynamicResource(Label.TextColorProperty, "HighlightColor");
                         }
                     }
                     else
@@ -414,6 +415,7 @@ public partial class SVRRequestPage : ContentPage
         catch (Exception ex)
         {
             ex.ToString();
+            MessageBox.Show("", "Unable to get SVR data at the moment");
         }
         finally
         {
