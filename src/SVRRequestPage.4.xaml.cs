@@ -19,6 +19,10 @@ namespace TeltaBex
         /// </summary>
         private async Task DisplayAlarm(int Asset)
         {
+            // A call made while another runs returns here, before the finally that stops the spinner.
+            if (actLoading.IsRunning)
+                return;
+
             try
             {
                 if (!actLoading.IsRunning)
@@ -46,11 +50,12 @@ namespace TeltaBex
             }
             catch (Exception)
             {
+                MessageBox.Show("", "Unable to get alarm details at the moment");
             }
             finally
             {
-                // Runs on every path, including the early return and any swallowed exception, so
-                // the spinner never stays on.
+                // Runs on every path in the try, including the return on a null response and a
+                // failed fetch, so the spinner never stays on.
                 actLoading.IsRunning = false;
             }
         }

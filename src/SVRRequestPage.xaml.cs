@@ -114,7 +114,6 @@ public partial class SVRRequestPage : ContentPage
         txtCustomerCounty.Text = mRequest.CustomerInfo.State;
         txtCustomerCountry.Text = mRequest.CustomerInfo.Country;
         txtCustomerPostcode.Text = mRequest.CustomerInfo.PostCode;
-        // Insurance is filled here, but NewRequest does not refill it.
         txtCustomnerInsurance.Text = mRequest.InsuranceCompany;
         txtReg.Text = mRequest.VehicleReg;
         txtMake.Text = mRequest.VehicleMake;
@@ -141,15 +140,19 @@ public partial class SVRRequestPage : ContentPage
     {
     }
     /// <summary>
-    /// async void: callers cannot await it, and any error inside the try is swallowed. If the API
-    /// call fails, the form keeps its previous values, but the type selection below still runs
-    /// against the old mRequest.
+    /// async void: callers cannot await it. If the API call fails or gives no request, the user is
+    /// told and the method stops.
     /// </summary>
     private async void NewRequest()
     {
         try
         {
             mRequest = await App.Instance.Api.SvrApi.GetSVRRequest(mActiveDevice.AssetID, "", "");
+            if (mRequest == null)
+            {
+                MessageBox.Show("", "Unable to get the SVR request at the moment");
+                return;
+            }
             // These bindings have no null checks. The stream is only built when the image loads,
             // so a missing photo fails at that point rather than here.
             imgPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto1); });
@@ -180,6 +183,7 @@ public partial class SVRRequestPage : ContentPage
             txtCustomerCounty.Text = mRequest.CustomerInfo.State;
             txtCustomerCountry.Text = mRequest.CustomerInfo.Country;
             txtCustomerPostcode.Text = mRequest.CustomerInfo.PostCode;
+            txtCustomnerInsurance.Text = mRequest.InsuranceCompany;
             txtReg.Text = mRequest.VehicleReg;
             txtMake.Text = mRequest.VehicleMake;
             txtModel.Text = mRequest.VehicleModel;
@@ -240,9 +244,10 @@ public partial class SVRRequestPage : ContentPage
         }
         catch (Exception)
         {
+            MessageBox.Show("", "Unable to get the SVR request at the moment");
+            return;
         }
-        // This runs even when the fetch failed. A null mRequest or mTest then throws here, and
-        // nothing catches it. The new request starts on page 1, whereas LoadData starts on page 0.
+        // The new request starts on page 1, whereas LoadData starts on page 0.
         if (mTypes.Count == 1)
         {
             cmbApprovalType.SelectedIndex = 0;
@@ -254,9 +259,9 @@ public partial class SVRRequestPage : ContentPage
         {
             if (mRequest.tType > 0)
             {
-                // Unlike LoadData, there is no try here. A tType missing from mTypes gives index
-                // -1 and a null SelectedItem, and the cast throws.
-                cmbApprovalType.SelectedIndex = mTypes.FindIndex(x => x.ReqType == mRequest.tType);
+                // A tType missing from mTypes selects the first entry, the "Select Approval Type"
+                // placeholder, as LoadData and LoadRequest do.
+                cmbApprovalType.SelectedIndex = Math.Max(mTypes.FindIndex(x => x.ReqType == mRequest.tType), 0);
                 mTest.tType = ((SVRAvailableTypes)cmbApprovalType.SelectedItem).ReqType;
             }
             PageIndex = 1;
@@ -271,11 +276,12 @@ public partial class SVRRequestPage : ContentPage
     {
         ImageView.Dispatcher.Dispatch(async () =>
         {
-            var b = await DrawBoard.GetImageStream(300, 300);
-            // The stream is kept in a local so the factory returns that exact instance. A factory
-            // called a second time gets the same, already-read stream.
-            var stream = b;
-            ImageView.Source = ImageSource.FromStream(() => stream);
+            using var b = await DrawBoard.GetImageStream(300, 300);
+            // The image is kept as bytes, so each read of the source gets a fresh stream.
+            using var stream = new MemoryStream();
+            await b.CopyToAsync(stream);
+            byte[] lImage = stream.ToArray();
+            ImageView.Source = ImageSource.FromStream(() => new MemoryStream(lImage));
         });
 
     }
@@ -288,7 +294,7 @@ public partial class SVRRequestPage : ContentPage
 
     /// <summary>
     /// Shows an existing request read-only on the summary page (PageIndex 9) for the given device.
-    /// Every failure is caught and dropped, and the loading spinner is always stopped in finally.
+    /// A failure is caught and shown, and the loading spinner is always stopped in finally.
     /// </summary>
     protected async void LoadRequest(SVRViableDevices Device)
     {
@@ -388,7 +394,7 @@ public partial class SVRRequestPage : ContentPage
                         else
                         {
                             lblExpiry.Text = "Expires " + StartDate.ToString("ddd dd MMM yyyy HH:mm");
-                            lblExpiry.SetDynamicResource(Label.TextColorProperty, "WarningColor");
+                            lblExpiry.SetDynamicResource(Label.TextColorProperty, "HighlightColor");
                         }
                     }
                     else
@@ -409,6 +415,7 @@ public partial class SVRRequestPage : ContentPage
         catch (Exception ex)
         {
             ex.ToString();
+            MessageBox.Show("", "Unable to get SVR data at the moment");
         }
         finally
         {
