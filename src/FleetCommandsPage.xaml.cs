@@ -21,6 +21,8 @@ namespace TeltaBex
         /// once the page is off screen.
         /// </summary>
         bool mLoaded = true;
+        /// <summary>True while an auto-refresh timer runs.</summary>
+        bool mRefreshing;
 
         public FleetCommandsPage()
         {
@@ -203,13 +205,14 @@ namespace TeltaBex
         }
 
         /// <summary>
-        /// Every call while the toggle is on starts a new 5-second timer. Each timer ends on its
-        /// own once the page disappears or the toggle is turned off.
+        /// A call while the toggle is on starts a 5-second timer, unless one still runs. The timer
+        /// ends on its own once the page disappears or the toggle is turned off.
         /// </summary>
         private void AutoRefresh()
         {
-            if (chkAutoRefresh.IsToggled)
+            if (chkAutoRefresh.IsToggled && !mRefreshing)
             {
+                mRefreshing = true;
                 Device.StartTimer(TimeSpan.FromSeconds(5), () =>
                 {
                     if (mLoaded)
@@ -218,7 +221,7 @@ namespace TeltaBex
                     }
                     // Returning false stops this timer. It keeps running only while the page is
                     // shown and auto-refresh is on.
-                    return mLoaded && chkAutoRefresh.IsToggled;
+                    return mRefreshing = mLoaded && chkAutoRefresh.IsToggled;
                 });
             }
         }
