@@ -604,8 +604,14 @@ public partial class SVRRequestPage : ContentPage
                 actLoading.IsRunning = true;
 
                 // The alarm delay settings are loaded before the page is built, so a failed fetch
-                // or an exception means the page never opens.
-                SVRAlarmDelayPage lAlarmDelayPage = new SVRAlarmDelayPage(await App.Instance.Api.SvrApi.GetSVRAlarmDelay(mRequest.AssetID));
+                // (no record) or an exception means the page never opens.
+                SVRSuspend lDelay = await App.Instance.Api.SvrApi.GetSVRAlarmDelay(mRequest.AssetID);
+                if (lDelay == null)
+                {
+                    MessageBox.Show("", "Unable to get alarm delay settings at the moment");
+                    return;
+                }
+                SVRAlarmDelayPage lAlarmDelayPage = new SVRAlarmDelayPage(lDelay);
                     
                 await Application.Current.MainPage.Navigation.PushModalAsync(lAlarmDelayPage);
 

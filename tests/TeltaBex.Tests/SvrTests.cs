@@ -323,6 +323,18 @@ public class SvrTests : PhoneTest
     }
 
     [Fact]
+    public void ASuspensionThatCannotBeFetchedIsNotOpened()
+    {
+        Info("Van 1");
+        Server.Stop().Wait();
+
+        Phone.Click("btnDelayAlarm");
+
+        Assert.Equal("Unable to get alarm delay settings at the moment", Answer("OK"));
+        Assert.IsType<SVRInfoPage>(Phone.CurrentPage);
+    }
+
+    [Fact]
     public void TheActiveAlarmTappedAgainWhileItLoadsOpensOnce()
     {
         var lPage = Info("Van 1");
