@@ -267,6 +267,11 @@ public class SvrTests : PhoneTest
         Assert.InRange(lUntil, DateTime.Now.AddMinutes(89), DateTime.Now.AddMinutes(91));
         Assert.Equal((1, 30), ((int)Svr(1)["Delay"]["Hours"], (int)Svr(1)["Delay"]["Minutes"]));
         Assert.Equal(lUntil.ToString("dd MMM HH:mm"), View<Label>(lPage, "lblSuspended").Text);
+
+        Phone.Click(Button(lPage, "Clear"));
+        Answer("Yes");
+        Phone.WaitFor(() => lPage.FindByName<View>("InactiveStack").IsVisible, "the inactive layout");
+        Assert.True(View<Button>(lPage, "btnSuspend").IsVisible);
     }
 
     [Fact]
@@ -303,23 +308,6 @@ public class SvrTests : PhoneTest
         Phone.WaitFor(() => lBox.IsVisible && Button(lAlarm, "OK") != null, "the message");
         Phone.Tap(Read(() => ((IVisualTreeElement)lBox).GetVisualTreeDescendants().OfType<Label>().Single(l => l.FontFamily == "FontAwesome")));
         Phone.WaitForPage<SVRInfoPage>();
-    }
-
-    [Fact]
-    public void ASuspensionClearedOffersSuspendAgain()
-    {
-        Info("Van 1");
-        Phone.Click("btnDelayAlarm");
-        var lPage = Phone.WaitForPage<SVRAlarmDelayPage>();
-        Phone.Click("btnSuspend");
-        Answer("Yes");
-        Phone.WaitFor(() => lPage.FindByName<View>("ActiveStack").IsVisible, "the suspension");
-
-        Phone.Click(Button(lPage, "Clear"));
-        Answer("Yes");
-
-        Phone.WaitFor(() => lPage.FindByName<View>("InactiveStack").IsVisible, "the inactive layout");
-        Assert.True(View<Button>(lPage, "btnSuspend").IsVisible);
     }
 
     [Fact]
