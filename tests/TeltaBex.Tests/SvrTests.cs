@@ -61,6 +61,17 @@ public class SvrTests : PhoneTest
         return lMessage;
     }
 
+    /// <summary>Van 1's request with an alarm activated for its second contact.</summary>
+    private SVRInfoPage ActivateAlarm()
+    {
+        var lPage = Info("Van 1");
+        Phone.Click("btnActivateAlarm");
+        Phone.Tap("ActivateContact2");
+        Answer("Yes");
+        Phone.WaitFor(() => lPage.FindByName<Button>("btnActiveAlarm").IsVisible, "the active alarm");
+        return lPage;
+    }
+
     /// <summary>Next, and waits for the panel it leads to.</summary>
     private void Next(Page page, string panel)
     {
@@ -293,11 +304,7 @@ public class SvrTests : PhoneTest
     [Fact]
     public void TheCloseIconOnTheAlarmClearedMessageGoesOnAsOkDoes()
     {
-        var lPage = Info("Van 1");
-        Phone.Click("btnActivateAlarm");
-        Phone.Tap("ActivateContact2");
-        Answer("Yes");
-        Phone.WaitFor(() => lPage.FindByName<Button>("btnActiveAlarm").IsVisible, "the active alarm");
+        ActivateAlarm();
         Phone.Click("btnActiveAlarm");
         var lAlarm = Phone.WaitForPage<SVRAlarmActivePage>();
         Phone.Location = new(53.8010, -1.5490);
@@ -325,11 +332,7 @@ public class SvrTests : PhoneTest
     [Fact]
     public void TheActiveAlarmTappedAgainWhileItLoadsOpensOnce()
     {
-        var lPage = Info("Van 1");
-        Phone.Click("btnActivateAlarm");
-        Phone.Tap("ActivateContact2");
-        Answer("Yes");
-        Phone.WaitFor(() => lPage.FindByName<Button>("btnActiveAlarm").IsVisible, "the active alarm");
+        var lPage = ActivateAlarm();
 
         // Tapped three times before the alarm's details arrive.
         var lButton = View<Button>(lPage, "btnActiveAlarm");
