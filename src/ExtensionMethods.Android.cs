@@ -18,7 +18,7 @@ public static class Extensions
         if (source is FileImageSource)
             return await imageSourceHandler.LoadImageAsync(source, context);
         else if (source is UriImageSource)
-            return await new UriImageSourceHandler().LoadImageAsync(source, context);
+            return await new ImageLoaderSourceHandler().LoadImageAsync(source, context);
         else if (source is StreamImageSource)
             return await new StreamImagesourceHandler().LoadImageAsync(source, context);
         return null;

@@ -240,7 +240,7 @@ namespace Microsoft.Maui.Controls.Compatibility.Platform.Android
             => imagesource is FileImageSource lFile && File.Exists(lFile.File) ? new Bitmap(await File.ReadAllBytesAsync(lFile.File, cancelationToken)) : null;
     }
 
-    public class UriImageSourceHandler
+    public class ImageLoaderSourceHandler
     {
         /// <summary>Reads the image's bytes from its address; null for any other source.</summary>
         public async Task<Bitmap> LoadImageAsync(ImageSource imagesource, global::Android.Content.Context context, CancellationToken cancelationToken = default)
