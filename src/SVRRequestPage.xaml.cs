@@ -140,19 +140,14 @@ public partial class SVRRequestPage : ContentPage
     {
     }
     /// <summary>
-    /// async void: callers cannot await it. If the API call fails or gives no request, the user is
-    /// told and the method stops.
+    /// async void: callers cannot await it. A device with no request gets an empty one, as the SVR
+    /// home page gives it; if filling the form fails, the user is told and the method stops.
     /// </summary>
     private async void NewRequest()
     {
         try
         {
-            mRequest = await App.Instance.Api.SvrApi.GetSVRRequest(mActiveDevice.AssetID, "", "");
-            if (mRequest == null)
-            {
-                MessageBox.Show("", "Unable to get the SVR request at the moment");
-                return;
-            }
+            mRequest = await App.Instance.Api.SvrApi.GetSVRRequest(mActiveDevice.AssetID, "", "") ?? new SVRRequestModel() { AssetID = mActiveDevice.AssetID, CustomerInfo = new Address() };
             // These bindings have no null checks. The stream is only built when the image loads,
             // so a missing photo fails at that point rather than here.
             imgPhoto1.Source = ImageSource.FromStream(() => { return new MemoryStream(mRequest.InstallPhoto1); });
