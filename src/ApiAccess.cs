@@ -418,7 +418,7 @@ namespace TeltaBex {
                     os = device.GetOSVersion();
                 }
 
-                int OS = 2;
+                int OS = Convert.ToInt32(OSTypeEnum.iOS);
                 if (Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.iOS)
                 {
                     OS = Convert.ToInt32(OSTypeEnum.iOS);
@@ -429,7 +429,7 @@ namespace TeltaBex {
                 }
 
                 if (App.Instance.Api.Cache.GetMinStreamQuality) { 
-                    OS = 2;
+                    OS = Convert.ToInt32(OSTypeEnum.iOS);
                 }
 
                 if (SelectedDevice != null)
@@ -563,13 +563,13 @@ namespace TeltaBex {
                             if(App.Instance.Api.Cache.Logins == null) {
                                 App.Instance.Api.Cache.Logins = new List<LoginDetails>();
                             }
-                            var lResult2 = App.Instance.Api.Cache.Logins.Find(x => x.AccountName == Account);
+                            var lSavedLogin = App.Instance.Api.Cache.Logins.Find(x => x.AccountName == Account);
 
-                            if(lResult2 == null) {
+                            if(lSavedLogin == null) {
                                 App.Instance.Api.Cache.Logins.Add(new LoginDetails(Account, Username, Password));
                             } else {
-                                lResult2.Username = Username;
-                                lResult2.Password = Password;
+                                lSavedLogin.Username = Username;
+                                lSavedLogin.Password = Password;
                             }
                         } else {
                             App.Instance.Api.Cache.Account = null;
@@ -749,29 +749,29 @@ namespace TeltaBex {
 
                             if (Journey.JourneyOverview.Length > 0) {
                                 
-                                foreach (var Journey2 in Journey.JourneyOverview) {
-                                    var lRaw = Journey.RawDataDay[Journey2.JourneyStartInt];
+                                foreach (var lOverview in Journey.JourneyOverview) {
+                                    var lRaw = Journey.RawDataDay[lOverview.JourneyStartInt];
 
-                                    Journey2.StartTime = ((DateTime)lRaw.DateTime).ToString("HH:mm");
-                                    Journey2.StartAddress = lRaw.Location;
-                                    Journey2.StartImage = Data.StartSource;
+                                    lOverview.StartTime = ((DateTime)lRaw.DateTime).ToString("HH:mm");
+                                    lOverview.StartAddress = lRaw.Location;
+                                    lOverview.StartImage = Data.StartSource;
 
-                                    lRaw = Journey.RawDataDay[Journey2.JourneyEndInt];
+                                    lRaw = Journey.RawDataDay[lOverview.JourneyEndInt];
 
-                                    Journey2.EndTime = ((DateTime)lRaw.DateTime).ToString("HH:mm");
-                                    Journey2.EndAddress = lRaw.Location;
-                                    Journey2.EndImage = Data.StopSource;
-                                    Journey2.Waypoints = new List<Data>();
-                                    for (var i = Journey2.JourneyStartInt; i <= Journey2.JourneyEndInt; i++) {
+                                    lOverview.EndTime = ((DateTime)lRaw.DateTime).ToString("HH:mm");
+                                    lOverview.EndAddress = lRaw.Location;
+                                    lOverview.EndImage = Data.StopSource;
+                                    lOverview.Waypoints = new List<Data>();
+                                    for (var i = lOverview.JourneyStartInt; i <= lOverview.JourneyEndInt; i++) {
                                         var lData = Journey.RawDataDay[i].ToWaypoint();
-                                        Journey2.Waypoints.Add(lData);
+                                        lOverview.Waypoints.Add(lData);
                                         Journey.AllWaypoints.Add(lData);
                                     }
                                 }
                             }
                             else {
-                                foreach (var Journaldata2 in Journey.RawDataDay) {
-                                    var lData = Journaldata2.ToWaypoint();
+                                foreach (var lRawData in Journey.RawDataDay) {
+                                    var lData = lRawData.ToWaypoint();
                                     Journey.AllWaypoints.Add(lData);
                                 }
                             }
@@ -1383,10 +1383,10 @@ namespace TeltaBex {
 
                             List<int> Icons = new List<int>();
                             string URL = "";
-                            foreach (var none in lDevices) {
-                                URL = none.IconLocationList; 
-                                if (Icons.IndexOf(none.DeviceIcon) == -1) {
-                                    Icons.Add(none.DeviceIcon);
+                            foreach (var lDevice in lDevices) {
+                                URL = lDevice.IconLocationList; 
+                                if (Icons.IndexOf(lDevice.DeviceIcon) == -1) {
+                                    Icons.Add(lDevice.DeviceIcon);
                                 }
                             }
 
@@ -1659,15 +1659,15 @@ namespace TeltaBex {
 
             var lRequest = PrepareRequest();
 
-            SearchResponse lResponse2 = null;
+            SearchResponse lSearch = null;
             try {
                 var lUrl = "api/MobileApp/Search?AccountID=" + mLogin.AccountID.ToString() + "&SessionID=" + mLogin.SessionID + "&Value=" + Uri.EscapeDataString(Address ?? "");
                 LogCall(lUrl);
                 lResponse = await lRequest.GetAsync(lUrl);
                 if(lResponse != null && lResponse.IsSuccessStatusCode) {
-                    lResponse2 = Newtonsoft.Json.JsonConvert.DeserializeObject<SearchResponse>(await lResponse.Content.ReadAsStringAsync());
-                    if (lResponse2.Success) {
-                        lResult = new Location() { Latitude = lResponse2.Lat, Longitude = lResponse2.Lon };
+                    lSearch = Newtonsoft.Json.JsonConvert.DeserializeObject<SearchResponse>(await lResponse.Content.ReadAsStringAsync());
+                    if (lSearch.Success) {
+                        lResult = new Location() { Latitude = lSearch.Lat, Longitude = lSearch.Lon };
                     }
                 }
             } catch (Exception) {
@@ -1723,7 +1723,7 @@ namespace TeltaBex {
         public async Task<bool> GetPushSettings() {
             HttpClient? lRequest = PrepareRequest();
             HttpResponseMessage? lResponse = null;
-            string lResult2 = null;
+            string lResponseResult = null;
             PushSettingsModel lPush = null;
 
             try {
@@ -1734,10 +1734,10 @@ namespace TeltaBex {
                 }
 
                 if (lResponse != null && lResponse.IsSuccessStatusCode && mLogin != null) {
-                    lResult2 = await lResponse.Content.ReadAsStringAsync();
+                    lResponseResult = await lResponse.Content.ReadAsStringAsync();
 
-                    if (!string.IsNullOrEmpty(lResult2)) {
-                        lPush = Newtonsoft.Json.JsonConvert.DeserializeObject<PushSettingsModel>(lResult2);
+                    if (!string.IsNullOrEmpty(lResponseResult)) {
+                        lPush = Newtonsoft.Json.JsonConvert.DeserializeObject<PushSettingsModel>(lResponseResult);
                     }
                 }
 
@@ -1969,7 +1969,7 @@ namespace TeltaBex {
                 DateFormat lFormat = DateFormat.GB;
 
                 if (mLogin != null) {
-                    lFormat = mLogin.DateFormat.HasValue ? (DateFormat)mLogin.DateFormat.Value : DateFormat.GB;
+                    lFormat = mLogin.DateFormat.HasValue ? mLogin.DateFormat.Value : DateFormat.GB;
                 }
 
                 if (lFormat == DateFormat.US) {

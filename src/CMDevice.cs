@@ -749,7 +749,7 @@ namespace TeltaBex
         }
         public int DeviceIcon
         { get; set; }
-        private async void UpdateIconLocationMapBase()
+        private async void UpdateMapImage()
         {
             if (UseServerForMapIcon)
             {
@@ -757,7 +757,7 @@ namespace TeltaBex
             }
             else
             {
-                mMapImage = await ImageSourceToByteArrayAsync("deviceicons", IconLocationListBase);
+                mMapImage = await LoadEmbeddedImageAsync("deviceicons", IconLocationListBase);
                 if (mMapImage == null)
                     await LoadMapImageFromUrl(DeviceIcon,IconLocationMap);
                 if (IconChanged != null)
@@ -795,7 +795,7 @@ namespace TeltaBex
         }
         public string ImageAPI { get; set; }
 
-        private async Task<byte[]> ImageSourceToByteArrayAsync(string SubFolder, String Icon)
+        private async Task<byte[]> LoadEmbeddedImageAsync(string SubFolder, String Icon)
         {
             try
             {
@@ -1244,7 +1244,7 @@ namespace TeltaBex
                 if ((IconLocationListBase != Device.IconLocationListBase) || (ForceUpdate))
                 {
                     IconLocationListBase = Device.IconLocationListBase;
-                    var ImageBytes = await ImageSourceToByteArrayAsync("deviceicons", IconLocationListBase);
+                    var ImageBytes = await LoadEmbeddedImageAsync("deviceicons", IconLocationListBase);
                     if (ImageBytes == null)
                         ImageBytes = await App.Instance.Api.GetImage(DeviceIcon.ToString(), IconLocationList);
                     if (ImageBytes != null)
@@ -1258,7 +1258,7 @@ namespace TeltaBex
                 if ((StatusIconBase != Device.StatusIconBase) || (ForceUpdate))
                 {
                     StatusIconBase = Device.StatusIconBase;
-                    var ImageBytes = await ImageSourceToByteArrayAsync("trail", StatusIconBase);
+                    var ImageBytes = await LoadEmbeddedImageAsync("trail", StatusIconBase);
                     if (ImageBytes == null)
                         ImageBytes = await App.Instance.Api.GetImage("trail", StatusIcon);                        
                     if (ImageBytes != null)
@@ -1275,7 +1275,7 @@ namespace TeltaBex
                 if ((IconLocationMap != Device.IconLocationMap) || (ForceUpdate))
                 {
                     IconLocationMap = Device.IconLocationMap;
-                    UpdateIconLocationMapBase();
+                    UpdateMapImage();
                 }
                 if ((MotionAlarmEnabled != Device.MotionAlarmEnabled) || (ForceUpdate))
                 {

@@ -28,7 +28,7 @@ namespace TeltaBex
         /// </summary>
         public static Fence Copy(Fence FromFence)
         {
-            Fence copy = new Fence()
+            return new Fence()
             {
                 DBID = FromFence.DBID,
                 AlertOnEntry = FromFence.AlertOnEntry,
@@ -37,7 +37,7 @@ namespace TeltaBex
                 Name = FromFence.Name,
                 Path = FromFence.Path,
                 Radius = FromFence.Radius
-            };  return copy;
+            };
         }
     }
 

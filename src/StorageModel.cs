@@ -115,12 +115,12 @@ namespace TeltaBex
             {
                 // The whole queue is serialized, including entries still marked as sending. The
                 // loader clears that flag.
-                string lSettingsToSave = JsonConvert.SerializeObject(App.Instance.Api.mMsgQ);
+                string lQueueToSave = JsonConvert.SerializeObject(App.Instance.Api.mMsgQ);
 
                 if (!Directory.Exists(Path.Combine(FileSystem.AppDataDirectory, "CMStorage")))
                     Directory.CreateDirectory(Path.Combine(FileSystem.AppDataDirectory, "CMStorage"));
 
-                await File.WriteAllTextAsync(Path.Combine(Path.Combine(FileSystem.AppDataDirectory, "CMStorage"), "MessageQ.json"), lSettingsToSave);
+                await File.WriteAllTextAsync(Path.Combine(Path.Combine(FileSystem.AppDataDirectory, "CMStorage"), "MessageQ.json"), lQueueToSave);
             }
             catch (Exception) { }
         }
