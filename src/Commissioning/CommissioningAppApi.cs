@@ -480,20 +480,20 @@ namespace Commissioning
                         lSVR.RequestId = lResult.Id;
                         if (!(string.IsNullOrEmpty(lResult.RegPhoto1Base64Guid)))
                         {
-                            lSVR.PhotoType = 1;
+                            lSVR.PhotoType = (int)SVRPhoto.Front;
                             lSVR.PhotoIdx = 0;
                             lResult.RegPhoto1 = await GetSVRPhoto(lSVR);
                         }
                         if (!(string.IsNullOrEmpty(lResult.RegPhoto2Base64Guid)))
                         {
-                            lSVR.PhotoType = 2;
+                            lSVR.PhotoType = (int)SVRPhoto.Rear;
                             lSVR.PhotoIdx = 0;
                             lResult.RegPhoto2 = await GetSVRPhoto(lSVR);
                         }
                         // Every install photo is fetched with photo type 3. The slot is told apart
                         // by PhotoIdx 1 to 5, while the two registration photos use types 1 and 2
                         // with index 0.
-                        lSVR.PhotoType = 3;
+                        lSVR.PhotoType = (int)SVRPhoto.Install;
                         if (!(string.IsNullOrEmpty(lResult.InstallPhoto1Base64Guid)))
                         {
                             lSVR.PhotoIdx = 1;

@@ -59,11 +59,11 @@ public class BluetoothViewModel: ObservableObject, INotifyPropertyChanged
         Disconnect = new RelayCommand(OnDisconnect);
 
         var devDetails = App.Instance.Api.GetDeviceDetails();
-        int devId = devDetails.Item1;
-        string name = devDetails.Item2;
+        int accountId = devDetails.Item1;
+        string sessionId = devDetails.Item2;
         string serial = devDetails.Item3;
 
-        _eventLog = new BtEventLog(devId, name, serial);
+        _eventLog = new BtEventLog(accountId, sessionId, serial);
     }
 
     public ActivityViewModel ActivityVM { get; }
@@ -131,13 +131,13 @@ public class BluetoothViewModel: ObservableObject, INotifyPropertyChanged
     /// </summary>
     public string GetPin(byte[] pin)
     {
-        string _pin = "";
+        string pinText = "";
         for(int i = 0; i < pin.Length; i++)
         {
             string hex = BytesToHex(new [] { pin[i] });
-            _pin += hex.Substring(1);
+            pinText += hex.Substring(1);
         }
-        return _pin;
+        return pinText;
     }
 
     public string BytesToHex(byte[] bytes, bool space = false)
@@ -237,7 +237,7 @@ public class BluetoothViewModel: ObservableObject, INotifyPropertyChanged
 
         // Each PIN character is turned into its digit value by subtracting 0x30, so "1234" becomes
         // {1,2,3,4}.
-        _pin = _btInfo.Pin.Select(c => ((byte)((byte)c - 0x30))).ToArray();
+        _pin = _btInfo.Pin.Select(c => (byte)(c - 0x30)).ToArray();
         _startCommands = _btInfo.StartCommands;
         UserCommands = _btInfo.UserCommands.Select(uc => new ActionModel(uc, RunCommand));
         _endCommands = _btInfo.EndCommands;

@@ -239,16 +239,16 @@ namespace Commissioning.Models
         /// </summary>
         private void Prompt_Clicked(object sender, EventArgs e)
         {
-            Button lButt = null;
+            Button lButton = null;
             int Selected = -1;
             if (sender is Button)
             {
-                lButt = (Button)sender;
+                lButton = (Button)sender;
             }
-            if (lButt != null)
+            if (lButton != null)
             {
                 // Gives -1 if no prompt matches the text.
-                Selected = mPrompts.FindIndex(x => x == lButt.Text);
+                Selected = mPrompts.FindIndex(x => x == lButton.Text);
             }
             mTCSItem.SetResult(Selected);                        
         }

@@ -22,10 +22,10 @@ namespace Commissioning.Models
             Label lSymbol;
             Label lText;
             ActivityIndicator lIndicator;
-            object titleColor = Colors.Black;
-            // If the "Text" resource is missing, TryGetValue sets titleColor to null, and the
+            object textColor = Colors.Black;
+            // If the "Text" resource is missing, TryGetValue sets textColor to null, and the
             // (Color) casts below give a null colour.
-            Application.Current.Resources.TryGetValue("Text", out titleColor);
+            Application.Current.Resources.TryGetValue("Text", out textColor);
             foreach (var item in Test.TestList)
             {
                 lFrame = new Frame();
@@ -43,7 +43,7 @@ namespace Commissioning.Models
 
                 lIndicator = new ActivityIndicator() { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, IsRunning = true };
                 lIndicator.SetDynamicResource(ActivityIndicator.ColorProperty, "HighlightColor");
-                lSymbol = new Label() { Text = "\uF058", IsVisible = false, HorizontalOptions = LayoutOptions.Fill, HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center, VerticalOptions = LayoutOptions.Fill, VerticalTextAlignment = TextAlignment.Center, FontSize = 32, FontFamily = "FontAwesome", TextColor = (Color)titleColor };
+                lSymbol = new Label() { Text = "\uF058", IsVisible = false, HorizontalOptions = LayoutOptions.Fill, HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center, VerticalOptions = LayoutOptions.Fill, VerticalTextAlignment = TextAlignment.Center, FontSize = 32, FontFamily = "FontAwesome", TextColor = (Color)textColor };
                 // Update reads Children[0] as the indicator and Children[1] as the symbol, so this
                 // add order must not change.
                 lGrid.Children.Add(lIndicator);
@@ -51,7 +51,7 @@ namespace Commissioning.Models
                 Grid.SetColumn(lIndicator, 0);
                 Grid.SetColumn(lSymbol, 0);
 
-                lText = new Label() { HorizontalOptions = LayoutOptions.Fill, HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Start, VerticalOptions = LayoutOptions.Fill, VerticalTextAlignment = TextAlignment.Center, Text = item.Desc, FontSize = 14, TextColor = (Color)titleColor };
+                lText = new Label() { HorizontalOptions = LayoutOptions.Fill, HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Start, VerticalOptions = LayoutOptions.Fill, VerticalTextAlignment = TextAlignment.Center, Text = item.Desc, FontSize = 14, TextColor = (Color)textColor };
                 lGrid.Children.Add(lText);
                 Grid.SetColumn(lText, 1);
 
