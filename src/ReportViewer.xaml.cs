@@ -13,14 +13,14 @@ namespace TeltaBex;
 
 public partial class FleetReportViewer : ContentPage
 {
-    ReportPageViewModel rpvm = new ReportPageViewModel();
+    ReportPageViewModel mViewModel = new ReportPageViewModel();
     /// <summary>
     /// Loading starts from the constructor, so the request runs as soon as the page is built.
     /// </summary>
     public FleetReportViewer(ReportModel Report, DateTime From, DateTime To)
     {
         InitializeComponent();
-        BindingContext = rpvm;
+        BindingContext = mViewModel;
 
         NavigationPage.SetHasNavigationBar(this, false);
 
@@ -76,7 +76,7 @@ public partial class FleetReportViewer : ContentPage
 
                 File.WriteAllBytes(tempFile, Result);
 
-                rpvm.SetURI(tempFile);
+                mViewModel.SetURI(tempFile);
             }
 
 

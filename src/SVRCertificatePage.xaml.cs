@@ -5,7 +5,7 @@ namespace TeltaBex;
 public partial class SVRCertificatePage : ContentPage
 {
     public System.Windows.Input.ICommand MyCommand { get; }
-    SVRCertificatePageViewModel rpvm = new SVRCertificatePageViewModel();
+    SVRCertificatePageViewModel mViewModel = new SVRCertificatePageViewModel();
     int mAsset = 0;
     public SVRCertificatePage(int Asset, byte[] Cert)
     {
@@ -57,7 +57,7 @@ public partial class SVRCertificatePage : ContentPage
         {
             actLoading.IsRunning = true;
             TapGestureRecognizer backTapped = new TapGestureRecognizer();
-            this.BindingContext = rpvm;
+            this.BindingContext = mViewModel;
             lblTitle.Text = "SVR Certificate";
 
             if (lReport != null)
@@ -73,7 +73,7 @@ public partial class SVRCertificatePage : ContentPage
 
 				// Only set after the write succeeds, so the viewer never points at a half-written
 				// file.
-				rpvm.SetURI(cachepath);
+				mViewModel.SetURI(cachepath);
 
 			}
             else

@@ -179,16 +179,16 @@ public partial class SVRHomePage : ContentPage
 
             lvwStatus.IsVisible = true;
 
-            var Os = await App.Instance.Api.SvrApi.GetSVRViableDevices(Obj);
+            var ViableDevices = await App.Instance.Api.SvrApi.GetSVRViableDevices(Obj);
 
             // An empty or null result keeps the previous list on screen rather than clearing it,
             // so a failed poll does not blank the page.
-            if(Os != null && Os.Count > 0)
+            if(ViableDevices != null && ViableDevices.Count > 0)
             {
                 // Nulling the source first forces the ListView to rebuild the rows even when the
                 // same list instance comes back.
                 lvwStatus.ItemsSource = null;
-                lvwStatus.ItemsSource = Os;
+                lvwStatus.ItemsSource = ViableDevices;
             }
         }
         catch(Exception e)

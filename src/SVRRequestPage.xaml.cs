@@ -85,7 +85,7 @@ public partial class SVRRequestPage : ContentPage
         {
             // Only a request with a positive tType restores a saved selection. Otherwise the
             // picker keeps whatever index it already had.
-            if (mRequest.tType > 0)
+            if (mRequest.tType > SVRTypes.None)
             {
                 // If FindIndex finds no matching RowID it returns -1, so SelectedItem is null and
                 // the cast throws. The catch then falls back to the first type. This match uses
@@ -252,7 +252,7 @@ public partial class SVRRequestPage : ContentPage
         }
         else
         {
-            if (mRequest.tType > 0)
+            if (mRequest.tType > SVRTypes.None)
             {
                 // A tType missing from mTypes selects the first entry, the "Select Approval Type"
                 // placeholder, as LoadData and LoadRequest do.
@@ -271,10 +271,10 @@ public partial class SVRRequestPage : ContentPage
     {
         ImageView.Dispatcher.Dispatch(async () =>
         {
-            using var b = await DrawBoard.GetImageStream(300, 300);
+            using var lDrawing = await DrawBoard.GetImageStream(300, 300);
             // The image is kept as bytes, so each read of the source gets a fresh stream.
             using var stream = new MemoryStream();
-            await b.CopyToAsync(stream);
+            await lDrawing.CopyToAsync(stream);
             byte[] lImage = stream.ToArray();
             ImageView.Source = ImageSource.FromStream(() => new MemoryStream(lImage));
         });
@@ -377,18 +377,18 @@ public partial class SVRRequestPage : ContentPage
                 // is parsed with the current culture.
                 if (Device.Status == SVRStatus.Active || Device.Status == SVRStatus.Alarm)
                 {
-                    if (DateTime.TryParse(Device.ActiveExpires, out DateTime StartDate))
+                    if (DateTime.TryParse(Device.ActiveExpires, out DateTime ExpiryDate))
                     {
                         // Compared against local time, so ActiveExpires must be local for the
                         // Expired/Expires wording to be right.
-                        if (StartDate < DateTime.Now)
+                        if (ExpiryDate < DateTime.Now)
                         {
-                            lblExpiry.Text = "Expired " + StartDate.ToString("ddd dd MMM yyyy HH:mm");
+                            lblExpiry.Text = "Expired " + ExpiryDate.ToString("ddd dd MMM yyyy HH:mm");
                             lblExpiry.SetDynamicResource(Label.TextColorProperty, "WarningColor");
                         }
                         else
                         {
-                            lblExpiry.Text = "Expires " + StartDate.ToString("ddd dd MMM yyyy HH:mm");
+                            lblExpiry.Text = "Expires " + ExpiryDate.ToString("ddd dd MMM yyyy HH:mm");
                             lblExpiry.SetDynamicResource(Label.TextColorProperty, "HighlightColor");
                         }
                     }

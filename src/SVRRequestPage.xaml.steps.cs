@@ -329,10 +329,10 @@ public partial class SVRRequestPage : ContentPage
     }
 
     /// <summary>
-    /// Context is the PhotoType later passed to Api_PhotoTaken through SetActivePhoto. A cancelled
-    /// or failed capture yields null, and nothing is forwarded.
+    /// PhotoType is later passed to Api_PhotoTaken through SetActivePhoto. A cancelled or failed
+    /// capture yields null, and nothing is forwarded.
     /// </summary>
-    private async void TakePhoto(int Context)
+    private async void TakePhoto(int PhotoType)
     {
         byte[] lPhoto = null;
 
@@ -347,7 +347,7 @@ public partial class SVRRequestPage : ContentPage
                     lPhoto = await CapturePhotoAsync();
                     if (lPhoto != null)
                     {
-                        App.Instance.Api.SvrApi.SetActivePhoto(lPhoto, Context);
+                        App.Instance.Api.SvrApi.SetActivePhoto(lPhoto, PhotoType);
                     }
 
                     return;
@@ -679,19 +679,17 @@ public partial class SVRRequestPage : ContentPage
                 // editable. Otherwise an existing SignatureSubmit, if any, is used.
                 if (DrawBoard.Lines.Count > 0 && !mReadOnly)
                 {
-                    var lm = ImageView.Source as StreamImageSource;
-                    if (lm != null)
+                    var lSignature = ImageView.Source as StreamImageSource;
+                    if (lSignature != null)
                     {
-                        using var lr = await lm.Stream(CancellationToken.None);
+                        using var lSignatureStream = await lSignature.Stream(CancellationToken.None);
                         using (var memoryStream = new System.IO.MemoryStream())
                         {
-                            await lr.CopyToAsync(memoryStream);
-
-                            var compressedBytes = memoryStream.ToArray();
+                            await lSignatureStream.CopyToAsync(memoryStream);
 
                             mRequest.SignatureSubmit = new SVRSignatureModel()
                             {
-                                Base64 = System.Convert.ToBase64String(compressedBytes),
+                                Base64 = System.Convert.ToBase64String(memoryStream.ToArray()),
                             };
                         }
                     }
