@@ -38,7 +38,7 @@ namespace TeltaBex
             {
                 foreach (var lItem in lHandler.MarkerMap)
                 {
-                    lItem.imk.Remove();
+                    lItem.Marker.Remove();
                 }
                 lHandler.MarkerMap.Clear();
 
@@ -52,7 +52,7 @@ namespace TeltaBex
                     {
                         lOptions.SetIcon(BitmapDescriptorFactory.FromBitmap(BitmapFactory.DecodeByteArray(lPin.Image, 0, lPin.Image.Length)));
                     }
-                    lHandler.MarkerMap.Add(new MarkerMapItem() { imk = lHandler.Map.AddMarker(lOptions), cmr = lPin });
+                    lHandler.MarkerMap.Add(new MarkerMapItem() { Marker = lHandler.Map.AddMarker(lOptions), Pin = lPin });
                 }
             }
         }
@@ -60,7 +60,7 @@ namespace TeltaBex
 
     public class MarkerMapItem
     {
-        public Marker imk { get; set; }
-        public CMMarker cmr { get; set; }
+        public Marker Marker { get; set; }
+        public CMMarker Pin { get; set; }
     }
 }

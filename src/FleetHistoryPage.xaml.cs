@@ -17,7 +17,7 @@ namespace TeltaBex
     public partial class FleetHistoryPage : ContentPage
     {
         bool mSatellite;
-        bool mFences;
+        bool mShowFences;
         Journeyoverview[] mJournies;
         Journeyoverview mJourney;
         DateTime SelDate;
@@ -60,7 +60,7 @@ namespace TeltaBex
                     tgr.Tapped += Fences_Tapped;
                     // The fence icon is produced from the current toggle state. The stream factory
                     // decodes it again each time the image is loaded.
-                    imgFence.Source = ImageSource.FromStream(() => { return new MemoryStream(Convert.FromBase64String(App.FenceBase64(mFences))); });
+                    imgFence.Source = ImageSource.FromStream(() => { return new MemoryStream(Convert.FromBase64String(App.FenceBase64(mShowFences))); });
                     imgFence.GestureRecognizers.Add(tgr);
 
                 Microsoft.Maui.Devices.Sensors.Location position = new Microsoft.Maui.Devices.Sensors.Location(53.87369, -1.680908);
@@ -82,8 +82,8 @@ namespace TeltaBex
                     lblMaxSpeed.GestureRecognizers.Add(tgr);
                     lblTotalDistance.GestureRecognizers.Add(tgr);
                     ListHeader.GestureRecognizers.Add(tgr);
-                    lvwJourneys.SelectionChanged += LvwJourneys_ItemTapped;
-                    lvwJourneys.ItemTemplate = new DataTemplate(() => new im(this).LoadDataTemplate());
+                    lvwJourneys.SelectionChanged += LvwJourneys_SelectionChanged;
+                    lvwJourneys.ItemTemplate = new DataTemplate(() => new JourneyRowTemplate(this).LoadDataTemplate());
                 }
                 else
                 {
@@ -181,9 +181,9 @@ namespace TeltaBex
         void Fences_Tapped(object? sender, EventArgs e)
         {
             // The flag and the fences drawn change together, so the icon matches the map.
-            mFences = !mFences;
-            HistoryMap.DrawFences(mFences ? App.Instance.Api.Fences : null);
-            imgFence.Source = ImageSource.FromStream(() => { return new MemoryStream(Convert.FromBase64String(App.FenceBase64(mFences))); });
+            mShowFences = !mShowFences;
+            HistoryMap.DrawFences(mShowFences ? App.Instance.Api.Fences : null);
+            imgFence.Source = ImageSource.FromStream(() => { return new MemoryStream(Convert.FromBase64String(App.FenceBase64(mShowFences))); });
         }
 
         private void Report_Tapped(object sender, EventArgs e)
@@ -224,7 +224,7 @@ namespace TeltaBex
         {
             double centreLat;
             double centreLng;
-            var cpl = new Microsoft.Maui.Controls.Maps.Polyline();
+            var routeLine = new Microsoft.Maui.Controls.Maps.Polyline();
 
 
             HistoryMap.SetAsHistory();
@@ -232,11 +232,8 @@ namespace TeltaBex
             List<Microsoft.Maui.Devices.Sensors.Location> path = new List<Microsoft.Maui.Devices.Sensors.Location>();
 
 
-          // The names are swapped against their meaning. "north" and "west" start at MaxValue and
-          // take the minimum, while "south" and "east" start at MinValue and take the maximum.
-          // Once any point is seen, each pair forms a valid bounding box.
-          double northLat = double.MaxValue, 
-          southLat= double.MinValue, 
+          double southLat = double.MaxValue, 
+          northLat= double.MinValue, 
           westLon= double.MaxValue,
           eastLon= double.MinValue;
 
@@ -288,13 +285,13 @@ namespace TeltaBex
                                         p.Image = Convert.FromBase64String(App.HeartbeatBase64);
                                         break;
                                     case MessageType.HarshA:
-                                        p.Image = Convert.FromBase64String(App.ABase64);
+                                        p.Image = Convert.FromBase64String(App.HarshABase64);
                                         break;
                                     case MessageType.HarshB:
-                                        p.Image = Convert.FromBase64String(App.BBase64);
+                                        p.Image = Convert.FromBase64String(App.HarshBBase64);
                                         break;
                                     case MessageType.HarshC:
-                                        p.Image = Convert.FromBase64String(App.CBase64);
+                                        p.Image = Convert.FromBase64String(App.HarshCBase64);
                                         break;
                                     case MessageType.PluggedIn:
                                         p.Image = Convert.FromBase64String(App.PluggedInBase64);
@@ -318,8 +315,8 @@ namespace TeltaBex
 
                             path.Add(new Microsoft.Maui.Devices.Sensors.Location() { Latitude = item.Lat, Longitude = item.Lon });
 
-                            northLat = Math.Min(item.Lat, northLat);
-                            southLat = Math.Max(item.Lat, southLat);
+                            southLat = Math.Min(item.Lat, southLat);
+                            northLat = Math.Max(item.Lat, northLat);
                             westLon = Math.Min(item.Lon, westLon);
                             eastLon = Math.Max(item.Lon, eastLon);
                         }
@@ -329,16 +326,16 @@ namespace TeltaBex
                         centreLng = (westLon + eastLon) / 2;
 
 
-                        cpl = new Microsoft.Maui.Controls.Maps.Polyline();
+                        routeLine = new Microsoft.Maui.Controls.Maps.Polyline();
 
-                        cpl.StrokeColor = Colors.OrangeRed;
-                        cpl.StrokeWidth = 5;
+                        routeLine.StrokeColor = Colors.OrangeRed;
+                        routeLine.StrokeWidth = 5;
 
                         foreach (var item in path)
                         {
-                            cpl.Geopath.Add(item);
+                            routeLine.Geopath.Add(item);
                         }
-                        HistoryMap.MapElements.Add(cpl);
+                        HistoryMap.MapElements.Add(routeLine);
 
                         // Work out how far out the Kilometers will need to be to ensure all points are visible
                         double centreToNorthWest = CMMap.GetDistance(centreLat, centreLng, northLat, westLon);
@@ -569,7 +566,7 @@ namespace TeltaBex
             return true;
         }
 
-        private async void LvwJourneys_ItemTapped(object sender, SelectionChangedEventArgs e)
+        private async void LvwJourneys_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             CMDevice lDevice = App.Instance.Api.SelectedDevice;
             try

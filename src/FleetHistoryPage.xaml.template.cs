@@ -5,14 +5,14 @@ namespace TeltaBex
 {
 	public partial class FleetHistoryPage : ContentPage
 	{
-		private sealed partial class im
+		private sealed partial class JourneyRowTemplate
 		{
 			private readonly object[] parentValues;
 
 			/// <summary>
 			/// The row looks its resources up in these, nearest first, then in the application.
 			/// </summary>
-			public im(params object[] ParentValues)
+			public JourneyRowTemplate(params object[] ParentValues)
 			{
 				parentValues = ParentValues;
 			}

@@ -26,8 +26,8 @@ using View = Android.Views.View;
         public void OnInfoWindowClick(Marker marker)
         {
             // Markers are matched by native Id; with no entry in MarkerMap, nothing is forwarded.
-            var cc = _mapHandler.MarkerMap.FirstOrDefault(x => x.imk.Id == marker.Id);
-            cc?.cmr?.SendInfoWindowClick();
+            var lItem = _mapHandler.MarkerMap.FirstOrDefault(x => x.Marker.Id == marker.Id);
+            lItem?.Pin?.SendInfoWindowClick();
         }
     }
 
@@ -47,8 +47,8 @@ using View = Android.Views.View;
         public bool OnMarkerClick(Marker marker)
         {
             // A marker missing from MarkerMap still gets its info window, but no click is sent.
-            var cc = _mapHandler.MarkerMap.FirstOrDefault(x => x.imk.Id == marker.Id);
-            cc?.cmr?.SendMarkerClick();
+            var lItem = _mapHandler.MarkerMap.FirstOrDefault(x => x.Marker.Id == marker.Id);
+            lItem?.Pin?.SendMarkerClick();
             marker.ShowInfoWindow();
             return true;
         }

@@ -186,7 +186,7 @@ public class MapTests : PhoneTest
         OpenDevice(lPage, "Truck 3");
         var lHandler = (CMMapHandler)lPage.FindByName<CMMap>("MainMap").Handler;
         bool lClicked = false;
-        lHandler.MarkerMap.Single().cmr.MarkerClicked += (s, e) => lClicked = true;
+        lHandler.MarkerMap.Single().Pin.MarkerClicked += (s, e) => lClicked = true;
 
         var lMarker = lHandler.Map.Markers.Single();
         lHandler.Map.ClickMarker(lMarker);
