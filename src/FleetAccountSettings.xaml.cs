@@ -7,7 +7,7 @@ public partial class FleetAccountSettings : ContentPage
     /// <summary>
     /// List of units
     /// </summary>
-    private List<BaseModel> mDistances = new List<BaseModel>();
+    private List<BaseModel> mSpeedUnits = new List<BaseModel>();
     /// <summary>
     /// List of date formats
     /// </summary>
@@ -45,24 +45,24 @@ public partial class FleetAccountSettings : ContentPage
         btnSave.Text = lAccount.SaveText;
 
         //Add Speed options
-        mDistances.Add(new BaseModel { ID = 0, Name = "mph" });
+        mSpeedUnits.Add(new BaseModel { ID = (int)SpeedUnits.Miles, Name = "mph" });
         // IDs are cast to SpeedUnits on save, so they must equal that enum's values.
-        mDistances.Add(new BaseModel { ID = 1, Name = "kph" });
+        mSpeedUnits.Add(new BaseModel { ID = (int)SpeedUnits.Kilometers, Name = "kph" });
 
         //Add Date Format options
-        mFormats.Add(new BaseModel { ID = 0, Name = "day/month/year" });
+        mFormats.Add(new BaseModel { ID = (int)DateFormat.GB, Name = "day/month/year" });
         // IDs are cast to DateFormat on save, so they must equal that enum's values.
-        mFormats.Add(new BaseModel { ID = 1, Name = "month/day/year" });
+        mFormats.Add(new BaseModel { ID = (int)DateFormat.US, Name = "month/day/year" });
 
         //Add Language options
-        mLanguages.Add(new BaseModel { ID = 3, Name = "Dutch" });
+        mLanguages.Add(new BaseModel { ID = (int)Language.Dutch, Name = "Dutch" });
         // The IDs are cast straight to the Language enum when saving, so each ID must match that
         // enum's value. List order sets the display order, and the IDs do not have to be sorted.
-        mLanguages.Add(new BaseModel { ID = 0, Name = "English" });
-        mLanguages.Add(new BaseModel { ID = 1, Name = "French" });
-        mLanguages.Add(new BaseModel { ID = 4, Name = "German" });
-        mLanguages.Add(new BaseModel { ID = 5, Name = "Italian" });
-        mLanguages.Add(new BaseModel { ID = 2, Name = "Spanish" });
+        mLanguages.Add(new BaseModel { ID = (int)Language.English, Name = "English" });
+        mLanguages.Add(new BaseModel { ID = (int)Language.French, Name = "French" });
+        mLanguages.Add(new BaseModel { ID = (int)Language.German, Name = "German" });
+        mLanguages.Add(new BaseModel { ID = (int)Language.Italian, Name = "Italian" });
+        mLanguages.Add(new BaseModel { ID = (int)Language.Spanish, Name = "Spanish" });
 
         lblSpeedText.Text = lAccount.UnitSpeedText;
         lblDateText.Text = lAccount.DateFormatText;
@@ -78,7 +78,7 @@ public partial class FleetAccountSettings : ContentPage
         {
             // Find returns null if the stored value has no entry in the list. The label then stays
             // empty and nothing is written back for this setting.
-            App.Instance.Api.SelectedUnitSpeed = mDistances.Find(x => x.ID == (int)lAccount.SpeedUnits.Value);
+            App.Instance.Api.SelectedUnitSpeed = mSpeedUnits.Find(x => x.ID == (int)lAccount.SpeedUnits.Value);
         }
 
         if (App.Instance.Api.SelectedUnitSpeed != null)
@@ -118,7 +118,7 @@ public partial class FleetAccountSettings : ContentPage
         {
             // The mode number comes back in SettingChanged and selects the case there. Keep 0, 1
             // and 2 in step with LSettings_SettingChanged.
-            lFSettings = new FleetSettingsList(0, mDistances);
+            lFSettings = new FleetSettingsList(0, mSpeedUnits);
         }
         else if (sender == DateGrid)
         {
@@ -170,7 +170,7 @@ public partial class FleetAccountSettings : ContentPage
     {
         AccountObj lAccount = App.Instance.Api.CurrentLogin;
 
-        Boolean lLanguage = false;
+        Boolean lLanguageChanged = false;
 
         // A null selection leaves the account value as it was.
         if (App.Instance.Api.SelectedUnitSpeed != null)
@@ -190,7 +190,7 @@ public partial class FleetAccountSettings : ContentPage
             if (lAccount.Lang != (Language)App.Instance.Api.SelectedLanguage.ID)
             {
                 //language was different
-                lLanguage = true;
+                lLanguageChanged = true;
             }
 
             //save new language
@@ -202,7 +202,7 @@ public partial class FleetAccountSettings : ContentPage
         if (await App.Instance.Api.UpdateAccount())
         {
             // A language change gets its own message instead of the plain saved message.
-            if (lLanguage)
+            if (lLanguageChanged)
             {
                 //language was changed
                 await App.MakeToast(lAccount.LangChangeText, ToastDuration.Long);

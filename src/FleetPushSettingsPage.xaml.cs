@@ -47,16 +47,16 @@ namespace TeltaBex
 					    Text = push.Desc
 					};
 
-					var Switch = new Switch
+					var pushSwitch = new Switch
 					{
 						IsToggled = ((push.Bit & App.Instance.Api.PushSettings.Value) == push.Bit)
                     };
 
 					grid.Children.Add(label);
-					grid.Children.Add(Switch);
+					grid.Children.Add(pushSwitch);
 
 					Grid.SetColumn(label, 0);
-					Grid.SetColumn(Switch, 1);
+					Grid.SetColumn(pushSwitch, 1);
 
 					PushStack.Children.Add(grid);
 				}
@@ -80,10 +80,10 @@ namespace TeltaBex
             
             var loginData = App.Instance.Api.CurrentLogin;
             
-            int mPushValue = 0;
-            int mPushIndex = 0;
+            int lPushValue = 0;
+            int lPushIndex = 0;
 
-            // Rebuilds the mask from scratch. Each switch maps by position to types[mPushIndex],
+            // Rebuilds the mask from scratch. Each switch maps by position to types[lPushIndex],
             // so rows must keep the order and count LoadPage gave them, one switch per grid.
             foreach (var child in PushStack.Children)
             {
@@ -96,15 +96,15 @@ namespace TeltaBex
                         {
                             // OR-ing lets types that share bits combine, e.g. toggled 1 and 4 give
                             // 5.
-                            mPushValue |= App.Instance.Api.PushSettings.types[mPushIndex].Bit;
+                            lPushValue |= App.Instance.Api.PushSettings.types[lPushIndex].Bit;
                         }
 
-                        mPushIndex++;
+                        lPushIndex++;
                     }
                 }
             }
 
-			var result = await App.Instance.Api.SetPushSettings(mPushValue, txtDevName.Text);
+			var result = await App.Instance.Api.SetPushSettings(lPushValue, txtDevName.Text);
 
             if (result)
 			{
