@@ -13,10 +13,9 @@ public static class Extensions
     /// </summary>
     public static async Task<Android.Graphics.Bitmap> ToBitmap(this ImageSource source, Android.Content.Context context)
     {
-        var imageSourceHandler = new FileImageSourceHandler();
         // Each supported source type goes through its own handler.
         if (source is FileImageSource)
-            return await imageSourceHandler.LoadImageAsync(source, context);
+            return await new FileImageSourceHandler().LoadImageAsync(source, context);
         else if (source is UriImageSource)
             return await new ImageLoaderSourceHandler().LoadImageAsync(source, context);
         else if (source is StreamImageSource)
